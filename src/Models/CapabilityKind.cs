@@ -1,0 +1,11 @@
+namespace TelneVia.Models;
+
+public enum CapabilityKind
+{
+    Webcam,
+    Microphone,
+    /// <summary>
+    /// Privacy device kinds.
+    /// </summary>
+    Location,
+}

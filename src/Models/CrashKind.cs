@@ -1,0 +1,12 @@
+namespace TelneVia.Models;
+
+public enum CrashKind
+{
+    Crash,
+    /// <summary>
+    /// Crash kinds; UncleanExit is kept apart from Crash.
+    /// </summary>
+    UncleanExit,
+    Hang,
+    Error,
+}

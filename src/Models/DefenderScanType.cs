@@ -1,0 +1,11 @@
+namespace TelneVia.Models;
+
+public enum DefenderScanType
+{
+    Quick,
+    Full,
+    /// <summary>
+    /// Kinds of Defender scan.
+    /// </summary>
+    Custom,
+}

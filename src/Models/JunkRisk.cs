@@ -1,0 +1,4 @@
+namespace TelneVia.Models;
+
+/// <summary>Risk grade.</summary>
+public enum JunkRisk { Safe, Caution }

@@ -1,0 +1,33 @@
+using System.IO;
+using TelneVia.Models;
+
+namespace TelneVia.Services;
+
+/// <summary>
+/// Where a reading came from.
+/// </summary>
+public enum EngineSourceKind
+{
+    /// <summary>
+    /// Used by EngineReading.None when nothing was read.
+    /// </summary>
+    None,
+
+    Tool,
+
+    File,
+
+    InstallFolder,
+}
+
+public sealed record EngineReading(
+    GameEngine Engine,
+    string Version,
+    EngineSourceKind Source)
+{
+    /// <summary>
+    /// A shared value for no reading, with Unknown engine and an empty version string.
+    /// </summary>
+    public static readonly EngineReading None =
+        new(GameEngine.Unknown, "", EngineSourceKind.None);
+}

@@ -1,0 +1,10 @@
+namespace TelneVia.Services;
+
+internal enum LegacySessionVerdict
+{
+    CouldNotTell,
+    NotPresent,
+    KeptAnotherBrutalRunning,
+    Stopped,
+    StopFailed,
+}

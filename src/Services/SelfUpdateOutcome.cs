@@ -1,0 +1,3 @@
+namespace TelneVia.Services;
+
+public enum SelfUpdateOutcome { None, Succeeded, Failed, Unknown }

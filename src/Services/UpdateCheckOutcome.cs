@@ -1,0 +1,3 @@
+namespace TelneVia.Services;
+
+public enum UpdateCheckOutcome { NotChecked, UpToDate, UpdateAvailable, CouldNotCheck }

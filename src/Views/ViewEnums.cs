@@ -1,0 +1,8 @@
+namespace TelneVia.Views;
+
+/// <summary>
+/// None is the default value, so by default no action is offered.
+/// </summary>
+public enum AvailableAction { None, Update, Retry, UpdateSelf, TryAgain }
+
+public enum MoveResultChoice { Close, OpenAccountPage, RemoveLocalOnly }
