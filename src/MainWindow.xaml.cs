@@ -82,7 +82,7 @@ namespace TelneVia
         public static MainWindow Instance { get; private set; }
         public static TrayNotifier Notifier { get; private set; }
         public static SystemInfo SysInfo { get; private set; } = new();
-        public static LicenseManager LicMgr { get; private set; } = null;   // created in the constructor
+        public static Services.LicenseManager LicMgr { get; private set; } = null;   // created in the constructor
         public static RegistryOptimizer RegOpt { get; private set; } = new();
         public static GuardianService Guardian { get; private set; } = new();
         public static GameProfileManager ProfileMgr { get; private set; } = new();
@@ -337,7 +337,7 @@ namespace TelneVia
             Instance = this;
             _designMinSize = new Size(MinWidth, MinHeight);
             FitToWorkArea();
-            LicMgr = new LicenseManager(API_URL, AUTH_TOKEN);
+            LicMgr = new Services.LicenseManager(API_URL, AUTH_TOKEN);
             Loaded += MainWindow_Loaded;
             // The handle exists only from SourceInitialized, so client-area sizing and the message
             // hook wait for it.

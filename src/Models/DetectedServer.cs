@@ -2,19 +2,6 @@ namespace TelneVia.Models;
 
 using System;
 
-/// <summary>How did BRUTAL learn this server's address?</summary>
-public enum ServerDetectSource
-{
-    /// <summary>Windows socket-table flow scan.</summary>
-    FlowScan,
-
-    /// <summary>TCP control connection monitor.</summary>
-    TcpControl,
-
-    /// <summary>Library flow-file scan.</summary>
-    FlowFileLibrary,
-}
-
 /// <summary>
 /// A server address BRUTAL detected, with where it came from.
 /// </summary>

@@ -1,23 +1,5 @@
 namespace TelneVia.Models;
 
-public enum FindingCategory
-{
-    SubversionCheat, CheatWrapper, DbgSignedCode, CiOptionsTampering,
-    ForensicTeardown, DefenderExclusion, TestSigning, UntrustedSignature
-}
-
-public enum FindingSeverity { Info, Suspicious, Critical }
-public enum FindingConfidence { Low, Medium, High }
-
-/// <summary>
-/// None means a finding has no automatic repair. Remediation can also be null.
-/// </summary>
-public enum RemediationKind
-{
-    None, RestoreCiOptions, DeleteRegistryValue, AddDefenderExclusion,
-    DeletePersistence, RestorePseudoModule90, RemoveTestSigning
-}
-
 public sealed class Finding
 {
     public string Id { get; set; } = "";

@@ -1,3 +1,4 @@
+using System.IO;
 using TelneVia.Services;
 
 namespace TelneVia.Models;

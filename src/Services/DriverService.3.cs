@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using TelneVia.Models;
-using TelneVia.Utilities;
 using Microsoft.Win32;
 
 namespace TelneVia.Services;

@@ -12,25 +12,6 @@ namespace TelneVia.Services;
 
 public partial class DriverService
 {
-    // Value type returned by DriverService.EnsureInstallableAsync. Records which of the caller's picks can be
-    // installed as-is (so the install flow doesn't re-download them) and which ones have genuinely stopped being
-    // available. NeedsOtherRoute holds picks that go through a manual download instead of Windows Update.
-    public class ReArmResult
-    {
-        public List<DriverInfo> Ready { get; init; } = new();
-        /// <summary>
-        /// NoLongerOffered has no init accessor, so it can only be filled by adding to the list
-        /// after the result is created.
-        /// </summary>
-        public List<DriverInfo> NoLongerOffered { get; } = new();
-        public List<DriverInfo> NeedsOtherRoute { get; init; } = new();
-
-        /// <summary>Set when the update service could not be reached during the re-check. Distinct from a pick
-        /// being genuinely gone: when the confirming check never ran there is nothing to re-arm against, and
-        /// reporting that as "no longer offered" would be a false negative.</summary>
-        public string? FailureReason { get; set; }
-    }
-
     public int LastUnverifiedCount { get; private set; }
     /// <summary>The last driver batch bailed without attempting any driver. Reading
     /// <see cref="LastUnverifiedCount"/> in that case would wrongly report the drivers as unverified when

@@ -310,6 +310,4 @@ public partial class DriverService
     private bool IsEligibleForScan(DriverInfo d) => IsEligibleForUnattendedInstall(d, AutoUpdateScope) && d.WuUpdateObject != null;
 
     private bool TryCreateRestorePoint() => CreateRestorePoint();
-
-    private readonly partial record struct OemSystemInfo(bool IsLaptop, string Manufacturer, string Model);
 }

@@ -9,7 +9,6 @@ namespace TelneVia.Services;
 
 public partial class DriverService
 {
-    private readonly partial record struct OemSystemInfo;
 
     /// <summary>
     /// Scans for updates and installs, one at a time, the drivers that are

@@ -3,23 +3,6 @@ using TelneVia.Models;
 
 namespace TelneVia.Services;
 
-/// <summary>
-/// Where a reading came from.
-/// </summary>
-public enum EngineSourceKind
-{
-    /// <summary>
-    /// Used by EngineReading.None when nothing was read.
-    /// </summary>
-    None,
-
-    Tool,
-
-    File,
-
-    InstallFolder,
-}
-
 public sealed record EngineReading(
     GameEngine Engine,
     string Version,

@@ -1,6 +1,4 @@
-using TelneVia.Helpers;
 using TelneVia.Models;
-using TelneVia.Security;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

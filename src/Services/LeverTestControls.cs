@@ -31,11 +31,3 @@ internal interface ILeverTestHost
     bool SaveReport(string json);
     string ReportPath { get; }
 }
-
-internal interface ILeverUnderTest
-{
-    string Key { get; }
-    string Begin();
-    LeverSwitch Set(bool on);
-    void End();
-}

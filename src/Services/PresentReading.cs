@@ -1,20 +1,5 @@
 namespace TelneVia.Services;
 
-/// <summary>Source of live frame-time readings.</summary>
-public enum FrameSource
-{
-    Native,
-}
-
-/// <summary>Why the producer currently reports frame timing for a process.</summary>
-public enum FrameReason
-{
-    None,
-    NativeOpen,
-    NativeExclusiveUnknown,
-    NativeAmbiguousSpread,
-}
-
 /// <summary>
 /// PresenterPid can differ from TargetPid when another process is presenting frames on the target's
 /// behalf.

@@ -1,4 +1,3 @@
-using TelneVia.Native;
 
 namespace TelneVia.Services;
 

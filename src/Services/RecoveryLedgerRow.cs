@@ -1,6 +1,4 @@
 using System.IO;
-using TelneVia.Native;
-using TelneVia.Services.History;
 
 namespace TelneVia.Services;
 

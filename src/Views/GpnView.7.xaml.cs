@@ -19,8 +19,6 @@ namespace TelneVia.Views
     {
         internal enum EntitlementHero { None, Country, Licence }
         enum RouteState { Idle, Ready, Testing, Engaged, Blocked }
-        static readonly TimeSpan IdlePingTtl = TimeSpan.FromMinutes(2);
-        static readonly string[] NoticeOrder = { "vpn", "udp", "region" };
 
         async Task RefreshIdlePingsAsync(RelayInfo[] relays)
         {

@@ -100,13 +100,10 @@ public partial class GpnView : UserControl, IFixedCanvasPage, IPageCleanup
         "Install WireGuard and continue?";
 
     private string? _lastEngagedWord;
-    private static readonly DoubleCollection LegDash;
-    private static readonly DoubleCollection DirectDash;
     private const double LedgerRowHeight = 47;
     private int _ledgerTotal;
     private const double RowInset = 8;
     private GpnSession? _fleetSession;
-    private static readonly DependencyProperty Fg;
     private string _relayNoteTip = RelayNoteTipMeasureFirst;
     private string _engageHint = EngageHintMeasureFirst;
     private RouteState _pathState = (RouteState)(-1);

@@ -4,5 +4,3 @@ namespace TelneVia.Views;
 /// None is the default value, so by default no action is offered.
 /// </summary>
 public enum AvailableAction { None, Update, Retry, UpdateSelf, TryAgain }
-
-public enum MoveResultChoice { Close, OpenAccountPage, RemoveLocalOnly }
