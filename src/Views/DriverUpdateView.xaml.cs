@@ -27,7 +27,7 @@ public partial class DriverUpdateView : System.Windows.Controls.UserControl,
         set => SetValue(CheckCompleteProperty, value);
     }
 
-    public static readonly BoolToVisConverter BoolVisConverter = new();
+    public static readonly BooleanToVisibilityConverter BoolVisConverter = new();
     public static readonly UpdateStatusToVisConverter UpdateVisConverter = new();
 
     private CancellationTokenSource? _cts;
