@@ -950,7 +950,7 @@ namespace TelneVia.Services
                                         System.Globalization.DateTimeStyles.AdjustToUniversal |
                                         System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed))
                                     nextAt = parsed;
-                                return new UnbindResult(UnbindOutcome.LimitReached, NextAvailableAt: nextAt);
+                                return new UnbindResult(UnbindOutcome.LimitReached, NextAvailableUtc: nextAt);
                             case "LOCKED":
                                 return ko ? new UnbindResult(UnbindOutcome.Locked) : unknown;
                             case "RATE_LIMITED":
