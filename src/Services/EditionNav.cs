@@ -10,15 +10,6 @@ namespace TelneVia;
 /// </summary>
 internal static class EditionNav
 {
-    /// <summary>
-    /// Keys some views still use for pages that were renamed (Maintain's "Disk cleaner" and
-    /// "Install residue" buttons); the shell's own alias map does not hold them.
-    /// </summary>
-    private static readonly Dictionary<string, string> Renamed = new()
-    {
-        ["NavCleaner"] = "NavJunk", ["NavResidue"] = "NavClean",
-    };
-
     /// <summary>Pages the Store edition does not offer, each with the page shown in its place.</summary>
     private static readonly Dictionary<string, string> StoreFallback = new()
     {
@@ -26,17 +17,14 @@ internal static class EditionNav
     };
 
     /// <summary>
-    /// The page key <paramref name="navName"/> opens in this edition: a renamed key becomes its
-    /// page, and a page the edition does not offer becomes its fallback. Anything else is
-    /// returned as given, so an unknown key stays unknown to the shell.
+    /// The page key <paramref name="navName"/> opens in this edition: a page the edition does not
+    /// offer becomes its fallback. Anything else is returned as given, so an unknown key stays
+    /// unknown to the shell.
     /// </summary>
-    internal static string Resolve(string navName)
-    {
-        if (Renamed.TryGetValue(navName, out var page)) navName = page;
-        return AppEdition.IsStore && StoreFallback.TryGetValue(navName, out var fallback) ? fallback : navName;
-    }
+    internal static string Resolve(string navName) =>
+        AppEdition.IsStore && StoreFallback.TryGetValue(navName, out var fallback) ? fallback : navName;
 
     /// <summary>Whether this edition offers the page behind <paramref name="navName"/>.</summary>
     internal static bool IsOffered(string navName) =>
-        !AppEdition.IsStore || !StoreFallback.ContainsKey(Renamed.GetValueOrDefault(navName, navName));
+        !AppEdition.IsStore || !StoreFallback.ContainsKey(navName);
 }

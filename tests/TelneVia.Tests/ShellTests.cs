@@ -13,13 +13,11 @@ public class EditionTests
             AppEdition.SetForTests(false);
             Assert.True(EditionNav.IsOffered("NavGpn"));
             Assert.Equal("NavGpn", EditionNav.Resolve("NavGpn"));
-            Assert.Equal("NavJunk", EditionNav.Resolve("NavCleaner"));
 
             AppEdition.SetForTests(true);
             Assert.False(EditionNav.IsOffered("NavGpn"));
             Assert.True(EditionNav.IsOffered("NavRoute"));
             Assert.Equal("NavRoute", EditionNav.Resolve("NavGpn"));
-            Assert.Equal("NavClean", EditionNav.Resolve("NavResidue"));
         }
         finally { AppEdition.SetForTests(false); }
     }
