@@ -934,9 +934,8 @@ namespace TelneVia
                 result = new StartupTaskResult(StartupTaskOutcome.Failed, null, null);
             }
             try { Guardian?.NoteAppEvent($"Start with Windows (first run): {result.Outcome}"); } catch { }
-            // A failure is shown to the user except when the user or policy turned the startup
-            // task off, since those are deliberate outcomes.
-            if (!result.Ok && result.Outcome is not (StartupTaskOutcome.DisabledByUser or StartupTaskOutcome.DisabledByPolicy))
+            // Every outcome but Done is explained to the user; a skip names its own reason.
+            if (!result.Ok)
             {
                 MessageBox.Show(this, StartupTaskService.Explain(result, true), "BRUTAL Optimizer", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
@@ -1188,7 +1187,7 @@ namespace TelneVia
                 // The single "|" evaluates both operands, so the crash log is always read. A stack
                 // trace or a minidump classifies the exit as a crash; otherwise it counts as a
                 // session death.
-                CrashKind kind = CrashLogTailHasStack() | hasDump ? CrashKind.Crash : CrashKind.SessionDeath;
+                CrashKind kind = CrashLogTailHasStack() | hasDump ? CrashKind.Crash : CrashKind.UncleanExit;
                 CrashReport.DumpMeta dump = hasDump ? BuildDumpMeta() : null;
                 CrashReport report = CrashReporter.BuildReport(kind, null, dump, "steady", 0d);
                 // Dumps are marked processed once they are reported, so the same dump does not
@@ -1482,7 +1481,7 @@ namespace TelneVia
                 LiveGameSignal.Reading live = await ReadLiveGameAsync();
                 DateTime now = DateTime.UtcNow;
                 if (SelfUpdateWait.OnRetryLive(live.BlocksSelfUpdate, _selfUpdateWait.HasRetryLeft(cached.LatestVersion, now), _selfUpdateWait.ServerRecheckDue(now))
-                    == SelfUpdateWait.RetryLiveAction.Defer)
+                    == SelfUpdateWait.RetryLiveAction.StillWaiting)
                 {
                     RecordSelfUpdateDeferral(cached, live, now);
                     return;

@@ -294,7 +294,7 @@ namespace TelneVia.Services
         {
             // Every early return hands back this same null-bytes read, so callers see one shape
             // for any miss.
-            var miss = new ProcessRead(pid, snapshotCreateTime, IoClassBytes: null);
+            var miss = new ProcessRead(pid, snapshotCreateTime, WriteBytes: null);
 
             // The rule needs a CreateTime because pids are reusable — a snapshotCreateTime of 0 is a
             // caller without one. Unattributable, so "couldn't look", never a measured zero.

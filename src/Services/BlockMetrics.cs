@@ -7,6 +7,6 @@ namespace TelneVia.Services;
 internal readonly record struct BlockMetrics(int Frames, double MeanFrameTimeMs, double SlowestOnePercentMs)
 {
     /// <summary>Lower is better for both metrics this reports.</summary>
-    internal double Get(FrameMetric m) => m == FrameMetric.MeanFrameTimeMs
+    internal double Get(FrameMetric m) => m == FrameMetric.MeanFrameTime
         ? MeanFrameTimeMs : SlowestOnePercentMs;
 }

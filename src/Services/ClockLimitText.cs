@@ -198,7 +198,7 @@ internal sealed class ClockLimitText
             return new ClockLimitLine(
                 string.Join(" · ", names),
                 string.Join("\n", advice),
-                flagged ? ClockLimitTone.Warning : ClockLimitTone.Information);
+                flagged ? ClockLimitTone.Persistent : ClockLimitTone.Brief);
         }
 
         // IsLimited is false only when the driver reports every main limit reason; otherwise
@@ -271,7 +271,7 @@ internal sealed class ClockLimitText
             return new ClockLimitLine(
                 $"clock limited to {pct} %",
                 advice,
-                flagged ? ClockLimitTone.Warning : ClockLimitTone.Information);
+                flagged ? ClockLimitTone.Persistent : ClockLimitTone.Brief);
         }
 
         if (window.All(c => c.IsClockLimited == false))

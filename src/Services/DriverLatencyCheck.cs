@@ -73,7 +73,7 @@ namespace TelneVia.Services
             // Any source that could not answer refuses the run instead of being read as nothing
             // played.
             if (emulatorRunning == null || profiledPcGameRunning == null
-                || displayState == AppAutoUpdateGate.QUNS.QUNS_UNKNOWN)
+                || displayState == AppAutoUpdateGate.QUNS.UNKNOWN)
                 return DriverLatencyPlay.CouldNotTell;
             // A full-screen reading is judged by the one rule every gate takes, so an
             // unrecognised state refuses rather than being counted as exclusive.

@@ -64,7 +64,7 @@ namespace TelneVia.Services
 
         /// <summary>Numbers exist only for a run that finished with timed events.</summary>
         public bool HasNumbers => Outcome is DriverLatencyOutcome.StoppedForGame
-            or DriverLatencyOutcome.StoppedForLoss or DriverLatencyOutcome.AttemptFinished
+            or DriverLatencyOutcome.Partial or DriverLatencyOutcome.Completed
             && (DpcEvents + IsrEvents) > 0;
 
         /// <summary>

@@ -45,7 +45,7 @@ internal static class FrameGapRules
 
     /// <summary>
     /// Returns the gap with the most seconds. The result is NotEstablished when the dictionary is
-    /// empty or every entry is Measured or not positive.
+    /// empty or every entry is NotEstablished or not positive.
     /// </summary>
     public static FrameGap Top(IReadOnlyDictionary<FrameGap, double> seconds)
     {
@@ -54,10 +54,10 @@ internal static class FrameGapRules
         var top = FrameGap.NotEstablished;
         // Starting at 0 means a gap needs positive seconds to win.
         double best = 0;
-        // Measured is not a gap, so it can never win a comparison.
+        // NotEstablished is not a gap, so it can never win a comparison.
         // Enum order is the tie-break, so the tile never flaps on equal totals.
         foreach (var (reason, s) in seconds)
-            if (reason != FrameGap.Measured && s > 0 && (s > best || (s == best && reason < top)))
+            if (reason != FrameGap.NotEstablished && s > 0 && (s > best || (s == best && reason < top)))
                 (top, best) = (reason, s);
         return top;
     }

@@ -34,10 +34,10 @@ internal sealed class GameSessionRecord
     public System.DateTime? EndUtc { get; set; }
     public System.DateTime LastUpdatedUtc { get; set; }
 
-    public SessionKind Kind { get; set; } = SessionKind.Game;
+    public SessionKind Kind { get; set; } = SessionKind.Unknown;
     public string Emulator { get; set; } = "";
     public string Title { get; set; } = "";
-    public IdentitySource Identity { get; set; } = IdentitySource.NameAndPath;
+    public IdentitySource Identity { get; set; } = IdentitySource.NotIdentified;
 
     /// <summary>Launcher-pattern detection: the session is counted, nothing is acted on.</summary>
     public bool DetectionOnly { get; set; }

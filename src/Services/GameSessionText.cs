@@ -202,7 +202,7 @@ namespace TelneVia.Services
 
             // The primary background writes sit among Guardian's own changes. The rest are added
             // after Updates by the second call, so the same list is split across two places.
-            BackgroundWriteText.AddTo(rows, r.BackgroundWrites, primaryOnly: true);
+            BackgroundWriteText.AddTo(rows, r.BackgroundWrites, early: true);
 
             if (r.ServicesStopped.Count > 0)
                 rows.Add(new SessionRow("Services", ServicesRow(r)));
@@ -213,7 +213,7 @@ namespace TelneVia.Services
             rows.Add(new SessionRow("Updates",
                 r.UpdateWaits > 0 ? "An app update waited while you played" : "None recorded waiting"));
 
-            BackgroundWriteText.AddTo(rows, r.BackgroundWrites, primaryOnly: false);
+            BackgroundWriteText.AddTo(rows, r.BackgroundWrites, early: false);
 
             // These two rows always close the list, whether frames were measured or not. IsDocked
             // relies on finding them.
@@ -317,7 +317,7 @@ namespace TelneVia.Services
             if (!r.FramesTracked)
                 return "Saved by an older BRUTAL";
 
-            // Any gap without its own arm, including None on an unmeasured record, falls to the
+            // Any gap without its own arm, including none on an unmeasured record, falls to the
             // generic wording. Keep this switch and GapLong's arm for arm.
             return r.FramesGap switch
             {
@@ -395,7 +395,7 @@ namespace TelneVia.Services
             // A session can be mostly measured and still have ground the sensor
             // missed before or after. Name that rather than letting the covered
             // figures stand alone.
-            if (r.FramesGap != FrameGap.None)
+            if (r.FramesGap is not (null or FrameGap.NotEstablished))
                 lines.Add("For the rest of the session: " + GapLong(r));
             lines.Add(ShownNotScored);
             return string.Join("\n", lines);
@@ -542,7 +542,7 @@ namespace TelneVia.Services
         {
             // An unnamed or unidentified session gets no key, so it is never grouped with other
             // sessions.
-            if (string.IsNullOrWhiteSpace(r.Title) || r.Identity == IdentitySource.None
+            if (string.IsNullOrWhiteSpace(r.Title) || r.Identity == IdentitySource.NotIdentified
                 // Frames named it, so whether it counts is up to BRUTAL having a profile for
                 // it. Believing its name would start a profile BRUTAL never promised.
                 || r.Identity == IdentitySource.FramesDetected) return null;

@@ -326,7 +326,7 @@ internal sealed class GameSessionTracker
 
     internal static void ApplyFrames(GameSessionRecord r, SessionFrameStats s)
     {
-        r.Frames = s.Frames > 0 ? FrameMeasurement.Measured : FrameMeasurement.Unknown;
+        r.Frames = s.Frames > 0 ? FrameMeasurement.Measured : FrameMeasurement.CouldNotMeasure;
         r.FrameCount = s.Frames;
         r.MeasuredSeconds = s.MeasuredSeconds;
         r.AvgFps = s.Frames > 0 ? s.AvgFps : null;
@@ -349,7 +349,7 @@ internal sealed class GameSessionTracker
         _lastGapUtc = nowUtc;
         // The timestamp moves on even for a poll with no gap. The next gap then counts only from
         // this poll.
-        if (gap is not { } g || g == FrameGap.None) return;
+        if (gap is not { } g || g == FrameGap.NotEstablished) return;
 
         // One step is capped at MaxGapStep. For example, notes 30 s apart add 10 s, not 30 s. The
         // first note, or a clock that went backwards, adds one PollInterval.

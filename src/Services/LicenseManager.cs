@@ -579,7 +579,7 @@ namespace TelneVia.Services
                 if (isPro && !License.ExpiresAtUtc.HasValue && key.StartsWith("gift_"))
                     License.Expires = "Lifetime";
                 SaveLicense();
-                return (true, isPro
+                return (true, License.IsPro, isPro
                     ? "Pro activated — welcome back!"
                     : "You're all set. Welcome to BRUTAL Optimizer!");
             }

@@ -70,9 +70,9 @@ internal static class Module11Record
 
     internal static Age AgeOf(UndoRecordLog.Entry? entry, DateTime nowUtc, long msSinceBoot)
     {
-        // Records of any event other than VerifiedApplied are ignored, so a failed or unverified
-        // apply never yields an age.
-        UndoRecordLog.Entry? e = entry is { Event: ResultEvent.VerifiedApplied } ? entry : null;
+        // Records of any event other than Saved are ignored, so a restored or cleared module
+        // never yields an age.
+        UndoRecordLog.Entry? e = entry is { Event: UndoRecordLog.Event.Saved } ? entry : null;
         if (e == null) return Age.Unknown;
         DateTime bootUtc = BootTime.Utc(nowUtc, msSinceBoot);
         if (e.ChangedUtc is DateTime changed)

@@ -76,7 +76,7 @@ internal static class RecoveryJudge
             return new RecoveryVerdict(RecoveryTier.Refused, RefusalReason.Undetermined,
                 "We could not establish whether anything else is using these blocks, so we will not offer this file.");
 
-        if (e.Content is ContentEvidence.Unestablished or ContentEvidence.Unreadable)
+        if (e.Content is ContentEvidence.NotRead or ContentEvidence.Unreadable)
             return new RecoveryVerdict(RecoveryTier.Refused, RefusalReason.CouldNotRead,
                 "We could not read these blocks, so we cannot tell you what is in them.");
 
@@ -112,11 +112,11 @@ internal static class RecoveryJudge
         }
 
         // A file whose start or end is unknown cannot be tied to any blocks.
-        if (e.Origin == OriginEvidence.Unestablished || e.Extent == ExtentEvidence.Unestablished)
+        if (e.Origin == OriginEvidence.Unknown || e.Extent == ExtentEvidence.NotEstablished)
             return new RecoveryVerdict(RecoveryTier.Refused, RefusalReason.Undetermined,
                 "We could not establish where this file starts and ends, so we will not offer it.");
 
-        // The fallback covers RecordedContiguous and Inferred; Unestablished was refused just
+        // The fallback covers RecordedContiguous and Inferred; NotEstablished was refused just
         // above.
         var chain = e.Extent switch
         {
@@ -230,7 +230,7 @@ internal static class RecoveryJudge
     {
         // Content that was read only in part gets the sampled line, unless nothing could be read at all.
         var sampled = !e.ContentReadInFull
-            && e.Content is not (ContentEvidence.Unestablished or ContentEvidence.Unreadable);
+            && e.Content is not (ContentEvidence.NotRead or ContentEvidence.Unreadable);
         // The sampled line takes priority over the content grade, which for a partial read comes
         // from a sample only; unreadable or unread content still shows its own line.
         return sampled

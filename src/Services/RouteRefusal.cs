@@ -26,7 +26,7 @@ internal static class RouteRefusal
         // caller then falls back to the bare no-gain sentence.
         if (v.Rejection is not (BrainRejection.MedianRegressionCap
             or BrainRejection.JitterRegressionCap
-            or BrainRejection.NoMaterialImprovement))
+            or BrainRejection.UnderMargin))
             return null;
         var name = string.IsNullOrWhiteSpace(city) ? "The best relay" : city.Trim();
         var dW = Whole(direct.MedianMs);

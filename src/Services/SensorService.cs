@@ -287,7 +287,7 @@ lock (_gate)
             _thermalFailures = 0;
             _thermalEverSucceeded = true;
         }
-        else if (!_thermalEverSucceeded && status is CpuTempStatus.NotRead or CpuTempStatus.SensorUnavailable)
+        else if (!_thermalEverSucceeded && status is CpuTempStatus.NotRead or CpuTempStatus.NoSensor)
         {
             _thermalFailures++;
             if (_thermalFailures >= 3) _thermalUnavailable = true;
@@ -328,10 +328,10 @@ lock (_gate)
                     // Missing or non-uint WMI properties become null, not 0, so the judge can tell
                     // absent apart from zero.
                     list.Add(new ThermalZoneSample(
-                        Name: o["InstanceName"] as string ?? "",
-                        CurrentDeciK: o["CurrentTemperature"] as uint?,
-                        PassiveDeciK: o["PassiveTripPoint"] as uint?,
-                        CriticalDeciK: o["CriticalTripPoint"] as uint?));
+                        Instance: o["InstanceName"] as string ?? "",
+                        CurrentTenthsK: o["CurrentTemperature"] as uint?,
+                        PassiveTripTenthsK: o["PassiveTripPoint"] as uint?,
+                        CriticalTripTenthsK: o["CriticalTripPoint"] as uint?));
                 }
             }
             return list;

@@ -35,7 +35,7 @@ internal static class SessionLogClassifier
         // ── cycle heartbeat ──────────────────────────────────────────────────────
         if (m.StartsWith("── Guardian cycle started", StringComparison.Ordinal))
             return new(m.Contains("Free: detection only", StringComparison.Ordinal)
-                ? SessionFactKind.CycleStartedFree : SessionFactKind.CycleStarted);
+                ? SessionFactKind.CycleStartedDetectionOnly : SessionFactKind.CycleStarted);
         if (m.StartsWith("── Guardian cycle complete", StringComparison.Ordinal))
             return new(SessionFactKind.CycleComplete);
 

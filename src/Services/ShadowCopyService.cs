@@ -101,9 +101,9 @@ internal sealed class ShadowCopyService
 
         // Newest snapshot first.
         List<ShadowCopy> sorted = found.OrderByDescending(s => s.CreatedUtc ?? DateTime.MinValue).ToList();
-        // An empty list is reported as None rather than Failed, so the caller can tell "no
+        // An empty list is reported as NoSnapshots rather than Failed, so the caller can tell "no
         // snapshots" from "could not ask".
-        return new ShadowListing(sorted.Count > 0 ? ShadowListOutcome.Listed : ShadowListOutcome.None, sorted);
+        return new ShadowListing(sorted.Count > 0 ? ShadowListOutcome.Ok : ShadowListOutcome.NoSnapshots, sorted);
     }
 
     // ---------------------- SEARCH ----------------------

@@ -14,6 +14,8 @@ public enum StartupTaskOutcome
     RegistrationRefused,
     SkippedInRecoveryMode,
     AlreadyRegistered,
+    /// <summary>Disable could not confirm the task is gone; not claimed as a cause.</summary>
+    Unconfirmed,
 }
 
 internal enum StartupSource { Other, Registry, Folders, Store, Tasks, Services }

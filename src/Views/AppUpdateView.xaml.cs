@@ -481,7 +481,7 @@ namespace TelneVia.Views
             UpdateBadgeText.Text =
                 svc.ScanStatus == AppScanStatus.CheckFailed       ? "Couldn't check" :
                 svc.ScanStatus == AppScanStatus.WingetUnavailable ? "Check unavailable" :
-                svc.ScanStatus == AppScanStatus.NotScanned        ? "Not checked yet" :
+                svc.ScanStatus == AppScanStatus.NotRun            ? "Not checked yet" :
                 pending > 0 ? (pending == 1 ? "1 to update" : $"{pending} to update") :
                 vendor  > 0 ? $"{vendor} to update from the vendor" : "No updates found";
             // A scan that has not been run yet shows the plain chip. Only failures, or a completed

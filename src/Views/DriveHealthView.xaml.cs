@@ -708,7 +708,7 @@ namespace TelneVia.Views
             // or ReFS volumes.
             return d.MediaType == StorageHealthService.Media.HDD ? "HDD · no TRIM"
                 : d.MediaType == StorageHealthService.Media.Removable ? (string.Equals(d.BusType, "USB", StringComparison.OrdinalIgnoreCase) ? "USB" : "Removable")
-                : d.MediaType == StorageHealthService.Media.Unspecified ? "Media not reported"
+                : d.MediaType == StorageHealthService.Media.Unknown ? "Media not reported"
                 : d.IsExternalOrRemovable ? media + " · " + (string.IsNullOrEmpty(d.BusType) ? "external" : d.BusType)
                 // The pill carries the outlook; this line stays informational
                 // (format and TRIM posture).

@@ -187,7 +187,7 @@ public partial class GameModeView : UserControl, IFixedCanvasPage, IPageCleanup
         ApplyHeroColumns();
         ApplyPreviewPalette();
         LoadOverlaySettings();
-        ChkAutoOverlay.IsChecked = OverlayAutoShow.Read().Enabled;
+        ChkAutoOverlay.IsChecked = OverlayAutoShow.Read().onGameDetect;
         _customProfileIds = LoadCustomProfileIds();
         // The key is cleared so a re-entry always repaints the list, even when its inputs are
         // unchanged.

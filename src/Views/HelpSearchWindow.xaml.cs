@@ -366,7 +366,7 @@ public partial class HelpSearchWindow : Window
         try { isPro = MainWindow.LicMgr?.License?.IsPro == true; } catch { }
         try
         {
-            var win = new FeedbackWindow(isPro ? FeedbackKind.ProSupport : FeedbackKind.BugReport)
+            var win = new FeedbackWindow(isPro ? FeedbackKind.Support : FeedbackKind.Bug)
             {
                 Owner = this
             };

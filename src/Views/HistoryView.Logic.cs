@@ -375,10 +375,10 @@ public partial class HistoryView : UserControl, IFixedCanvasPage, IPageCleanup
 
     internal static TimelineEvent? SessionStoreRow(GameSessionStore.LoadState state, DateTime nowLocal)
     {
-        // Empty and Loaded are normal states. Any other load state gets one warning row stamped at
+        // Absent and Loaded are normal states. Any other load state gets one warning row stamped at
         // the current time, so a store that could not be read is not silently shown as "no
         // sessions".
-        if (state is GameSessionStore.LoadState.Empty or GameSessionStore.LoadState.Loaded)
+        if (state is GameSessionStore.LoadState.Absent or GameSessionStore.LoadState.Loaded)
             return null;
         return new TimelineEvent(nowLocal, false, IconGamepad, Tone.Warn, "Saved game sessions couldn't be read",
             GameSessionText.EmptyState(state).Item2);

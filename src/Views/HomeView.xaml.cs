@@ -461,7 +461,7 @@ namespace TelneVia.Views
                 // The frame reading and the session frames both use frameTarget, so the card never
                 // mixes two processes.
                 FpsPct.Text = card.Value;
-                FpsPct.Foreground = (Brush)FindResource(frame.Source == FrameSource.Captured ? "TextMutedBrush" : "FpsBrush");
+                FpsPct.Foreground = (Brush)FindResource(frame.Source == FrameSource.CouldNotMeasure ? "TextMutedBrush" : "FpsBrush");
                 FpsUnit.Text = card.Unit;
                 FpsPrefix.Text = card.Prefix;
                 FpsLabel.Text = card.Label;

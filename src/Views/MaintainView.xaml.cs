@@ -794,7 +794,7 @@ namespace TelneVia.Views
                 if (!Directory.Exists(dir)) return null;
                 // The files are ordered by LocalStamp.Dated, which the code takes as newest first.
                 var stamped = Services.LocalStamp.Dated(Directory.EnumerateFiles(dir, "benchmark_*.json"), "benchmark_");
-                return stamped.Count > 0 ? stamped[0].WhenLocal : null;
+                return stamped.Count > 0 ? stamped[0].At : null;
             }
             catch { return null; }
         }

@@ -808,7 +808,7 @@ namespace TelneVia.Views
                 result = await Task.Run(() => enable
                     ? TelneVia.Services.StartupTaskService.Enable()
                     : new StartupTaskResult(TelneVia.Services.StartupTaskService.Disable()
-                        ? StartupTaskOutcome.Ok : StartupTaskOutcome.Unconfirmed));
+                        ? StartupTaskOutcome.Done : StartupTaskOutcome.Unconfirmed));
             }
             catch
             {
