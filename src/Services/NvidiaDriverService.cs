@@ -15,7 +15,7 @@ namespace TelneVia.Services
     {
         // All NVIDIA driver/API traffic goes through SecurityHelper's shared HttpClient.
         private static readonly HttpClient _http =
-            SecurityHelper.CreateApiHttpClient(timeoutSeconds: 30, decompress: true, maxResponseBytes: 1024 * 1024L);
+            SecurityHelper.CreateApiHttpClient(timeoutSeconds: 30, requireSessionHeader: false, maxResponseBytes: 1024 * 1024L);
 
         // NVML constants
         private const int NVML_SYSTEM_DRIVER_VERSION_BUFFER_SIZE = 80;

@@ -16,7 +16,7 @@ namespace TelneVia.Views
     public partial class BugReportWindow : Window
     {
         // One shared client for all reports.
-        private static readonly HttpClient _http = SecurityHelper.CreateApiHttpClient(15, bypassProxy: false, maxResponseContentBufferSize: 1L * 1024 * 1024);
+        private static readonly HttpClient _http = SecurityHelper.CreateApiHttpClient(15, maxResponseBytes: 1L * 1024 * 1024);
 
         /// <summary>
         /// Local app-data folder the crash and guardian logs are read from; LogTail joins the file
