@@ -518,7 +518,11 @@ public static class GameProfileData
         };
     }
 
-    private static EmulatorSettings Settings(JsonElement tiers, string tier)
+    /// <summary>
+    /// One tier's settings under <paramref name="tiers"/>, held to the row rules. The custom
+    /// settings file keeps one such object per profile id and is read with the same rules.
+    /// </summary>
+    internal static EmulatorSettings Settings(JsonElement tiers, string tier)
     {
         var t = tiers.GetProperty(tier);
         if (t.ValueKind != JsonValueKind.Object) throw new Reject($"tiers.{tier} must be an object");

@@ -1082,7 +1082,7 @@ public partial class GameLibraryView : UserControl, IFixedCanvasPage, INavigatio
         return "couldn't read game launchers";
     }
 
-    private static string RemovedEntries(PcGameProfile pc, GameProfile mob)
+    internal static string RemovedEntries(PcGameProfile pc, GameProfile mob)
     {
         if (pc != null)
         {
@@ -1095,7 +1095,7 @@ public partial class GameLibraryView : UserControl, IFixedCanvasPage, INavigatio
         return "priority and per-game QoS policy";
     }
 
-    private static bool WritesSystemQos(PcGameProfile pc, GameProfile mob)
+    internal static bool WritesSystemQos(PcGameProfile pc, GameProfile mob)
     {
         if (pc != null)
             return pc.TcpPorts.Length + pc.UdpPorts.Length > 0;

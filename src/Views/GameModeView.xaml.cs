@@ -366,7 +366,7 @@ public partial class GameModeView : UserControl, IFixedCanvasPage, IPageCleanup
 
     // The "no value" strings the guardian still reports, so they read as nothing
     // rather than as a name.
-    private static bool HasValue(string s) =>
+    internal static bool HasValue(string s) =>
         !string.IsNullOrWhiteSpace(s) && !s.Equals("None", StringComparison.OrdinalIgnoreCase)
                                        && !s.Equals("None detected", StringComparison.OrdinalIgnoreCase);
 
@@ -1497,7 +1497,7 @@ public partial class GameModeView : UserControl, IFixedCanvasPage, IPageCleanup
         return icon;
     }
 
-    private static string TierWord(HardwareTier t) => t switch
+    internal static string TierWord(HardwareTier t) => t switch
     {
         HardwareTier.LOW   => "Low",
         HardwareTier.HIGH  => "High",
@@ -1509,11 +1509,11 @@ public partial class GameModeView : UserControl, IFixedCanvasPage, IPageCleanup
 
     // The custom profile values file, so the "Custom" mark agrees with what the profile
     // manager uses. A read that fails simply marks nothing.
-    private static readonly string CustomProfilesFile =
+    internal static readonly string CustomProfilesFile =
         System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "BRUTAL", "profiles", "custom_settings.json");
 
-    private static HashSet<string> LoadCustomProfileIds()
+    internal static HashSet<string> LoadCustomProfileIds()
     {
         var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
