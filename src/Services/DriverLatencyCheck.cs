@@ -272,28 +272,28 @@ namespace TelneVia.Services
             {
                 // Routines that recorded no time get no row and no count.
                 if (r.TotalNs <= 0) continue;
-                var file = s.Modules.Resolve(r.Address);
+                var file = s.Modules.Resolve(r.Routine);
                 if (file == null)
                 {
                     if (r.Kind == LatencyKind.Dpc)
-                        unattributed.Dpc = unattributed.Dpc.Plus(r.TotalNs, r.MaxNs, r.MinNs, 1);
+                        unattributed.Dpc = unattributed.Dpc.Plus(r.TotalNs, r.MaxNs, r.Count);
                     else
-                        unattributed.Isr = unattributed.Isr.Plus(r.TotalNs, r.MaxNs, r.MinNs, 1);
+                        unattributed.Isr = unattributed.Isr.Plus(r.TotalNs, r.MaxNs, r.Count);
                     continue;
                 }
                 // A missing key leaves default stats, which the Plus calls then build on.
                 byFile.TryGetValue(file, out var stats);
                 if (r.Kind == LatencyKind.Dpc)
-                    stats.Dpc = stats.Dpc.Plus(r.TotalNs, r.MaxNs, r.MinNs, 1);
+                    stats.Dpc = stats.Dpc.Plus(r.TotalNs, r.MaxNs, r.Count);
                 else
-                    stats.Isr = stats.Isr.Plus(r.TotalNs, r.MaxNs, r.MinNs, 1);
+                    stats.Isr = stats.Isr.Plus(r.TotalNs, r.MaxNs, r.Count);
                 byFile[file] = stats;
             }
             // Overflow time joins the unattributed row, since it cannot be tied to any one file.
             if (s.DpcOverflow.TotalNs > 0)
-                unattributed.Dpc = unattributed.Dpc.Plus(s.DpcOverflow.TotalNs, s.DpcOverflow.MaxNs, s.DpcOverflow.MinNs, 1);
+                unattributed.Dpc = unattributed.Dpc.Plus(s.DpcOverflow.TotalNs, s.DpcOverflow.MaxNs, s.DpcOverflow.Count);
             if (s.IsrOverflow.TotalNs > 0)
-                unattributed.Isr = unattributed.Isr.Plus(s.IsrOverflow.TotalNs, s.IsrOverflow.MaxNs, s.IsrOverflow.MinNs, 1);
+                unattributed.Isr = unattributed.Isr.Plus(s.IsrOverflow.TotalNs, s.IsrOverflow.MaxNs, s.IsrOverflow.Count);
 
             var rows = new List<DriverLatencyRow>(byFile.Count + 1);
             foreach (var kv in byFile)

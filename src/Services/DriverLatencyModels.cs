@@ -9,6 +9,36 @@ namespace TelneVia.Services
     public sealed record DriverFileFacts(string? Description, string? Company, string? Version);
 
     /// <summary>
+    /// One kind of routine summed over a driver: how many calls were timed, their total time and
+    /// the longest one. The default value is <see cref="Empty"/>, so a missing entry builds on
+    /// zero.
+    /// </summary>
+    public readonly record struct RoutineStats(long Count, long TotalNs, long MaxNs)
+    {
+        public static RoutineStats Empty => default;
+
+        /// <summary>Whether any call was timed.</summary>
+        public bool Any => Count > 0;
+
+        /// <summary>These stats with more calls folded in; the longest stays the longest of both.</summary>
+        public RoutineStats Plus(long totalNs, long maxNs, long count)
+            => new(Count + count, TotalNs + totalNs, Math.Max(MaxNs, maxNs));
+    }
+
+    /// <summary>
+    /// Microsoft's driver guideline: a DPC should run for no more than 100 µs each time. The line
+    /// is drawn for DPCs only; interrupt routines are listed with their times and never judged.
+    /// </summary>
+    internal static class DriverLatencyGuideline
+    {
+        internal const long DpcLineNs = 100_000;
+
+        /// <summary>Exactly 100 µs is still within the guideline.</summary>
+        internal static bool AboveGuideline(LatencyKind kind, long maxNs)
+            => kind == LatencyKind.Dpc && maxNs > DpcLineNs;
+    }
+
+    /// <summary>
     /// One driver, aggregated. <see cref="Unattributed"/> rows have no image at
     /// all: JIT code, or an address no reported load event covers. They are kept
     /// rather than merged away so that the total of what was measured can be

@@ -252,7 +252,7 @@ namespace TelneVia.Services
         {
             fmt = fmt ?? CultureInfo.CurrentCulture;
             var s = e.Stats;
-            // Count is routines merged, so an entry may read 1 run however often it was called.
+            // Count is every call the file's routines made, so it reconciles with the events timed.
             var runs = s.Count.ToString("N0", fmt) + " run" + (s.Count == 1 ? "" : "s");
             var over = DriverLatencyGuideline.AboveGuideline(e.Kind, s.MaxNs) ? " · above the 100 µs guideline" : "";
             return runs + over;
