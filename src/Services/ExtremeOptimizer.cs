@@ -230,8 +230,8 @@ public class ExtremeOptimizer
                 opt.AppliedModules, opt.UndoableModules,
                 MainWindow.SysInfo?.Tier.ToString() ?? "", r.IsPro, r.Chips,
                 surface: LedgerSurface,
-                version: MainWindow.VERSION,
-                startedUtc: opt.StartedUtc,
+                appVersion: MainWindow.VERSION,
+                startUtc: opt.StartedUtc,
                 failedModule: opt.FailedModule));
         }
         catch { }
@@ -268,8 +268,8 @@ public class ExtremeOptimizer
     /// </summary>
     internal static List<int> RunModules(HardwareTier tier, bool isPro, bool isLaptop,
                                          SetupAnswers.Answers answers)
-        => OneClickOptimizer.ModulesForRun(tier, isPro, includeVanguard: true,
-                                           isLaptop, extreme: true, answers);
+        => OneClickOptimizer.ModulesForRun(tier, isPro, aggressive: true,
+                                           isLaptop, mitigationsNamed: true, answers);
 
     internal static Preview BuildPreview(HardwareTier tier, bool isPro, bool isLaptop,
                                          SetupAnswers.Answers answers,
@@ -284,7 +284,7 @@ public class ExtremeOptimizer
 
         var all = Enumerable.Range(1, 22).ToList();
 
-        // The run always passes includeVanguard and extreme as true, so this set can differ from
+        // The run always passes aggressive and mitigationsNamed as true, so this set can differ from
         // what the normal one-click mode picks.
         p.Modules = RunModules(tier, isPro, isLaptop, answers);
 

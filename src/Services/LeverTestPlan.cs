@@ -233,8 +233,8 @@ internal sealed class LeverTestPlan
     {
         if (Ended != default) return;
         // Every reason other than TimeUp, including ShamMoved and AllDecided, marks remaining
-        // collectors as RoundCapReached.
-        var stop = reason == LeverTestEnd.TimeUp ? LeverStop.TimeUp : LeverStop.RoundCapReached;
+        // collectors as RunEnded.
+        var stop = reason == LeverTestEnd.TimeUp ? LeverStop.TimeUp : LeverStop.RunEnded;
         foreach (var l in _levers)
             if (l.Collecting) l.Stop = stop;
         _pending = null;

@@ -161,13 +161,13 @@ internal sealed class LeverCage
             // Any of these conditions means the hold cannot be trusted, even when some apps were
             // lowered.
             if (result.StoodDown || result.CouldNotLook || result.CouldNotRead)
-                return new LeverSwitch(false, LeverTestText.CageCounts(result, settled: false));
+                return new LeverSwitch(false, LeverTestText.CageCounts(result, releasing: false));
             // Zero lowered counts as not applied: an arm with nothing running would otherwise
             // measure no switch at all.
             return new LeverSwitch(lowered > 0,
-                lowered > 0 ? LeverTestText.CageCounts(result, settled: false)
+                lowered > 0 ? LeverTestText.CageCounts(result, releasing: false)
                             : "nothing in this group was running to lower (" +
-                              LeverTestText.CageCounts(result, settled: false) + ")");
+                              LeverTestText.CageCounts(result, releasing: false) + ")");
         }
     }
 
@@ -186,7 +186,7 @@ internal sealed class LeverCage
                            && result.Unreachable == 0 && _cage.Held.Count == 0;
             if (settled) _holding = null;
             return new LeverSwitch(settled,
-                LeverTestText.CageCounts(result, settled: true));
+                LeverTestText.CageCounts(result, releasing: true));
         }
     }
 

@@ -31,7 +31,7 @@ public class OneClickOptimizer
         try
         {
             BoostRunLedger.Append(BoostRunLedger.NewRow(
-                aggressive ? BoostMode.Aggressive : BoostMode.Safe,
+                aggressive ? BoostMode.Aggressive : BoostMode.Balanced,
                 r.Success, r.FailureReason, r.AppliedModules, r.UndoableModules,
                 sys?.Tier.ToString() ?? "", r.IsPro, r.Chips,
                 LedgerSurface, MainWindow.VERSION, r.StartedUtc, r.FailedModule));

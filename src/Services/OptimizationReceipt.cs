@@ -4,6 +4,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Globalization;
+using System.IO;
 using TelneVia.Models;
 
 namespace TelneVia.Services;
@@ -258,4 +260,182 @@ public sealed class Receipt
         MeasuredOutcome.NoMeasurableChange => "no measurable change",
         _ => "not comparable",
     };
+}
+
+/// <summary>
+/// Builds the Optimization Receipt: each module on record (from the signed rollback manifests),
+/// one registry value of each read back against what the PC had before the module ran, the
+/// last benchmark's before/after snapshot, and the verdict those give.
+/// </summary>
+internal sealed class OptimizationReceipt
+{
+    // The 22 Boost modules, by number. The module's own record is the authority on what it
+    // changed; this is what the screens call it.
+    private static readonly string[] Labels =
+    {
+        "Fresh start (background apps)", "Temp files & caches", "Mouse & keyboard input", "Ultimate power plan",
+        "Visual effects & animations", "Game Bar & Game DVR", "Background services", "Network throttling",
+        "Xbox services & recording", "Game scheduling priority", "VBS/HVCI + Spectre Disable", "HPET & boot timer",
+        "Network adapter tuning", "MSI interrupt mode", "Error reporting & telemetry", "Timer + Power",
+        "Memory management", "NVMe & storage", "Interrupt Affinity", "CPU Scheduling",
+        "USB power & polling", "Fullscreen optimizations",
+    };
+
+    /// <summary>The receipt built last in this session; null until one is built.</summary>
+    internal static Receipt? Latest { get; private set; }
+
+    /// <summary>The module's name; a number outside 1–22 reads as "Module n".</summary>
+    internal static string ModuleLabel(int module)
+        => module >= 1 && module <= Labels.Length ? Labels[module - 1] : $"Module {module}";
+
+    /// <summary>
+    /// Builds the receipt now. <paramref name="gameRunning"/> adds the note that a game was up at
+    /// capture time; <paramref name="save"/> also writes it as <c>receipts\receipt_&lt;stamp&gt;.txt</c>,
+    /// where History finds it. A missing benchmark leaves the measured section out.
+    /// </summary>
+    internal Receipt Build(BenchmarkResult? latest, bool gameRunning, bool save)
+    {
+        var r = new Receipt
+        {
+            GeneratedAt = LocalStamp.Now(),
+            AppVersion = MainWindow.VERSION,
+            HardwareTier = MainWindow.SysInfo?.Tier.ToString() ?? "",
+        };
+
+        var opt = MainWindow.RegOpt;
+        if (opt.TryListBackupModules(out var modules))
+        {
+            foreach (int m in modules.OrderBy(m => m))
+            {
+                r.AppliedModules.Add(m);
+                try { if (opt.HasValidBackup(m)) r.UndoableModules.Add(m); } catch { }
+                ModuleBackup? record = null;
+                try { if (opt.ReadVerifiedRecord(m, out var read) == RegistryOptimizer.RecordLoad.Ok) record = read; }
+                catch { }
+                // A module that only ran commands or changed per-device keys has no single value to
+                // read back.
+                var entry = record?.Entries.FirstOrDefault(e => e.Path.StartsWith("HK", StringComparison.OrdinalIgnoreCase));
+                if (entry is null) continue;
+                r.Checks.Add(SpotCheck(m, entry, Module11Record.ReadReg(entry.Path, entry.Name)));
+                r.SpotCheckedModules.Add(m);
+            }
+        }
+
+        if (latest is not null) r.Metrics.AddRange(MetricsOf(latest));
+        if (gameRunning)
+            r.GameLiveWarning = "A game was still running when this was read, so its load is in the measured numbers.";
+        Judge(r);
+
+        if (save)
+        {
+            try
+            {
+                var dir = Path.Combine(Path.GetDirectoryName(BoostPreference.DefaultPath)!, "receipts");
+                Directory.CreateDirectory(dir);
+                var path = Path.Combine(dir, "receipt_" + LocalStamp.Now(LocalStamp.FileFormat) + ".txt");
+                File.WriteAllText(path, r.ToPlainText());
+                r.SavedPath = path;
+            }
+            catch { }
+        }
+        Latest = r;
+        return r;
+    }
+
+    /// <summary>
+    /// The value is judged against what it held before the module ran: still that value (or still
+    /// absent) means the change no longer holds.
+    /// </summary>
+    internal static ReceiptCheck SpotCheck(int module, BackupEntry entry, Module11Record.RegRead now)
+    {
+        string had = entry.Existed ? entry.IntValue?.ToString(CultureInfo.InvariantCulture) ?? entry.StringValue ?? "" : "absent";
+        string? nowValue = now.Ok ? Show(now.Value) : null;
+        return new ReceiptCheck
+        {
+            Module = module,
+            Kind = ReceiptCheckKind.Indicator,
+            Subject = $"{ModuleLabel(module)}: {entry.Name}",
+            Asked = $"a change from {had}",
+            Reports = nowValue ?? "couldn't read",
+            VerifyIt = $"regedit → {entry.Path} → {entry.Name}",
+            KeyPath = entry.Path,
+            ValueName = entry.Name,
+            Had = had,
+            NowValue = nowValue,
+            Verdict = nowValue is null ? CheckVerdict.Unreadable
+                : nowValue == had ? CheckVerdict.NotHolding : CheckVerdict.Holding,
+        };
+    }
+
+    private static string Show(object? value) => value switch
+    {
+        null => "absent",
+        byte[] b => Convert.ToHexString(b),
+        string[] s => string.Join(" ", s),
+        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString() ?? "",
+    };
+
+    /// <summary>
+    /// The snapshot lines. Available RAM and the counts of running processes and services are
+    /// what Boost moves on purpose, so they are scored; the rest swing with whatever is running
+    /// and are shown only.
+    /// </summary>
+    private static IEnumerable<ReceiptMetric> MetricsOf(BenchmarkResult b)
+    {
+        yield return Line("Available RAM", b.Before.AvailableRamMB, b.After.AvailableRamMB, " MB", true,
+            Math.Max(64, b.Before.AvailableRamMB * 0.02), "Memory Windows can hand to a game at once; closing background apps frees it.");
+        yield return Line("Running processes", b.Before.RunningProcesses, b.After.RunningProcesses, "", false, 2,
+            "Fewer processes means less competing for the CPU while you play.");
+        yield return Line("Running services", b.Before.RunningServices, b.After.RunningServices, "", false, 1,
+            "Services Boost sets to manual stop running once nothing needs them.");
+        yield return Line("CPU usage", b.Before.CpuUsagePercent, b.After.CpuUsagePercent, "%", null, 0,
+            "A one-second sample; it follows whatever runs at that moment.");
+        yield return Line("Threads", b.Before.ThreadCount, b.After.ThreadCount, "", null, 0, "");
+        yield return Line("Context switches", b.Before.ContextSwitchesPerSec, b.After.ContextSwitchesPerSec, "/sec", null, 0, "");
+    }
+
+    /// <param name="higherIsBetter">Null for a line that is shown but not scored.</param>
+    /// <param name="margin">The smallest change that counts as measurable.</param>
+    private static ReceiptMetric Line(string name, double before, double after, string unit,
+        bool? higherIsBetter, double margin, string note)
+    {
+        double delta = after - before;
+        var outcome = higherIsBetter is not bool up ? MeasuredOutcome.NotComparable
+            : Math.Abs(delta) < margin ? MeasuredOutcome.NoMeasurableChange
+            : (delta > 0) == up ? MeasuredOutcome.Improved : MeasuredOutcome.Regressed;
+        string F(double v) => v.ToString("0.#", CultureInfo.InvariantCulture) + unit;
+        return new ReceiptMetric
+        {
+            Name = name, Before = F(before), After = F(after),
+            Delta = (delta > 0 ? "+" : "") + F(delta),
+            Note = note, Scored = higherIsBetter is not null, Outcome = outcome,
+        };
+    }
+
+    /// <summary>
+    /// A scored number that moved the wrong way outranks everything; then a value back where it
+    /// was before; then at least one value that reads back as changed.
+    /// </summary>
+    private static void Judge(Receipt r)
+    {
+        var scored = r.Metrics.Where(m => m.Scored).ToList();
+        r.Outcome = scored.Any(m => m.Outcome == MeasuredOutcome.Regressed) ? MeasuredOutcome.Regressed
+            : scored.Any(m => m.Outcome == MeasuredOutcome.Improved) ? MeasuredOutcome.Improved
+            : scored.Any(m => m.Outcome == MeasuredOutcome.NoMeasurableChange) ? MeasuredOutcome.NoMeasurableChange
+            : MeasuredOutcome.NotComparable;
+        r.OutcomeLine = scored.Count == 0 ? ""
+            : "Measured: " + string.Join("; ", scored.Select(m => $"{m.Name.ToLowerInvariant()} {m.Before} → {m.After}")) + ".";
+
+        int drift = r.Checks.Count(c => c.Verdict == CheckVerdict.NotHolding);
+        int holding = r.Checks.Count(c => c.Verdict == CheckVerdict.Holding);
+        (r.Verdict, r.Headline) =
+            r.Outcome == MeasuredOutcome.Regressed
+                ? (ReceiptVerdict.Regressed, "A measured number moved the wrong way since the last benchmark.")
+            : drift > 0
+                ? (ReceiptVerdict.PartiallyHolding, $"Some of what we changed reads back as it was before: {drift} of {drift + holding} values.")
+            : holding > 0
+                ? (ReceiptVerdict.Holding, "Every change we can read back is still in place.")
+                : (ReceiptVerdict.NothingToVerify, "Nothing to verify yet: no module's change can be read back on this PC.");
+    }
 }

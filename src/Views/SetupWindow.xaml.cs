@@ -154,7 +154,7 @@ namespace TelneVia.Views
             mode == BoostMode.Extreme
                 ? ExtremeOptimizer.RunModules(tier, isPro, isLaptop, answers)
                 : OneClickOptimizer.ConfirmedRunModules(
-                    tier, isPro, aggressiveHardware: mode == BoostMode.Aggressive, isLaptop, answers);
+                    tier, isPro, aggressive: mode == BoostMode.Aggressive, isLaptop, answers);
 
         /// <summary>
         /// What Boost will do and what it will leave out, in lines a person can read.
@@ -167,7 +167,7 @@ namespace TelneVia.Views
             // The total is every module the most capable tier could run, so "X of Y" uses the same
             // Y on every machine and mode.
             const HardwareTier allTools = HardwareTier.ULTRA;
-            int total = OneClickOptimizer.SelectModules(allTools, allModules: true, aggressiveHardware: true, false).Count;
+            int total = OneClickOptimizer.SelectModules(allTools, isPro: true, aggressive: true, false).Count;
             // Extreme on a non-Pro licence is previewed as if Pro were held, so the user sees what
             // they would get instead of an empty plan.
             bool proNotHeld = mode == BoostMode.Extreme && !isPro;
