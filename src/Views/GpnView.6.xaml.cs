@@ -271,9 +271,12 @@ public partial class GpnView
         {
             try
             {
+                // The probe itself: fresh idle pings for the relays picked above.
+                await RefreshIdlePingsAsync(relays);
                 await Dispatcher.InvokeAsync(() =>
                 {
-                    PopulateRelaysIdle(gpn.KnownRelays);
+                    // A result on screen keeps its own relay rows, as in every other idle repaint.
+                    if (!_showingResult) PopulateRelaysIdle(gpn.KnownRelays);
                     // Idle → idle happens away from the toggle, so the button has to be
                     // asked here rather than told.
                     RefreshAutoSwitch(gpn);
@@ -283,6 +286,34 @@ public partial class GpnView
             catch (Exception ex) { AuditLog.OnError("ProbeIdleRelays", ex); }
             finally { await Dispatcher.InvokeAsync(() => _idleProbeBusy = false); }
         });
+    }
+
+    /// <summary>
+    /// The auto-switch toggle, asked from the service: the service holds the setting (it loads it
+    /// at init and drops it on dispose), so the check mark and the chosen-games count are re-read.
+    /// </summary>
+    private void RefreshAutoSwitch(GpnService gpn)
+    {
+        // Setting IsChecked raises no Click, so nothing is written back to the service.
+        if (AutoSwitchToggle.IsChecked != gpn.AutoSwitch) AutoSwitchToggle.IsChecked = gpn.AutoSwitch;
+        UpdateAutoCount();
+    }
+
+    /// <summary>
+    /// The health strip, read from the service's health record: shown only while a relay carries
+    /// the traffic, with the session's status and its dot.
+    /// </summary>
+    private void PaintRoutingHealth(GpnService gpn)
+    {
+        bool engaged = gpn.EngagedNow;
+        SetVis(HealthStrip, engaged);
+        var h = gpn.Health;
+        // An engaged service whose record hasn't come up yet keeps the strip's last reading.
+        if (!engaged || !h.Engaged) return;
+        bool healthy = h.Status == "Healthy";
+        HealthState.Text = h.Status;
+        Ink(HealthDot, System.Windows.Shapes.Shape.FillProperty, healthy ? "SuccessBrush" : "WarnBrush");
+        Ink(HealthState, Fg, healthy ? "TextBrush" : "WarnTextBrush");
     }
 
     /// <summary>

@@ -35,8 +35,7 @@ namespace TelneVia.Views
                     await gate.WaitAsync();
                     try
                     {
-                        var p = await NetMeasure.ProbeAsync(host, attempts: 4, timeoutMs: 900,
-                            udpPort: 25, tcpPort: 443, method: ProbeMethod.Auto);
+                        var p = await NetMeasure.ProbeAsync(host, 4, 900, 25, 443, ProbeMethod.Auto);
                         // -1 marks a relay that failed, timed out or was unreachable, so results
                         // and failures share one tuple shape.
                         return (r.Id, p.Reachable ? p.MedianMs : -1d);
