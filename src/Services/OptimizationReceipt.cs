@@ -271,22 +271,12 @@ internal sealed class OptimizationReceipt
 {
     // The 22 Boost modules, by number. The module's own record is the authority on what it
     // changed; this is what the screens call it.
-    private static readonly string[] Labels =
-    {
-        "Fresh start (background apps)", "Temp files & caches", "Mouse & keyboard input", "Ultimate power plan",
-        "Visual effects & animations", "Game Bar & Game DVR", "Background services", "Network throttling",
-        "Xbox services & recording", "Game scheduling priority", "VBS/HVCI + Spectre Disable", "HPET & boot timer",
-        "Network adapter tuning", "MSI interrupt mode", "Error reporting & telemetry", "Timer + Power",
-        "Memory management", "NVMe & storage", "Interrupt Affinity", "CPU Scheduling",
-        "USB power & polling", "Fullscreen optimizations",
-    };
-
     /// <summary>The receipt built last in this session; null until one is built.</summary>
     internal static Receipt? Latest { get; private set; }
 
-    /// <summary>The module's name; a number outside 1–22 reads as "Module n".</summary>
+    /// <summary>The module's name, as the engine logs it; a number outside 1–22 reads as "Module n".</summary>
     internal static string ModuleLabel(int module)
-        => module >= 1 && module <= Labels.Length ? Labels[module - 1] : $"Module {module}";
+        => module >= 1 && module < RegistryOptimizer.ModuleNames.Length ? RegistryOptimizer.ModuleNames[module] : $"Module {module}";
 
     /// <summary>
     /// Builds the receipt now. <paramref name="gameRunning"/> adds the note that a game was up at

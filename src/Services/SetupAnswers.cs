@@ -54,9 +54,9 @@ public static class SetupAnswers
     {
         (a => a.UsesVirtualization, new[] { 11 },
             "Disable Hyper-V, VBS/HVCI and the Spectre mitigations", "you use virtual machines, WSL or Hyper-V"),
-        (a => a.KeepPointerPrecision, new[] { 3 },
+        (a => a.KeepPointerPrecision, new[] { 7 },
             "Turn off Enhance pointer precision", "you want to keep Enhance pointer precision"),
-        (a => a.KeepAnimations, new[] { 5 },
+        (a => a.KeepAnimations, new[] { 3 },
             "Turn off Windows animations and visual effects", "you want to keep Windows animations"),
         (a => a.StreamsWithDiscord, new[] { 6, 9 },
             "Turn off Windows game recording and broadcasting", "you stream or share your screen with Discord"),

@@ -30,7 +30,7 @@ public class BoostPlanTests
         var plan = OneClickOptimizer.ConfirmedRunModules(HardwareTier.HIGH, true, true, false, virt);
         Assert.DoesNotContain(11, plan);
         Assert.Equal(21, plan.Count);
-        Assert.Equal(new[] { 1, 2, 4, 7 }, Subtract(new List<int> { 1, 2, 3, 4, 5, 6, 7, 9 },
+        Assert.Equal(new[] { 1, 2, 4, 5 }, Subtract(new List<int> { 1, 2, 3, 4, 5, 6, 7, 9 },
             new Answers { KeepPointerPrecision = true, KeepAnimations = true, StreamsWithDiscord = true }));
 
         // On Free module 11 never runs, so the answer has nothing to say there.
