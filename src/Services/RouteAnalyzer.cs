@@ -91,7 +91,7 @@ public class RouteAnalyzer
 
             try
             {
-                var stats = await NetMeasure.ProbeAsync(host, count: 8, timeoutMs: 1500, intervalMs: 20, tcpPort: 443, method: methods[i]);
+                var stats = await NetMeasure.ProbeAsync(host, count: 8, timeoutMs: 1500, intervalMs: 20, tcpFallbackPort: 443, method: methods[i]);
                 if (stats.Reachable)
                 {
                     // The median, not the mean, becomes LatencyMs, so one retransmit or slow probe
@@ -134,7 +134,7 @@ public class RouteAnalyzer
         try
         {
             var p = await NetMeasure.ProbeAsync(host, count: 4, timeoutMs: 700, intervalMs: 20,
-                                                tcpPort: 0, method: ProbeMethod.Icmp);
+                                                tcpFallbackPort: 0, method: ProbeMethod.Icmp);
             // Any reply to the 4 ICMP probes picks ICMP. Only a host that answered none of them is
             // measured by TCP-connect.
             return p.Reachable ? ProbeMethod.Icmp : ProbeMethod.TcpConnect;
@@ -144,13 +144,13 @@ public class RouteAnalyzer
 
     /// <summary>Probe a single endpoint (e.g. the actual matched game server) with the robust median path.</summary>
     public Task<LatencyStats> ProbeEndpointAsync(string host)
-        => NetMeasure.ProbeAsync(host, count: 25, timeoutMs: 1500, intervalMs: 40, tcpPort: 443);
+        => NetMeasure.ProbeAsync(host, count: 25, timeoutMs: 1500, intervalMs: 40, tcpFallbackPort: 443);
 
     /// <summary>Capture a timestamped network snapshot (median RTT+jitter+loss to a reference, and DNS time) for before/after comparison.</summary>
     public async Task<NetworkSnapshot> CaptureSnapshotAsync(string referenceHost = "1.1.1.1")
     {
-        var path = await NetMeasure.ProbeAsync(referenceHost, count: 20, timeoutMs: 1500, intervalMs: 35, tcpPort: 443);
-        int dns = await NetMeasure.DnsQueryMedianMs(referenceHost, "google.com", count: 4, timeoutMs: 1500);
+        var path = await NetMeasure.ProbeAsync(referenceHost, count: 20, timeoutMs: 1500, intervalMs: 35, tcpFallbackPort: 443);
+        int dns = await NetMeasure.DnsQueryMedianMs(referenceHost, "google.com", tries: 4, timeoutMs: 1500);
         return new NetworkSnapshot
         {
             Timestamp = LocalStamp.Now("yyyy-MM-dd HH:mm:ss"),
@@ -446,7 +446,7 @@ public class RouteAnalyzer
             try
             {
                 // Median of 4 raw A queries.
-                dns.LatencyMs = await NetMeasure.DnsQueryMedianMs(dns.PrimaryIp, "google.com", count: 4, timeoutMs: 1500);
+                dns.LatencyMs = await NetMeasure.DnsQueryMedianMs(dns.PrimaryIp, "google.com", tries: 4, timeoutMs: 1500);
             }
             catch { dns.LatencyMs = -1; }
 
@@ -455,11 +455,19 @@ public class RouteAnalyzer
             Log($"  {dns.Name,-16} ({dns.PrimaryIp}): {(dns.LatencyMs >= 0 ? $"{dns.LatencyMs} ms" : "Timeout")}");
         }
 
+        var fastest = MarkRecommended(results);
+        if (fastest != null) Log($"  Recommended: {fastest.Name} ({fastest.PrimaryIp}) — {fastest.LatencyMs} ms");
+        return results;
+    }
+
+    /// <summary>Marks the fastest resolver that answered as recommended; null when none answered.</summary>
+    internal static DnsTestResult? MarkRecommended(List<DnsTestResult> results)
+    {
         // Ties keep the DnsServers order, since OrderBy is stable, so the earlier resolver in the
         // list wins.
         var fastest = results.Where(d => d.LatencyMs >= 0).OrderBy(d => d.LatencyMs).FirstOrDefault();
-        if (fastest != null) { fastest.IsRecommended = true; Log($"  Recommended: {fastest.Name} ({fastest.PrimaryIp}) — {fastest.LatencyMs} ms"); }
-        return results;
+        if (fastest != null) fastest.IsRecommended = true;
+        return fastest;
     }
 
     // VPN recommendations are no longer produced; this always returns an empty list.
