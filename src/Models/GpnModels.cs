@@ -217,7 +217,15 @@ public class GpnSession
     public bool AwaitingMatch { get; set; }
     // Another VPN/tunnel app the operator is connected through, if any.
     public string OtherVpn { get; set; } = "";
+    // Index in Relays of the row for the relay this session engaged; -1 when none.
+    public int CandidateId => Relay is { } engaged ? Relays.FindIndex(r => r.Id == engaged.Id) : -1;
+    // The session that brought the route up owns it: its relay carries the game from here on.
+    public bool RouteContinuityOwner => Engaged && Relay != null;
+    public ContinuityState Continuity { get; set; }
 }
+
+// Whether a route is carried over from an earlier session; this version has no carried-over routes.
+public enum ContinuityState { None }
 
 // One relay's result in a race.
 public class RelayResult

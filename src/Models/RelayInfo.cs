@@ -55,4 +55,12 @@ public class RelayInfo
     /// Last time this node was seen present and valid; null until ever seen.
     /// </summary>
     public DateTime? LastSeenUtc { get; set; }
+
+    /// <summary>The relay list carried a check-in ("last_seen") for this node.</summary>
+    public bool HasHeartbeat => LastSeenUtc != null;
+
+    /// <summary>
+    /// The check-in is older than the 15 minutes <c>GpnService.HeartbeatFresh</c> allows.
+    /// </summary>
+    public bool IsHeartbeatStale => LastSeenUtc is { } seen && DateTime.UtcNow - seen > TimeSpan.FromMinutes(15);
 }

@@ -78,8 +78,8 @@ namespace TelneVia.Services
             try
             {
                 if (!Names.TryStart(
-                        terminate: () => StopOrphanedSession(SessionName),
-                        create: () =>
+                        stopOrphan: () => StopOrphanedSession(SessionName),
+                        start: () =>
                         {
                             _session = CreateSession(SessionName);
                             // Kernel NETWORK provider only — no image/disk/process events.
@@ -387,7 +387,7 @@ namespace TelneVia.Services
             // consulted. An unknown or non-zero count keeps the session.
             if (!LegacyIsProvablyOrphaned(others))
                 return (own, LegacySessionVerdict.KeptAnotherBrutalRunning);
-            return (own, stopByName(LegacySessionName) ? LegacySessionVerdict.StoppedOrphan : LegacySessionVerdict.CouldNotStopOrphan);
+            return (own, stopByName(LegacySessionName) ? LegacySessionVerdict.Stopped : LegacySessionVerdict.StopFailed);
         }
 
         /// <summary>The legacy sweep acts only on a positive count of ZERO other BRUTAL

@@ -557,18 +557,18 @@ namespace TelneVia.Services
                         bool fCfLive = cfLive;
                         PublishHealth(h =>
                         {
-                            h.Location = relay.LocationCode;
+                            h.RelayCity = relay.City;
                             // This is the server read at the start of the tick, not any anchor
                             // reassigned during it.
                             h.ServerIp = server?.Ip;
-                            h.RelayedMs = fRelayedNow;
+                            h.RelayedNowMs = fRelayedNow;
                             h.HandshakeAgeSec = fHsAge;
                             h.RxBytes = fRx;
                             h.TxBytes = fTx;
                             h.RxKbps = fRxK;
                             h.TxKbps = fTxK;
-                            h.CounterfactualGainMs = fCfGain;
-                            h.CounterfactualLive = fCfLive;
+                            h.CfGainMs = fCfGain;
+                            h.CfLive = fCfLive;
                         });
                     }
                     finally

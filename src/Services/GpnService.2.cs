@@ -333,19 +333,19 @@ namespace TelneVia.Services
             if (catalogCids.Count > 0)
             {
                 var top = _udp.GetActiveServers(MatchGradeWindowBytes, 20)
-                    .Where(f => IsServerInCidrs(f.ip, catalogCids)).ToList();
+                    .Where(f => IsServerInCidrs(f.Ip, catalogCids)).ToList();
                 // Only the first in-range flow among the top 20 is used, and it is marked both
                 // catalog-confirmed and match-grade.
-                if (top.Count > 0) return new DetectedServer(top[0].ip, top[0].port, ServerDetectSource.UdpFlow) { CatalogConfirmed = true, MatchGrade = true };
+                if (top.Count > 0) return new DetectedServer(top[0].Ip, top[0].Port, ServerDetectSource.UdpFlow) { CatalogConfirmed = true, MatchGrade = true };
             }
 
             var strong = _udp.GetTopServer(20, MatchGradeWindowBytes);
             if (strong.HasValue)
-                return new DetectedServer(strong.Value.ip, strong.Value.port, ServerDetectSource.UdpFlow) { MatchGrade = true };
+                return new DetectedServer(strong.Value.Ip, strong.Value.Port, ServerDetectSource.UdpFlow) { MatchGrade = true };
 
             var raw = _udp.GetTopServer(20);
             if (raw.HasValue)
-                return new DetectedServer(raw.Value.ip, raw.Value.port, ServerDetectSource.UdpFlow);
+                return new DetectedServer(raw.Value.Ip, raw.Value.Port, ServerDetectSource.UdpFlow);
 
             // The TCP guess is the last resort, for when the UDP monitor found no flows at all.
             var tcp = ConnectionInspector.GuessGameServer(loc);
@@ -356,10 +356,10 @@ namespace TelneVia.Services
         /// <summary>Measure a detected server.</summary>
         public Task<LatencyStats> MeasureDirectAsync(DetectedServer server) =>
             EngagedNow
-                ? ShadowProbe.MeasureDirectAsync(server, _baseDirect?.Method ?? ProbeMethod.Tcp,
-                                                 QualityProbeCount, echoTimeoutMs: 1000)
+                ? ShadowProbe.MeasureDirectAsync(server, _baseDirect?.Method ?? ProbeMethod.TcpConnect,
+                                                 QualityProbeCount, timeoutMs: 1000)
                 : NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, timeoutMs: 1500,
-                                        spacingMs: 25, udpPort: server.TcpFallbackPort);
+                                        intervalMs: 25, tcpFallbackPort: server.TcpFallbackPort);
 
         /// <summary>Whether <see cref="MeasureDirectAsync"/> can measure right now.</summary>
         public bool CanMeasureDirect => !EngagedNow || ShadowProbe.Available;

@@ -59,7 +59,7 @@ public sealed partial class GpnService : IDisposable
     private void CoolDownAfterAutoRun(string? game, TelneVia.Models.GpnSession r)
     {
         var outcome = RetestBackoff.Classify(r);
-        if (outcome == RetestBackoff.Outcome.Keep) return;
+        if (outcome == RetestBackoff.Outcome.NoResult) return;
 
         // An engaged outcome is keyed with an empty network, so it does not depend on which local
         // network the run happened on.

@@ -222,7 +222,7 @@ namespace TelneVia.Services
                     // The tunnel probe uses the same method as the direct probe, so the two
                     // medians are comparable. TCP handshake is used when no direct path was
                     // measured.
-                    var (stats, tunnelUp, ok, notAuthorized, outcome) = await BringUpAsync(relay, anchor, anchorDirectOk, cidrSpec, cidrs, baseline?.Method ?? ProbeMethod.TcpHandshake, fbPort);
+                    var (stats, tunnelUp, ok, notAuthorized, outcome) = await BringUpAsync(relay, anchor, anchorDirectOk, cidrSpec, cidrs, baseline?.Method ?? ProbeMethod.TcpConnect, fbPort);
                     if (_disposed)
                     {
                         await _wg.DisengageAsync(); ReleasePeerAsync(relay.Id); s.Verdict = "Cancelled - app closing."; return s;
@@ -354,7 +354,7 @@ namespace TelneVia.Services
             // This is taken before EngageAsync, so only a handshake newer than this engage counts
             // as fresh. The resolution is whole seconds.
             long engageStarted = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            if (!await _wg.EngageAsync(_keypair!.Value.priv, seat.Value.serverPub, seat.Value.psk, seat.Value.endpoint, cidrs, Log))
+            if (!await _wg.EngageAsync(_keypair!.Value.priv, seat.Value.relayPubkey, seat.Value.ip, seat.Value.endpoint, cidrs, Log))
             {
                 await _wg.DisengageAsync(); ReleasePeerAsync(relay.Id);
                 return (null, false, false, false, TunnelTestOutcome.TunnelFailed);

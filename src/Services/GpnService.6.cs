@@ -18,7 +18,7 @@ namespace TelneVia.Services
         private async Task<(LatencyStats? v, bool active, bool matchStarted, TunnelTestOutcome outcome)> MeasureThroughRelayAsync(
             RelayInfo relay, DetectedServer server, string cidr, ProbeMethod method, int fbPort)
         {
-            (string PublicKey, string URL, string InnerPeerIp)? peer = await RequestPeerAsync(relay, _keypair!.Value.pub);
+            var peer = await RequestPeerAsync(relay, _keypair!.Value.pub);
             if (!peer.HasValue)
             {
                 return (null, false, false, TunnelTestOutcome.NoSeat);
@@ -43,7 +43,7 @@ namespace TelneVia.Services
             long engageStarted = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             // An engage that failed can leave a partial tunnel, so it is disengaged before the
             // peer is released.
-            if (!await _wg.EngageAsync(_keypair!.Value.priv, peer.Value.PublicKey, peer.Value.InnerPeerIp, peer.Value.URL, cidr, Log))
+            if (!await _wg.EngageAsync(_keypair!.Value.priv, peer.Value.relayPubkey, peer.Value.ip, peer.Value.endpoint, cidr, Log))
             {
                 await _wg.DisengageAsync();
                 ReleasePeerAsync(relay.Id);
@@ -59,7 +59,7 @@ namespace TelneVia.Services
             {
                 return (null, false, false, handshake == HandshakeWait.Abandoned
                     ? TunnelTestOutcome.Stopped
-                    : TunnelTestOutcome.NoHandshake);
+                    : TunnelTestOutcome.NotAuthorized);
             }
 
             // The probe runs only after a fresh handshake, so the latency reflects traffic through
@@ -169,7 +169,7 @@ namespace TelneVia.Services
                 return -1;
             }
 
-            var values = relay.Routes.Values.Select(v => v.Ms).Where(m => double.IsFinite(m) && m >= 0).OrderBy(m => m)
+            var values = relay.Routes.Values.Select(v => v.Latency).Where(m => double.IsFinite(m) && m >= 0).OrderBy(m => m)
                 .ToList();
             if (values.Count == 0)
             {
@@ -197,7 +197,7 @@ namespace TelneVia.Services
             // Null relays and null route maps are skipped. Every leg from every relay counts once,
             // so a relay with many routes weighs more.
             var values = relays.Where(r => r != null)
-                               .SelectMany(r => r.Routes?.Values.Select(v => v.Ms) ?? Enumerable.Empty<double>())
+                               .SelectMany(r => r.Routes?.Values.Select(v => v.Latency) ?? Enumerable.Empty<double>())
                                .Where(m => double.IsFinite(m) && m >= 0)
                                .OrderBy(m => m)
                                .ToList();
@@ -231,7 +231,7 @@ namespace TelneVia.Services
             // A measured second leg returns first, ahead of any survey or edge reading.
             if (measured)
             {
-                return (est, PathEvidence.RelayPathProof, null, null);
+                return (est, PathEvidence.Measured, null, null);
             }
 
             var now = nowUtc ?? DateTime.UtcNow;
@@ -275,9 +275,9 @@ namespace TelneVia.Services
                 ? totalMs - MeasuredEvidencePreferenceMs
                 : totalMs;
 
-        /// <summary>RelayPathProof, SurveyFresh and RelayRecent earn the measured-preference bonus; other buckets rank on raw total.</summary>
+        /// <summary>Measured, SurveyFresh and RelayRecent earn the measured-preference bonus; other buckets rank on raw total.</summary>
         internal static bool EarnsMeasuredPreference(PathEvidence evidence)
-            => evidence == PathEvidence.RelayPathProof ||
+            => evidence == PathEvidence.Measured ||
                evidence == PathEvidence.SurveyFresh ||
                evidence == PathEvidence.RelayRecent;
 
@@ -310,8 +310,8 @@ namespace TelneVia.Services
                     bool survey = RouteSurvey.NoReplyFresh(p.Relay, serverIp, now);
                     return new RankedRelay(
                         p.Relay, reach, key.EstimateMs, key.Evidence,
-                        key.Age, Stat: key.Reading?.Stat ?? default(TelneVia.Models.RouteStat),
-                        LossPct: key.Reading?.LossPct, LossDemoted: lossDemoted, SurveyNoReply: survey);
+                        key.Age, OnwardStat: key.Reading?.Stat ?? default(TelneVia.Models.RouteStat),
+                        OnwardLossPct: key.Reading?.LossPct, LossDemoted: lossDemoted, SurveyNoReply: survey);
                 })
                 .OrderBy(r => r.EndpointMs < 0 ? 1 : 0) // unreachable endpoints sort last
                 .ThenBy(r => SurveyTier(r))
@@ -362,7 +362,7 @@ namespace TelneVia.Services
         {
             // Heartbeat freshness is enforced only when at least one relay carries server-served
             // data; otherwise every relay passes the gate.
-            bool servedServers = relays.Any(r => r.ServersServed);
+            bool servedServers = relays.Any(r => r.HasHeartbeat);
             var fresh = new List<RelayInfo>();
             foreach (RelayInfo r in relays)
             {

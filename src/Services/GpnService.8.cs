@@ -548,7 +548,7 @@ public sealed partial class GpnService : IDisposable
         try
         {
             string body = PeerReleaseBody(MainWindow.AUTH_TOKEN,
-                MainWindow.LicMgr?.License?.MachineId ?? "", relayId, _keypair?.Pub ?? "", leaseId);
+                MainWindow.LicMgr?.License?.MachineId ?? "", relayId, _keypair?.pub ?? "", leaseId);
             using var resp = await _http.PostAsync(
                 "https://api.relay-backend.example/gpn/peer-release",
                 new StringContent(body, Encoding.UTF8, "application/json"));
@@ -639,13 +639,13 @@ public sealed partial class GpnService : IDisposable
         DetectedServer server, string why)
     {
         if (_keypair is null) return false;
-        string pub = _keypair.Value.Pub;
+        string pub = _keypair.Value.pub;
         var exitPeer = await RequestPeerAsync(exit, pub);
         var carrierPeer = await RequestPeerAsync(carrier, pub);
         // Both seats are needed before binding a flow. Resetting the gate makes it re-decide from
         // scratch.
         if (exitPeer is null || carrierPeer is null) { _redGate.Reset(); return false; }
-        var fb = await BindFlowAsync(exit, new[] { carrier }, server, pub, _engagedGameKey);
+        var fb = await BindFlowAsync(pub, exit, new[] { carrier }, server, _engagedGameKey);
         if (fb is null) { _redGate.Reset(); return false; }
         var f = fb.Value;
         // Every carrier must carry its own non-empty mpx destination, different from the exit's.
@@ -661,7 +661,7 @@ public sealed partial class GpnService : IDisposable
         if (_wg.IsEngaged()) await _wg.DisengageAsync();
         var cfg = new AmrTunnelConfig
         {
-            ClientPrivateKey = _keypair.Value.Priv,
+            ClientPrivateKey = _keypair.Value.priv,
             ClientTunnelIp = exitPeer.Value.ip,
             FlowId = f.FlowId, GameServerCidr = server.Ip + "/32",
             Exit = f.Exit, Carriers = f.Carriers,
@@ -693,7 +693,7 @@ public sealed partial class GpnService : IDisposable
         var server = _engagedServer;
         await _amr.DisengageAsync();
         // The exit is captured first because the fields are cleared just below.
-        if (exit is not null && _keypair is not null) ReleaseFlowAsync(exit.Id, _keypair.Value.Pub);
+        if (exit is not null && _keypair is not null) ReleaseFlowAsync(exit.Id, _keypair.Value.pub);
         _flow = null; _redExit = _redCarrier = null;
         _dataPath = DataPath.Direct;
         await RestoreLatencyPathAsync(exit, server);
@@ -709,10 +709,10 @@ public sealed partial class GpnService : IDisposable
         // direct.
         if (exit is null || server is null || _keypair is null || _engagedRelay?.Id != exit.Id)
         { _dataPath = DataPath.Direct; return; }
-        var exitPeer = await RequestPeerAsync(exit, _keypair.Value.Pub);
+        var exitPeer = await RequestPeerAsync(exit, _keypair.Value.pub);
         if (exitPeer is null) { _dataPath = DataPath.Direct; return; }
-        bool ok = await _wg.EngageAsync(_keypair.Value.Priv, exitPeer.Value.ip,
-            exitPeer.Value.relayPubkey, exitPeer.Value.endpoint, server.Ip + "/32",
+        bool ok = await _wg.EngageAsync(_keypair.Value.priv, exitPeer.Value.relayPubkey,
+            exitPeer.Value.ip, exitPeer.Value.endpoint, server.Ip + "/32",
             s => Log(s));
         // Race here is the single-path tunnel being up again.
         _dataPath = ok ? DataPath.Race : DataPath.Direct;

@@ -17,7 +17,7 @@ namespace TelneVia.Services
         const int ApiTimeoutSeconds = 12;
         const int PendingReleaseWaitMs = 13000;
 
-        (string, string)? _keypair;
+        (string priv, string pub)? _keypair;
         RelayInfo _engagedRelay;
         DetectedServer _engagedServer;
         List<string> _engagedCidrs;
@@ -105,7 +105,7 @@ namespace TelneVia.Services
         readonly Dictionary<string, string> _pins = new(StringComparer.OrdinalIgnoreCase); // per-game server locks: game → relayId
         string _lastPredictRelayId;     // last prefetch target
         const int LastServerStaleDays = 30; // server record older than this no longer drives a fast path
-        readonly Dictionary<string, (string Endpoint, int Port, DateTime Utc)> _lastServerByGame = new(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, (string Ip, int Port, DateTime SeenUtc)> _lastServerByGame = new(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, IReadOnlyList<MatchScope.Net>> _matchScopes = new(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, (string Endpoint, int Port, DateTime Utc)> _recentMatchServer = new(StringComparer.OrdinalIgnoreCase);
         readonly object _recentMatchLock = new();

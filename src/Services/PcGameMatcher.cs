@@ -110,6 +110,13 @@ internal static class PcGameMatcher
         return null;
     }
 
+    /// <summary>
+    /// The id of the profile that owns this running process, read from where it runs; null when no
+    /// profile owns it or the path can't be read.
+    /// </summary>
+    internal static string? SiblingOwnerId(this IReadOnlyList<PcGameProfile> profiles, System.Diagnostics.Process p)
+        => Owner(profiles, p.ProcessName, p.Id, _ => GuardianService.TryGetProcessImagePath(p), PcInstallIndex.InstallPathOf)?.Id;
+
     internal static readonly TimeSpan ProofScanInterval = TimeSpan.FromMinutes(15);
 
     internal static bool UnindexedFlaggedNameRunning(

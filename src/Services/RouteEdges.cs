@@ -46,7 +46,7 @@ internal static class RouteEdges
 
     /// <summary>Edge legs ride on the GPN entitlement.</summary>
     internal static bool Entitled(bool storeEdition, bool gpnEnabled, bool hasGpn) =>
-        GpnService.EngageEntitled(storeEdition, gpnEnabled, hasGpn);
+        GpnService.EngageEntitled(storeEdition, gpnEnabled, hasGpn, freeForPro: false, isPro: false);
 
     /// <summary>The /report-destination reply's status: any 2xx is a settled report, 404 is a dark endpoint, and anything else — including no reply at all — is a failure.</summary>
     internal static ReportOutcome OutcomeOf(int? status) => status switch

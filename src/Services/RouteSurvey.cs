@@ -237,7 +237,7 @@ internal static class RouteSurvey
         if (state == "no_reply" && medianAbsent && loss == 100)
             return new SurveyRelay(SurveyState.NoReply, null, 100);
         // Any other combination counts as not yet answered, which counts toward Pending.
-        return new SurveyRelay(SurveyState.Unknown, null, null);
+        return new SurveyRelay(SurveyState.Pending, null, null);
     }
 
     /// <summary>True when every relay asked has answered (measured or no-reply).</summary>

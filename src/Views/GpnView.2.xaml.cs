@@ -90,9 +90,9 @@ namespace TelneVia.Views
                     SafetyBadgeText.Text = badgeText;
                     SafetyBadge.ToolTip = badgeText;
                 }
-                // Only the ConnectFirst policy gets the plain chip. Every other policy is shown
+                // Only the AllowAuto policy gets the plain chip. Every other policy is shown
                 // with the warning style.
-                string chipStyle = policy == GpnAutoPolicy.ConnectFirst ? "DsChip" : "DsChipWarn";
+                string chipStyle = policy == GpnAutoPolicy.AllowAuto ? "DsChip" : "DsChipWarn";
                 if (_safetyChipStyle != chipStyle)
                 {
                     _safetyChipStyle = chipStyle;
