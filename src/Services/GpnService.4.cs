@@ -354,7 +354,7 @@ namespace TelneVia.Services
             // This is taken before EngageAsync, so only a handshake newer than this engage counts
             // as fresh. The resolution is whole seconds.
             long engageStarted = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            if (!await _wg.EngageAsync(_keypair!.Value.priv, seat.Value.serverPub, seat.Value.psk, seat.Value.endpoint, cidrs, Log))
+            if (!await _wg.EngageAsync(_keypair!.Value.priv, seat.Value.relayPubkey, seat.Value.ip, seat.Value.endpoint, cidrs, Log))
             {
                 await _wg.DisengageAsync(); ReleasePeerAsync(relay.Id);
                 return (null, false, false, false, TunnelTestOutcome.TunnelFailed);

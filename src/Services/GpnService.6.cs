@@ -43,7 +43,7 @@ namespace TelneVia.Services
             long engageStarted = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             // An engage that failed can leave a partial tunnel, so it is disengaged before the
             // peer is released.
-            if (!await _wg.EngageAsync(_keypair!.Value.priv, peer.Value.PublicKey, peer.Value.InnerPeerIp, peer.Value.URL, cidr, Log))
+            if (!await _wg.EngageAsync(_keypair!.Value.priv, peer.Value.relayPubkey, peer.Value.ip, peer.Value.endpoint, cidr, Log))
             {
                 await _wg.DisengageAsync();
                 ReleasePeerAsync(relay.Id);

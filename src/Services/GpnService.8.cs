@@ -711,8 +711,8 @@ public sealed partial class GpnService : IDisposable
         { _dataPath = DataPath.Direct; return; }
         var exitPeer = await RequestPeerAsync(exit, _keypair.Value.Pub);
         if (exitPeer is null) { _dataPath = DataPath.Direct; return; }
-        bool ok = await _wg.EngageAsync(_keypair.Value.Priv, exitPeer.Value.ip,
-            exitPeer.Value.relayPubkey, exitPeer.Value.endpoint, server.Ip + "/32",
+        bool ok = await _wg.EngageAsync(_keypair.Value.priv, exitPeer.Value.relayPubkey,
+            exitPeer.Value.ip, exitPeer.Value.endpoint, server.Ip + "/32",
             s => Log(s));
         // Race here is the single-path tunnel being up again.
         _dataPath = ok ? DataPath.Race : DataPath.Direct;
