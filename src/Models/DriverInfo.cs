@@ -335,6 +335,13 @@ public class DriverInfo : INotifyPropertyChanged
         return true;
     }
 
+    /// <summary>The driver's key in the ledger JSON: the device id, else the hardware id of the
+    /// Windows Update offer, else the device name; "" when none is known.</summary>
+    public string ToJsonKey()
+        => !string.IsNullOrEmpty(DeviceId) ? DeviceId
+         : !string.IsNullOrEmpty(WuDriverHardwareId) ? WuDriverHardwareId
+         : DeviceName.Trim();
+
     /// <summary>
     /// Defaults to UpToDate, so a newly created driver shows as current until a scan assigns its
     /// status.

@@ -392,7 +392,7 @@ public partial class DriverService
     /// <summary>
     /// Whether a driver may be installed without the user picking it: it must have an update available through
     /// Windows Update, must not be an NVIDIA GPU driver or a provider swap, must not be in
-    /// <see cref="NeverUnattendedCategories"/>, and with <see cref="DriverAutoScope.DriversOnly"/> must be
+    /// <see cref="NeverUnattendedCategories"/>, and with <see cref="DriverAutoScope.GamingOnly"/> must be
     /// gaming-relevant.
     /// </summary>
     public static bool IsEligibleForUnattendedInstall(DriverInfo d, DriverAutoScope scope)
@@ -407,7 +407,7 @@ public partial class DriverService
             return false;
         if (NeverUnattendedCategories.Contains(d.Category))
             return false;
-        if (scope == DriverAutoScope.DriversOnly && !d.IsGamingRelevant)
+        if (scope == DriverAutoScope.GamingOnly && !d.IsGamingRelevant)
             return false;
         return true;
     }

@@ -281,6 +281,17 @@ namespace TelneVia.Services
 
         private string AutoUpdateLedgerFile => Path.Combine(_dataDir, "driver_auto_update_ledger.json");
 
+        /// <summary>The installs the last <see cref="AutoUpdateDriversAsync"/> run verified: the
+        /// version read back after the install differs from the one before it.</summary>
+        public List<VerifiedDriverInstall> LastAutoUpdateVerified { get; set; } = new();
+
+        /// <summary>Writes each verified install into the auto-update ledger as "installed".</summary>
+        private void RecordVerifiedAutoInstalls(List<VerifiedDriverInstall> verified)
+        {
+            foreach (var v in verified)
+                AppendAutoUpdateLedger(v.Driver, v.FromVersion, v.ToVersion, true, true, LastRestorePointCreated, false);
+        }
+
         /// <summary>
         /// Automatically install all available driver updates via Windows Update.
         /// </summary>
@@ -296,7 +307,7 @@ namespace TelneVia.Services
 
             try
             {
-                var drivers = await ScanForUpdatesAsync(null, ct);
+                var drivers = (await ScanForUpdatesAsync(ct)).InstalledDrivers;
 
                 if (drivers.Count == 0)
                 {
@@ -322,14 +333,14 @@ namespace TelneVia.Services
                 // set stays empty when the finally block runs.
                 startingCurrent = new HashSet<string>(drivers
                     .Where(d => d.Status == DriverUpdateStatus.UpToDate
-                             || d.Status == DriverUpdateStatus.NotInstalled)
+                             || d.Status == DriverUpdateStatus.DriverMissing)
                     .Select(d => d.ToJsonKey())
                     .Where(k => k.Length > 0), StringComparer.OrdinalIgnoreCase);
 
                 // Filter for recommended/critical updates only
                 var keyDrivers = drivers.Where(d =>
                     d.Status == DriverUpdateStatus.UpdateAvailable ||
-                    d.Status == DriverUpdateStatus.NotInstalled).ToList();
+                    d.Status == DriverUpdateStatus.DriverMissing).ToList();
 
                 if (keyDrivers.Count == 0)
                 {
@@ -339,6 +350,8 @@ namespace TelneVia.Services
                 }
 
                 Log($"  Found {keyDrivers.Count} driver update(s), installing...");
+                // Taken back in the finally below, to verify what this run really moved.
+                SteadyStateCleaner.NoteAttempted(keyDrivers);
                 // The default skipRestorePoint is false, so an auto-update always tries to create
                 // a restore point first.
                 return await InstallUpdatesAsync(keyDrivers, null, ct);

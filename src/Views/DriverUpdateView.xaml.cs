@@ -778,7 +778,7 @@ public partial class DriverUpdateView : System.Windows.Controls.UserControl,
             DriverService.ReArmResult outcome;
             try
             {
-                outcome = await MainWindow.DriverSvc.EnsureInstallableAsync(selected, cancel: rearmCts.Token);
+                outcome = await MainWindow.DriverSvc.EnsureInstallableAsync(selected, ct: rearmCts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -1030,7 +1030,7 @@ public partial class DriverUpdateView : System.Windows.Controls.UserControl,
             if (wuDrivers.Count > 0)
             {
                 var (succeeded, failed, rebootReq) = await MainWindow.DriverSvc.InstallUpdatesAsync(
-                    wuDrivers, progress, _cts.Token, createRestorePoint: true);
+                    wuDrivers, progress, _cts.Token, skipRestorePoint: false);
                 totalSucceeded += succeeded;
                 totalFailed    += failed;
                 rebootRequired |= rebootReq;
