@@ -402,3 +402,32 @@ public class DriverScanResult
     [JsonIgnore]
     public string? NvidiaInstalledVersion { get; set; }
 }
+
+/// <summary>
+/// What a list of drivers needs, counted once for the Drivers and Updates pages so the two can
+/// never disagree.
+/// </summary>
+public readonly record struct DriverTally(int Missing, int Vendor, int Flagged, int Failed, int Update)
+{
+    /// <summary>
+    /// Counts each status. Where vendor drivers have a chip of their own they count there only;
+    /// with <paramref name="driversOwnRow"/> the drivers share one row, and a vendor driver is also
+    /// one of its updates, as in <see cref="DriverInfo.IsCountableUpdate"/>.
+    /// </summary>
+    public static DriverTally Of(IEnumerable<DriverInfo> drivers, bool driversOwnRow)
+    {
+        int missing = 0, vendor = 0, flagged = 0, failed = 0, update = 0;
+        foreach (var d in drivers)
+        {
+            switch (d.Status)
+            {
+                case DriverUpdateStatus.DriverMissing: missing++; break;
+                case DriverUpdateStatus.VendorDriverAvailable: vendor++; if (driversOwnRow) update++; break;
+                case DriverUpdateStatus.DeviceProblem: flagged++; break;
+                case DriverUpdateStatus.Failed: failed++; break;
+                case DriverUpdateStatus.UpdateAvailable: update++; break;
+            }
+        }
+        return new DriverTally(missing, vendor, flagged, failed, update);
+    }
+}
