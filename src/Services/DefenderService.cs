@@ -731,7 +731,7 @@ namespace TelneVia.Services
                 {
                     // Scoped to the change that has just been undone: a record entry written or
                     // changed in the meantime is not this round-trip's.
-                    if (!ForgetOriginals(HardeningBackupPath, new() { [opt.Id] = value }))
+                    if (!ForgetOriginals(HardeningBackupPath, new Dictionary<string, string> { [opt.Id] = value }))
                         Log($"{opt.Name}: put back, but the record of its earlier value couldn't be updated.");
                     opt.DefaultValue = null;
                     opt.BeforeStateCaptured = false;
@@ -740,7 +740,7 @@ namespace TelneVia.Services
                 {
                     // The Apply was refused and the record it just created has no change to
                     // undo — left in place it would decide what the next Revert writes.
-                    ForgetOriginals(HardeningBackupPath, new() { [opt.Id] = opt.DefaultValue! });
+                    ForgetOriginals(HardeningBackupPath, new Dictionary<string, string> { [opt.Id] = opt.DefaultValue! });
                     opt.DefaultValue = null;
                     opt.BeforeStateCaptured = false;
                 }
@@ -991,10 +991,10 @@ namespace TelneVia.Services
                     {
                         Log("Defender hardening: the record of earlier values couldn't be read, so nothing was reverted. It was set aside as "
                             + Path.GetFileName(setAside) + ".");
-                        return new DefenderRevertResult(0, 0, 0, 0, RecordUnreadable: false, Failed: false, RecordSetAside: true);
+                        return new DefenderRevertResult(0, 0, 0, 0, RecordUnreadable: false, Interrupted: false, RecordSetAside: true);
                     }
                     Log("Defender hardening: the record of earlier values couldn't be read, so nothing was reverted and the record was kept.");
-                    return new DefenderRevertResult(0, 0, 0, 0, RecordUnreadable: true, Failed: false, RecordSetAside: false);
+                    return new DefenderRevertResult(0, 0, 0, 0, RecordUnreadable: true, Interrupted: false, RecordSetAside: false);
                 }
                 var options = NewHardeningList();
                 Hydrate(options, startedFrom);
@@ -1053,12 +1053,12 @@ namespace TelneVia.Services
                     Log("Defender hardening: the record of earlier values couldn't be updated, so it was left as it is.");
                 Log($"Reverted {reverted} of {captured.Count} Defender hardening setting(s) to captured defaults" +
                     (notBack.Count > 0 ? $"; {notBack.Count} could not be confirmed and stay on record." : "."));
-                return new DefenderRevertResult(captured.Count, reverted, notBack.Count, theirs, RecordUnreadable: false, Failed: false, RecordSetAside: false);
+                return new DefenderRevertResult(captured.Count, reverted, notBack.Count, theirs, RecordUnreadable: false, Interrupted: false, RecordSetAside: false);
             }
             catch (Exception ex)
             {
                 Log($"Revert hardening failed: {ex.Message}");
-                return new DefenderRevertResult(0, 0, 0, 0, RecordUnreadable: false, Failed: true, RecordSetAside: false);
+                return new DefenderRevertResult(0, 0, 0, 0, RecordUnreadable: false, Interrupted: true, RecordSetAside: false);
             }
         }
 

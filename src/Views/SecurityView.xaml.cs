@@ -300,7 +300,7 @@ namespace TelneVia.Views
             if (svc == null) return;
             // Building the options runs on the thread pool, and the await returns to the UI thread
             // before any rows are created.
-            _hardening = await Task.Run(() => svc.BuildHardeningOptionsAsync(includeAntivirusDetection: true));
+            _hardening = await Task.Run(() => svc.BuildHardeningOptionsAsync(includeAppliedState: true));
             if (!IsLoaded) return;
             // Rows are rebuilt from scratch on each load, so each toggle's Tag always points into
             // the current _hardening list.
@@ -381,7 +381,7 @@ namespace TelneVia.Views
             var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
             try
             {
-                bool ok = await MainWindow.Defender!.SetHardeningAsync(opt, apply, cts.Token);
+                bool ok = await MainWindow.Defender!.SetHardeningAsync(opt, apply, cts.Token) == HardeningResult.Done;
                 if (!IsLoaded) return;            // view unmounted while awaiting
                 cb.IsEnabled = true;
                 // reflect the real state without re-firing

@@ -445,9 +445,9 @@ namespace TelneVia.Views
 
             // Fix action
             bool canFix = f.Remediation != null && f.IsReversible
-                && f.Remediation.Kind is RemediationKind.ResetProxy
-                    or RemediationKind.DeleteValue or RemediationKind.TransferValue
-                    or RemediationKind.RemoveShortcutArgs;
+                && f.Remediation.Kind is RemediationKind.RegistryRestore
+                    or RemediationKind.RegistryDelete or RemediationKind.RegistryDeleteAllValues
+                    or RemediationKind.FileRewrite;
             if (canFix)
             {
                 var btn = new Button
