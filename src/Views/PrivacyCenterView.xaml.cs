@@ -390,9 +390,8 @@ public partial class PrivacyCenterView : UserControl, IFixedCanvasPage
                     if (!MainWindow.PrivacySvc.SetApplied(s, apply))
                     {
                         f++;
-                        // A failed item's state is read back. Successful items are not updated
-                        // here, so they keep their old Applied value in the model while the
-                        // toggles are repainted from it.
+                        // A failed item's state is read back. SetApplied itself updates the
+                        // Applied value of successful items, which the toggles are repainted from.
                         s.Applied = MainWindow.PrivacySvc.ReadApplied(s);
                     }
                 return f;
