@@ -261,7 +261,7 @@ internal static class EmulatorExePaths
         return paths;
     }
 
-    private static string? ImagePath(int pid)
+    internal static string? ImagePath(int pid)
     {
         // Opening the process may be denied, and one failure must not end
         // the list.
