@@ -3,6 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Automation;
 
+// PageHeader's default style and template are in Themes/Generic.xaml.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+
 namespace TelneVia.Controls;
 
 /// <summary>Page title block: title, subtitle, an optional tag and actions, and a
