@@ -67,10 +67,10 @@ internal sealed class RecoveryCandidate
     public string? DetectedFormat => Evidence.DetectedFormat;
 
     /// <summary>The evidence assembled along the way, exactly as the judge saw it.</summary>
-    public RecoveryEvidence? Evidence { get; private set; }
+    public RecoveryEvidence Evidence { get; private set; }
 
     /// <summary>The verdict the judge reached, carried with the candidate.</summary>
-    public RecoveryVerdict? Verdict { get; private set; }
+    public RecoveryVerdict Verdict { get; private set; }
 
     /// <summary>The SHA-256 (lowercase hex) over the full content span, computed over bytes
     /// actually read; empty unless the judge allowed recovery and reading succeeded.</summary>

@@ -307,15 +307,15 @@ internal sealed class Fat32Reader
         }
 
         return new Fat32Entry(name, parentPath, deleted, isDir, size, firstCluster, clusters,
-            hasLongName: hasLongName,
-            nameIsWhole: nameIsWhole,
-            nameMayBeSingleByte: nameIsSingleByte,
-            isContiguous: contiguous,
-            allClustersUnclaimed: unclaimed,
-            survivorsKnown: survivorsKnown,
-            modified: ParseTimestamp(BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(24)),
+            HasLongName: hasLongName,
+            NameComplete: nameIsWhole,
+            FirstCharacterLost: nameIsSingleByte,
+            ChainFollowed: contiguous,
+            ExtentFullyFree: unclaimed,
+            AllocationChecked: survivorsKnown,
+            Modified: ParseTimestamp(BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(24)),
                                      BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(22))),
-            sizeUnknown: highCusterUnreadable);
+            StartClusterAmbiguous: highCusterUnreadable);
     }
 
     // Walks the FAT to see whether a file really lies in one unbroken run.

@@ -1944,6 +1944,90 @@ namespace TelneVia.Views
             DeepStatus.Visibility = Visibility.Visible;
         }
 
+        // The Recycle Bin card: never read, a read that failed or didn't finish, an empty bin, or a
+        // row per drive with something in it (and per drive that wouldn't be listed).
+        private void RenderBinCard(RecycleBinIndexService svc)
+        {
+            var read = svc.LastScanTime.HasValue;
+            // A read that stopped or threw sets no LastScanTime, only the tried time.
+            var failed = read ? !svc.LastScanSucceeded : _binTriedAt.HasValue;
+            var listed = read && svc.LastScanSucceeded;
+            var items = svc.Items;
+
+            BinIdle.Visibility = !read && !failed ? Visibility.Visible : Visibility.Collapsed;
+            BinReadText.Text = listed && svc.LastScanTime is DateTime at
+                ? "Read " + FormatWhen(at) + " " + MID + " " + string.Join(" ", SplitScopes(svc.LastScanScopes))
+                : "";
+            BinReadText.Visibility = listed ? Visibility.Visible : Visibility.Collapsed;
+
+            ErrorState.Visibility = failed ? Visibility.Visible : Visibility.Collapsed;
+            ErrorReason.Text = !failed ? ""
+                : read ? svc.SkippedReason ?? "We couldn't read the Recycle Bin. That says nothing about what's in it."
+                : "The Recycle Bin read didn't finish, so nothing is listed from it. That says nothing about what's in it.";
+
+            EmptyState.Visibility = listed && items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            EmptyScope.Text = listed
+                ? "Checked " + string.Join(" ", SplitScopes(svc.LastScanScopes))
+                  + (svc.SkippedReason is { Length: > 0 } skipped ? " " + MID + " " + skipped : "")
+                : "";
+
+            // Kind follows the drive rows' dot: 0 a drive with files, 2 (warning) one whose bin wouldn't be listed.
+            var rows = new List<BinDriveRow>();
+            if (listed && items.Count > 0)
+            {
+                foreach (var drive in items.GroupBy(i => i.VolumeRoot.TrimEnd('\\').ToUpperInvariant()).OrderBy(g => g.Key))
+                {
+                    var count = drive.Count();
+                    var orphans = drive.Count(i => i.IsOrphan);
+                    rows.Add(new BinDriveRow(drive.Key, $"{count:N0} file{(count == 1 ? "" : "s")}", 0,
+                        orphans > 0 ? $"{orphans:N0} invisible to Explorer" : "",
+                        RecycleBinIndexService.FormatSize(drive.Sum(i => i.SizeBytes))));
+                }
+                foreach (var letter in SplitScopes(svc.LastScanRefusedScopes))
+                    rows.Add(new BinDriveRow(letter, "Couldn't list its bin", 2, "", ""));
+            }
+            BinDrives.ItemsSource = rows;
+            BinScroll.Visibility = rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+
+            var (line, tip) = BuildScopeLine(svc);
+            ScopeText.Text = line;
+            ScopeText.ToolTip = tip.Length > 0 ? tip : null;
+            ScopeText.Visibility = line.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        // The results area shows one of three: the refused list (while its chip is on), the found
+        // rows, or a line saying why there is nothing to list.
+        private void RenderFoundBody()
+        {
+            var refusedOpen = RefusalChip.IsChecked == true && _refusedRows.Count > 0;
+            var shown = _binShown.Count + _deepShown.Count;
+            RefusedPanel.Visibility = refusedOpen ? Visibility.Visible : Visibility.Collapsed;
+            FoundList.Visibility = !refusedOpen && shown > 0 ? Visibility.Visible : Visibility.Collapsed;
+            FoundIdle.Visibility = !refusedOpen && shown == 0 ? Visibility.Visible : Visibility.Collapsed;
+            FoundCount.Text = shown > 0 ? $"Found ({shown:N0})" : "Found";
+
+            var showWhy = false;
+            if (FiltersActive && HaveAnyResults())
+                // The search summary above says what the filter matched; this only explains the blank.
+                FoundIdleText.Text = "Nothing in these results matches the filter.";
+            else if (_refusedRows.Count > 0)
+            {
+                FoundIdleText.Text = FoundIdleRefusedLine(RefusalsOf(_refusedRows));
+                showWhy = true;
+            }
+            else if (_busy && _busyKind is BusyKind.Bin or BusyKind.Deep)
+                FoundIdleText.Text = "Reading…";
+            else if (!MainWindow.RestoreSvc.LastScanTime.HasValue && _lastDeep == null)
+                FoundIdleText.Text = "Read the Recycle Bin or scan a drive to see what can be put back.";
+            else
+                FoundIdleText.Text = "Nothing to put back from what was read.";
+            FoundIdleLink.Visibility = showWhy ? Visibility.Visible : Visibility.Collapsed;
+
+            // The filter bar is offered only while there are results for it to narrow.
+            BtnSearchToggle.Visibility = HaveAnyResults() ? Visibility.Visible : Visibility.Collapsed;
+            SetToolbarOpen(_toolbarOpen);
+        }
+
         private void RefusalChip_Changed(object sender, RoutedEventArgs e)
         {
             if (!IsLoaded) return;
