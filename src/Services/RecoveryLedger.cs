@@ -130,7 +130,7 @@ internal static class RecoveryLedger
 
         new(RecoveryWriter.AnnouncementPoll,
             RecoveryDisposition.Suppressed,
-            "Services/AnnouncementService.cs", "CheckAsync",
+            "Services/AnnouncementService.cs", "GetAsync",
             new[] { "GET /announcement", "dismissed-id write", "3h timer re-arm" },
             "The timer re-arms the update check for the whole session, so it is not harmless."),
 

@@ -1,3 +1,4 @@
+using TelneVia.Controls;
 using TelneVia.Services;
 using Xunit;
 
@@ -54,5 +55,74 @@ public class EditionTests
         Assert.Equal("https://vendor-site.example/renew?key=K#pro", EditionCopy.CheckoutUrl(ultra, isStore: true));
         Assert.Equal("https://vendor-site.example/renew", EditionCopy.CheckoutUrl("https://vendor-site.example/renew?plan=ultra", true));
         Assert.Equal("mailto:support@vendor-site.example", EditionCopy.CheckoutUrl("mailto:support@vendor-site.example", true));
+    }
+}
+
+public class NavigationHistoryTests
+{
+    [Fact]
+    public void FullHistoryDropsTheOldestPage()
+    {
+        var h = new NavigationHistory(2);
+        h.Push("NavHome", 0);
+        h.Push("NavBoost", 10);
+        h.Push("NavOptimize", 20);
+        var tried = new List<string>();
+        Assert.Null(h.Back(e => { tried.Add(e.NavKey); return false; }));
+        Assert.Equal(new[] { "NavOptimize", "NavBoost" }, tried);
+        Assert.False(h.CanGoBack);
+    }
+
+    [Fact]
+    public void BackSkipsAndDropsPagesThatRefuseAndPeekShowsTheNextOne()
+    {
+        var h = new NavigationHistory(30);
+        h.Push("NavHome", 120);
+        h.Push("NavBoost", 0);
+        h.Push("NavRestore", 5);
+        Assert.Equal("NavRestore", h.Peek()?.NavKey);
+
+        // NavRestore is the page already open, NavBoost fails to open.
+        Assert.Equal(new NavigationEntry("NavHome", 120), h.Back(e => e.NavKey == "NavHome"));
+        Assert.Null(h.Peek());
+
+        h.Push("NavHome", 0);
+        h.Clear();
+        Assert.False(h.CanGoBack);
+    }
+}
+
+public class LeaveGuardTests
+{
+    [Fact]
+    public void NothingHeldLeavesAStrayPressStaysAndABackClickAsks()
+    {
+        Assert.Equal(LeaveVerdict.Leave, LeaveGuard.Decide(null, deliberate: false));
+        Assert.Equal(LeaveVerdict.Leave, LeaveGuard.Decide(null, deliberate: true));
+        Assert.Equal(LeaveVerdict.Stay, LeaveGuard.Decide("the scan", deliberate: false));
+        Assert.Equal(LeaveVerdict.Ask, LeaveGuard.Decide("the scan", deliberate: true));
+        Assert.Contains("the driver install", LeaveGuard.StayMessage("the driver install"));
+        Assert.Contains("stops the driver install", LeaveGuard.AskMessage("the driver install"));
+    }
+}
+
+public class AnnouncementTests
+{
+    [Fact]
+    public void ServerBodyParsesAndNullStringsReadAsEmpty()
+    {
+        var a = AnnouncementService.Parse("""
+            {"id":"sale-7","active":true,"title":"Sale","body":"20% off","cta_text":"Buy",
+             "cta_url":"https://vendor.example/renew","type":"update"}
+            """);
+        Assert.Equal(("sale-7", true, "Sale", "20% off", "Buy", "https://vendor.example/renew", "update"),
+            (a.Id, a.Active, a.Title, a.Body, a.CtaText, a.CtaUrl, a.Type));
+
+        // The banner calls CtaUrl.StartsWith, so a null from the server must not come through.
+        var bare = AnnouncementService.Parse("""{"active":true,"cta_url":null}""");
+        Assert.Equal(("", ""), (bare.Id, bare.CtaUrl));
+
+        Assert.False(AnnouncementService.Parse("{}").Active);
+        Assert.Throws<InvalidDataException>(() => AnnouncementService.Parse("\"" + new string('x', 70_000) + "\""));
     }
 }
