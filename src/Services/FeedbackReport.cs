@@ -134,7 +134,7 @@ internal sealed record FeedbackDiagnostics(
 }
 
 /// <summary>What came back from submitting a report.</summary>
-internal sealed record SubmitResult(SendState State, string Reference, string StatusToken, string Message);
+internal sealed record SubmitResult(SendState State, string? Reference, string? StatusToken, string Message);
 
 /// <summary>The status of one previously sent report.</summary>
 internal sealed record ReportStatus(string Ref, bool Found, string Kind, string State, string Version, string Note);

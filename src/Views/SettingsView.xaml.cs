@@ -1113,6 +1113,10 @@ namespace TelneVia.Views
                 if (data.AppliedModules.Contains(19)) caveats.Add(MainWindow.LicMgr?.License?.IsPro == true
                     ? "•  Pins the network adapter's interrupts to one CPU core (module 19, Interrupt Affinity) — takes effect after a restart; Undo puts it back."
                     : "•  Module 19 (Interrupt Affinity) is Pro and is skipped on your licence.");
+                // The other Pro modules are held back on Free by the same apply gate.
+                var otherPro = data.AppliedModules.Where(m => m is not (11 or 19))
+                    .Except(TelneVia.Services.ExportImportService.ModulesToApply(data.AppliedModules, MainWindow.LicMgr?.License?.IsPro == true)).ToList();
+                if (otherPro.Count > 0) caveats.Add($"•  Module(s) {string.Join(", ", otherPro)} are Pro and are skipped on your licence.");
                 var msg = $"Import config from v{data.AppVersion}?\n\n" +
                           $"Source: {data.SystemInfo.CpuName}, {data.SystemInfo.GpuName}\n" +
                           $"Modules: [{string.Join(", ", data.AppliedModules)}]\n" +
