@@ -5,8 +5,8 @@ using TelneVia.Models;
 namespace TelneVia.Services;
 
 // The daily work, run beside the cycle and only while no game runs: the Defender check (and,
-// on Pro, auto-maintain), the driver check, the persistence baseline, the auto-clean, the junk
-// measure and the memory trim. One pass at a time; each engine decides for itself whether it
+// on Pro, auto-maintain), the driver check, the persistence baseline, the automatic app
+// updates, the auto-clean, the junk measure and the memory trim. One pass at a time; each engine decides for itself whether it
 // is due.
 public sealed partial class GuardianService
 {
@@ -56,6 +56,7 @@ public sealed partial class GuardianService
         await Step("Defender check", () => DefenderCheckAsync(pro, ct));
         if (pro) await Step("Persistence baseline", () => { BaselineCheck(ct); return Task.CompletedTask; });
         if (pro) await Step("Driver check", () => DriverCheckAsync(ct));
+        await Step("App auto-update", () => AppAutoUpdateAsync(ct));
         await Step("Auto-clean", () => AutoCleanAsync(ct));
         await Step("Junk measure", () => MeasureJunkAsync(ct));
         if (pro) await Step("Memory trim", () => { TrimMemory(); return Task.CompletedTask; });
@@ -187,6 +188,27 @@ public sealed partial class GuardianService
             Log($"⑪ Driver check: {scan.UpdatesAvailable} update(s) available");
         }
         PendingDriverUpdates = drivers.LastScan?.UpdatesAvailable ?? 0;
+    }
+
+    // ⑳ Automatic app updates, when the player turned them on. The service decides whether a run
+    // is due; the gate is read before the run and again before each app.
+    private async Task AppAutoUpdateAsync(CancellationToken ct)
+    {
+        var apps = MainWindow.AppUpdateSvc;
+        if (apps == null || !AppUpdateSettings.AutoUpdateEnabled) return;
+        string? waited = null;
+        AutoUpdateRun? run = await apps.RunAutoUpdateAsync(() =>
+        {
+            bool ok = AppAutoUpdateGate.IsSafeToInstallNow(out string reason);
+            if (!ok) waited = reason;
+            return (ok, reason);
+        }, "guardian", ct).ConfigureAwait(false);
+        if (waited != null) Log("⑳ Auto-update: waiting — " + waited);
+        if (run == null) return;
+        int updated = run.Results.Count(r => r.Outcome is AutoUpdateOutcome.Installed or AutoUpdateOutcome.InstalledNeedsRestart);
+        int held = run.Results.Count(r => r.Outcome == AutoUpdateOutcome.Deferred);
+        Log($"⑳ Auto-update: {updated} of {run.Results.Count} app(s) updated");
+        if (held > 0) Log($"⑳ Auto-update: holding off {held} app(s) that were in use");
     }
 
     // ⑬ The daily safe-junk clean, when the player turned it on.

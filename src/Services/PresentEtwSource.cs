@@ -48,12 +48,7 @@ internal static class PresentEtwSource
 
     // Android emulator hosts draw the guest's frames through their own renderer; this sensor has
     // not been checked against any of them, so their frames are left to the display counter.
-    private static readonly HashSet<string> UnmeasuredHosts = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "AndroidEmulatorEn", "AndroidEmulatorEx", "AndroidEmulator", "aow_exe", "HD-Player",
-        "BlueStacks", "BlueStacksAppplayer", "dnplayer", "LDPlayer", "Nox", "NoxPlayer",
-        "MEmu", "MuMuPlayer", "MuMuPlayerGlobal", "NemuPlayer",
-    };
+    private static readonly HashSet<string> UnmeasuredHosts = new(LiveGameSignal.EmulatorProcessNames, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Each measured tick's new frames, for the session recorder.</summary>
     internal static event Action<SettledFrames>? FramesSettled;
