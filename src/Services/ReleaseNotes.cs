@@ -34,7 +34,18 @@ namespace TelneVia.Services
                 // missing, the null-conditional yields a null stream.
                 using var stream = System.Windows.Application.GetResourceStream(
                     new Uri("pack://application:,,,/Resources/release-notes.json"))?.Stream;
-                if (stream == null) return null;
+                return stream == null ? null : Parse(stream);
+            }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// The notes in <paramref name="stream"/>, or null if it is unreadable.
+        /// </summary>
+        internal static BundledReleaseNotes? Parse(Stream stream)
+        {
+            try
+            {
                 using var reader = new StreamReader(stream);
                 using var doc = JsonDocument.Parse(reader.ReadToEnd());
                 var root = doc.RootElement;
