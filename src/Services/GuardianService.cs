@@ -302,17 +302,6 @@ public sealed partial class GuardianService : IDisposable
         }
     }
 
-    private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(IntPtr h);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool QueryFullProcessImageName(IntPtr h, int flags, StringBuilder name, ref int size);
-
     /// <summary>
     /// The full path of the process's image, read with limited query access so it also works for
     /// elevated and protected processes; null when it cannot be read.
@@ -323,16 +312,5 @@ public sealed partial class GuardianService : IDisposable
         catch { return null; }
     }
 
-    private static string? ImagePathOf(int pid)
-    {
-        IntPtr h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (h == IntPtr.Zero) return null;
-        try
-        {
-            var sb = new StringBuilder(1024);
-            int size = sb.Capacity;
-            return QueryFullProcessImageName(h, 0, sb, ref size) ? sb.ToString(0, size) : null;
-        }
-        finally { CloseHandle(h); }
-    }
+    private static string? ImagePathOf(int pid) => EmulatorExePaths.ImagePath(pid);
 }
