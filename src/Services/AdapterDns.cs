@@ -96,10 +96,9 @@ internal static class AdapterDns
         {
             Guid = nic.Id,
             Adapter = SafeName(nic.Name),
-            // Only real addresses are kept: they go back into a netsh command line.
-            Dns = raw.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                     .Where(s => IPAddress.TryParse(s, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork)
-                     .ToList(),
+            // Only plain addresses are kept, as for the Route page's DNS snapshot: they go back
+            // into a netsh command line.
+            Dns = DnsSafety.SanitizeDnsServers(raw.Replace(' ', ',')).servers,
         };
     }
 

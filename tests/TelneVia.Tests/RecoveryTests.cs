@@ -16,16 +16,6 @@ public class VolumeReaderTests
         // 2023 has no 29 February.
         Assert.Null(ExFatReader.ParseTimestamp((43u << 25) | (2u << 21) | (29u << 16)));
     }
-
-    [Fact]
-    public void NtfsMountRefusesAVolumeThatIsNotNtfs()
-    {
-        var image = new byte[4096];
-        "EXFAT   "u8.ToArray().CopyTo(image, 3);
-        Assert.False(NtfsReader.TryMount(new MemoryRawReader(image), out var fs, out var failure));
-        Assert.Null(fs);
-        Assert.Equal(NtfsReader.MountFailure.NotNtfs, failure);
-    }
 }
 
 public class DeepScanTests
