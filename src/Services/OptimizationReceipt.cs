@@ -269,8 +269,6 @@ public sealed class Receipt
 /// </summary>
 internal sealed class OptimizationReceipt
 {
-    // The 22 Boost modules, by number. The module's own record is the authority on what it
-    // changed; this is what the screens call it.
     /// <summary>The receipt built last in this session; null until one is built.</summary>
     internal static Receipt? Latest { get; private set; }
 
@@ -295,7 +293,8 @@ internal sealed class OptimizationReceipt
         var opt = MainWindow.RegOpt;
         if (opt.TryListBackupModules(out var modules))
         {
-            foreach (int m in modules.OrderBy(m => m))
+            // The Boost modules only: the integrity fixes' records (90–99) are not modules.
+            foreach (int m in modules.Where(m => m >= 1 && m < RegistryOptimizer.ModuleNames.Length).OrderBy(m => m))
             {
                 r.AppliedModules.Add(m);
                 try { if (opt.HasValidBackup(m)) r.UndoableModules.Add(m); } catch { }
@@ -318,18 +317,25 @@ internal sealed class OptimizationReceipt
 
         if (save)
         {
-            try
-            {
-                var dir = Path.Combine(Path.GetDirectoryName(BoostPreference.DefaultPath)!, "receipts");
-                Directory.CreateDirectory(dir);
-                var path = Path.Combine(dir, "receipt_" + LocalStamp.Now(LocalStamp.FileFormat) + ".txt");
-                File.WriteAllText(path, r.ToPlainText());
-                r.SavedPath = path;
-            }
+            try { Save(r); }
             catch { }
         }
         Latest = r;
         return r;
+    }
+
+    /// <summary>
+    /// Writes the receipt as <c>receipts\receipt_&lt;stamp&gt;.txt</c>, where History lists saved
+    /// receipts by the time in their name, and returns the path. Throws when it can't be written.
+    /// </summary>
+    internal static string Save(Receipt r)
+    {
+        var dir = Path.Combine(Path.GetDirectoryName(BoostPreference.DefaultPath)!, "receipts");
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, "receipt_" + LocalStamp.Now(LocalStamp.FileFormat) + ".txt");
+        File.WriteAllText(path, r.ToPlainText());
+        r.SavedPath = path;
+        return path;
     }
 
     /// <summary>

@@ -47,8 +47,8 @@ public static class SetupAnswers
     public enum SaveOutcome { Saved, ReloadedFromFile, SavedOldFileKeptAside, KeptNewerFile, NotSaved }
 
     // Each answer and the modules it leaves out, with the line the plan shows for it. Module 11
-    // switches off VBS/HVCI, the Spectre mitigations and the hypervisor; 3 turns off Enhance
-    // pointer precision; 5 sets visual effects for performance; 6 and 9 turn off the game
+    // switches off VBS/HVCI, the Spectre mitigations and the hypervisor; 7 turns off Enhance
+    // pointer precision; 3 sets visual effects for performance; 6 and 9 turn off the game
     // recording and broadcasting policy (AllowGameDVR) that capture relies on.
     private static readonly (Func<Answers, bool> Given, int[] Modules, string What, string Because)[] Rules =
     {

@@ -131,12 +131,7 @@ public partial class BenchmarkView : UserControl
         if (!IsLoaded || _receipt is not Receipt r) return;
         try
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "BRUTAL", "receipts");
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, "receipt_" + LocalStamp.Now(LocalStamp.FileFormat) + ".txt");
-            File.WriteAllText(path, r.ToPlainText());
-            r.SavedPath = path;
+            string path = OptimizationReceipt.Save(r);
             SaveStatus.Text = "Saved as " + Path.GetFileName(path);
         }
         catch (Exception ex)

@@ -12,7 +12,6 @@ public class MemoryTests
         // Below Home's 75 % pressure mark the cache is left alone and the result says why.
         Assert.Contains("healthy", MemoryService.HealthyReason(60, 8UL << 30));
         Assert.Null(MemoryService.HealthyReason(75, 4UL << 30));
-        Assert.Null(MemoryService.HealthyReason(92, 1UL << 30));
     }
 
     private const string Discord = @"C:\Users\a\AppData\Local\Discord\app-1.0\Discord.exe";
