@@ -366,7 +366,8 @@ internal sealed class OptimizationReceipt
     private static string Show(object? value) => value switch
     {
         null => "absent",
-        byte[] b => Convert.ToHexString(b),
+        // As the record keeps it, so an unchanged binary value compares equal.
+        byte[] b => Convert.ToBase64String(b),
         string[] s => string.Join(" ", s),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString() ?? "",
