@@ -60,7 +60,7 @@ public class RelayInfo
     public bool HasHeartbeat => LastSeenUtc != null;
 
     /// <summary>
-    /// The check-in is older than the 15 minutes <c>GpnService.HeartbeatFresh</c> allows.
+    /// The check-in is older than <c>GpnService.HeartbeatFresh</c> allows.
     /// </summary>
-    public bool IsHeartbeatStale => LastSeenUtc is { } seen && DateTime.UtcNow - seen > TimeSpan.FromMinutes(15);
+    public bool IsHeartbeatStale => HasHeartbeat && !TelneVia.Services.GpnService.HeartbeatFresh(this, heartbeatsServed: true);
 }

@@ -68,9 +68,13 @@ public sealed class AmrTunnelController
             string path = Path.Combine(WireGuardController.TunnelFolder(), TunnelName + ".conf");
             await File.WriteAllTextAsync(path, conf);
             var (code, _, _) = await WireGuardController.RunAsync(exe, new[] { "/installtunnelservice", path }, null, 30000);
-            return code == 0 && await Task.Run(() => WireGuardController.WaitForRunning(ServiceName, 10000));
+            if (code == 0 && await Task.Run(() => WireGuardController.WaitForRunning(ServiceName, 10000))) return true;
         }
-        catch { return false; }
+        catch { }
+        // Smart Route disengages only a Doublecast that came up, so one that failed takes its
+        // service and its config (which holds the private key) down here.
+        await DisengageAsync();
+        return false;
     }
 
     /// <summary>Removes the Doublecast tunnel service and its config file.</summary>
