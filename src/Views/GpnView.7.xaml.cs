@@ -19,6 +19,7 @@ namespace TelneVia.Views
     {
         internal enum EntitlementHero { None, Country, Licence }
         enum RouteState { Idle, Ready, Testing, Engaged, Blocked }
+        static readonly TimeSpan IdlePingTtl = TimeSpan.FromMinutes(2);
 
         async Task RefreshIdlePingsAsync(RelayInfo[] relays)
         {

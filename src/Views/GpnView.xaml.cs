@@ -42,7 +42,6 @@ public partial class GpnView : UserControl, IFixedCanvasPage, IPageCleanup
     private readonly Dictionary<string, string> _notices = new(StringComparer.Ordinal);
     private string? _autoListGame;
     private readonly Dictionary<string, (double Ms, DateTime At)> _idlePings = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly TimeSpan IdlePingTtl = TimeSpan.FromSeconds(12);
     private string _verdictFull = "";
     private string _heroHint = "";
     private bool _lastRunPinned;
