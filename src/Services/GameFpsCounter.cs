@@ -8,22 +8,18 @@ namespace TelneVia.Services;
 /// from every present the frame sensor sees it make (runtime presents, or the kernel's blits and
 /// flips for a renderer without them). It says nothing about the frames' pacing, only their rate,
 /// and flags when that rate sits at the display's refresh cap, where it is the ceiling rather than
-/// the game's own. The sensor is held only while a target is set.
+/// the game's own. The counts run only while a reader holds its own claim on the sensor
+/// (<see cref="FrameSensorClaim"/>).
 /// </summary>
 public sealed class GameFpsCounter : IDisposable
 {
     private const int EnumCurrentSettings = -1;
-    private const uint DisplayDeviceAttachedToDesktop = 0x1;
-
-    [DllImport("user32.dll", EntryPoint = "EnumDisplayDevicesW", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplayDevices(string? device, uint devNum, ref DisplayDevice displayDevice, uint flags);
 
     [DllImport("user32.dll", EntryPoint = "EnumDisplaySettingsW", CharSet = CharSet.Unicode)]
     private static extern bool EnumDisplaySettings(string deviceName, int modeNum, ref DevMode devMode);
 
     private readonly object _gate = new();
     private volatile int _pid;
-    private bool _held;
     private long _lastCount = -1;
     private long _lastTicks;
     private int _capHz;
@@ -46,10 +42,7 @@ public sealed class GameFpsCounter : IDisposable
             if (pid == _pid) return;
             _pid = pid;
             _lastCount = -1;
-            if (_held) return;
-            _held = true;
         }
-        PresentEtwSource.Acquire();
     }
 
     public void ClearTarget()
@@ -59,10 +52,7 @@ public sealed class GameFpsCounter : IDisposable
             _pid = 0;
             _lastCount = -1;
             LastReadingAtRefreshCap = false;
-            if (!_held) return;
-            _held = false;
         }
-        PresentEtwSource.Release();
     }
 
     /// <summary>Presents counted for the target so far; it only grows while the target stays.</summary>
@@ -122,17 +112,12 @@ public sealed class GameFpsCounter : IDisposable
         int max = 0;
         try
         {
-            var device = new DisplayDevice { Cb = (uint)Marshal.SizeOf<DisplayDevice>() };
-            for (uint i = 0; i < 64 && EnumDisplayDevices(null, i, ref device, 0); i++)
+            foreach (var display in VariableRefreshDrivers.ReadWindowsDisplays() ?? [])
             {
-                if ((device.StateFlags & DisplayDeviceAttachedToDesktop) != 0 && !string.IsNullOrEmpty(device.DeviceName))
-                {
-                    var mode = new DevMode { Size = (ushort)Marshal.SizeOf<DevMode>() };
-                    // 0 and 1 stand for the hardware's default rate, not a number.
-                    if (EnumDisplaySettings(device.DeviceName, EnumCurrentSettings, ref mode) && mode.DisplayFrequency > 1)
-                        max = Math.Max(max, (int)mode.DisplayFrequency);
-                }
-                device = new DisplayDevice { Cb = (uint)Marshal.SizeOf<DisplayDevice>() };
+                var mode = new DevMode { Size = (ushort)Marshal.SizeOf<DevMode>() };
+                // 0 and 1 stand for the hardware's default rate, not a number.
+                if (EnumDisplaySettings(display.GdiName, EnumCurrentSettings, ref mode) && mode.DisplayFrequency > 1)
+                    max = Math.Max(max, (int)mode.DisplayFrequency);
             }
         }
         catch { }
@@ -140,17 +125,6 @@ public sealed class GameFpsCounter : IDisposable
     }
 
     public void Dispose() => ClearTarget();
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DisplayDevice
-    {
-        public uint Cb;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceString;
-        public uint StateFlags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceId;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceKey;
-    }
 
     /// <summary>DEVMODEW, display half of its union.</summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -117,7 +117,7 @@ public sealed partial class GuardianService
             _lastProofScanUtc = now;
             try { new PcGameScanner().ScanInstalledGames(); } catch { }
         }
-        var match = PcGameMatcher.Find(seeds, PidsNamed, ImagePathOf, PcInstallIndex.InstallPathOf);
+        var match = PcGameMatcher.Find(seeds, PidsNamed, EmulatorExePaths.ImagePath, PcInstallIndex.InstallPathOf);
 
         string? evidenced = emulatorPid > 0
             ? SessionIdentity.Evidenced(procs.Select(p => p.Name), titles, GameProfileManager.AllProfiles).Title

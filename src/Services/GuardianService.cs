@@ -308,9 +308,7 @@ public sealed partial class GuardianService : IDisposable
     /// </summary>
     public static string? TryGetProcessImagePath(Process p)
     {
-        try { return ImagePathOf(p.Id); }
+        try { return EmulatorExePaths.ImagePath(p.Id); }
         catch { return null; }
     }
-
-    private static string? ImagePathOf(int pid) => EmulatorExePaths.ImagePath(pid);
 }

@@ -251,11 +251,7 @@ internal static class PresentEtwSource
 
     /// <summary>How the process of this image name (with or without .exe) presents its frames.</summary>
     internal static PresenterMapping MapPresenter(string? name)
-    {
-        var bare = name ?? "";
-        if (bare.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) bare = bare[..^4];
-        return UnmeasuredHosts.Contains(bare) ? PresenterMapping.NotMeasuredYet : PresenterMapping.OwnPresents;
-    }
+        => UnmeasuredHosts.Contains(GameProcessPolicy.BareName(name)) ? PresenterMapping.NotMeasuredYet : PresenterMapping.OwnPresents;
 
     /// <summary>
     /// The reading for <paramref name="pid"/>, following it from now on if it was not followed.
