@@ -22,7 +22,6 @@ public sealed partial class GuardianService
     private bool _stoppedByEarlierRun;
     private BackgroundCage? _cage;
     private string? _cageLine;
-    private string? _refusedFor;
     private string? _rulesRefused;
 
     private static bool IsPro() => MainWindow.LicMgr?.License?.IsPro == true;
@@ -37,17 +36,9 @@ public sealed partial class GuardianService
         // The others read the sighting while this cycle's lines arrive, so it is published first.
         Publish(s);
 
-        PcGameProfile? pc = s.PcGameId == null ? null
-            : PcGameProfile.BuiltInProfiles.FirstOrDefault(p => string.Equals(p.Id, s.PcGameId, StringComparison.OrdinalIgnoreCase));
-        // Without the PC game manager there is nothing to apply, which reads as already applied.
-        bool pcOptimized = pc == null || (PcGameMgr?.IsOptimized(pc.Id) ?? true);
-        string? pcRefusal = null;
-        if (pro && pc != null && !pcOptimized && !GameProcessPolicy.MayWriteTitle(pc.Id, out string why, pc.AntiCheat))
-            pcRefusal = why;
-
         Tuning t = Decide(s, pro, NativeOpt?.ExtremeMode ?? false, ProfileManager?.ActiveProfileId,
-            GameProfileManager.AllProfiles, pcOptimized, pcRefusal);
-        Tune(t, s, pc);
+            GameProfileManager.AllProfiles);
+        Tune(t, s);
         if (pro) ApplyProcessRules();
 
         DeliverCleanReport(s.Gaming);
@@ -125,7 +116,7 @@ public sealed partial class GuardianService
         string? activeId = ProfileManager?.ActiveProfileId;
         string? active = activeId == null ? null : ProfileManager?.GetProfileById(activeId)?.Name;
 
-        return Sight(match?.Pid ?? 0, match?.Profile.Id, match?.Profile.Name,
+        return Sight(match?.Pid ?? 0, match?.Profile.Name,
             emulatorPid, emulatorProcess, evidenced, active);
     }
 
@@ -154,7 +145,7 @@ public sealed partial class GuardianService
 
     // ── in-game engines ─────────────────────────────────────────────────────────
 
-    private void Tune(Tuning t, Sighting s, PcGameProfile? pc)
+    private void Tune(Tuning t, Sighting s)
     {
         string why = s.Gaming ? "detection only" : "game ended";
         if (t.RaiseEmulator) RaiseEmulators(); else RevertEmulators();
@@ -163,12 +154,6 @@ public sealed partial class GuardianService
         if (t.PauseServices) PauseServices(); else RestartServices(s.Gaming ? why : "gaming ended");
         if (t.Cage) HoldCage(s); else ReleaseCage(why);
         if (t.MobileProfile != null) ApplyMobileProfile(t.MobileProfile, s);
-        if (t.PcProfileId != null && pc != null) ApplyPcProfile(pc);
-        if (t.Refused != null && pc != null && _refusedFor != pc.Id)
-        {
-            _refusedFor = pc.Id;
-            Log($"⑩ PC game profile for {pc.Name} {GameProcessPolicy.Refusal} — {t.Refused}");
-        }
     }
 
     /// <summary>Puts back everything the in-game engines hold.</summary>
@@ -435,22 +420,6 @@ public sealed partial class GuardianService
             Log($"⑩ Game profile applied: {profile.Name} in {s.Emulator} — Windows-side priority and network tuning");
         }
         catch (Exception ex) { Log($"⚠ Game profile {profile.Name} not applied: " + SecurityHelper.SanitizeError(ex)); }
-    }
-
-    private void ApplyPcProfile(PcGameProfile seed)
-    {
-        var mgr = PcGameMgr;
-        if (mgr == null) return;
-        try
-        {
-            // The install the last scan proved, so path-scoped settings land on the game's own copy.
-            PcGameProfile profile = seed.CloneDefinition();
-            profile.InstallPath = PcInstallIndex.InstallPathOf(seed.Id);
-            profile.IsInstalled = profile.InstallPath != null;
-            mgr.ApplyProfile(profile);
-            Log($"⑩ PC game profile applied: {seed.Name}");
-        }
-        catch (Exception ex) { Log($"⚠ PC game profile {seed.Name} not applied: " + SecurityHelper.SanitizeError(ex)); }
     }
 
     // ⑭ The player's process rules, every cycle. Guardian is the only thing that applies them.

@@ -7,12 +7,12 @@ namespace TelneVia.Services;
 public sealed partial class GuardianService
 {
     /// <summary>
-    /// What one cycle saw: the PC game (catalog id and pid), the emulator (pid and its
-    /// name), and the game Guardian names, with whether that name was assumed.
+    /// What one cycle saw: the PC game's pid, the emulator (pid and its name), and the game
+    /// Guardian names, with whether that name was assumed.
     /// </summary>
-    internal sealed record Sighting(int GamePid, string? PcGameId, int EmulatorPid, string? Emulator, GameDetection Detection)
+    internal sealed record Sighting(int GamePid, int EmulatorPid, string? Emulator, GameDetection Detection)
     {
-        public static readonly Sighting Nothing = new(0, null, 0, null, GameDetection.None);
+        public static readonly Sighting Nothing = new(0, 0, null, GameDetection.None);
 
         /// <summary>A game or an emulator is up. An emulator with no game named still counts.</summary>
         public bool Gaming => GamePid > 0 || EmulatorPid > 0;
@@ -23,9 +23,9 @@ public sealed partial class GuardianService
     /// earlier cycle changed is put back.
     /// </summary>
     internal sealed record Tuning(bool RaiseEmulator, bool Native, bool CloseApps, bool PauseServices, bool Cage,
-        GameProfile? MobileProfile, string? PcProfileId, string? Refused)
+        GameProfile? MobileProfile)
     {
-        public static readonly Tuning None = new(false, false, false, false, false, null, null, null);
+        public static readonly Tuning None = new(false, false, false, false, false, null);
     }
 
     /// <summary>
@@ -38,7 +38,7 @@ public sealed partial class GuardianService
     /// the one named. Inside an emulator the game is the one its window or package names; failing
     /// that, the profile applied last is assumed, and said to be assumed.
     /// </summary>
-    internal static Sighting Sight(int gamePid, string? pcGameId, string? pcGameName,
+    internal static Sighting Sight(int gamePid, string? pcGameName,
         int emulatorPid, string? emulatorProcess, string? evidencedTitle, string? activeProfileName)
     {
         string? emulator = emulatorPid > 0 ? EmulatorNameOf(emulatorProcess) : null;
@@ -47,8 +47,7 @@ public sealed partial class GuardianService
             : emulatorPid > 0 && evidencedTitle != null ? new GameDetection(evidencedTitle, false)
             : emulatorPid > 0 && activeProfileName != null ? new GameDetection(activeProfileName, true)
             : GameDetection.None;
-        return new Sighting(gamePid > 0 ? gamePid : 0, gamePid > 0 ? pcGameId : null,
-            Math.Max(0, emulatorPid), emulator, detection);
+        return new Sighting(Math.Max(0, gamePid), Math.Max(0, emulatorPid), emulator, detection);
     }
 
     /// <summary>
@@ -56,22 +55,16 @@ public sealed partial class GuardianService
     /// game: the emulator raised, listed apps closed, services paused, background apps caged,
     /// the native Extreme tuning while an Extreme session is on, and the detected game's profile
     /// when it is named (not assumed) and not the active one already. For a PC game: services
-    /// paused, background apps caged, and its PC profile applied once, unless the title is
-    /// protected (<paramref name="pcRefusal"/> says why).
+    /// paused and background apps caged; profiles Guardian applies are the emulator's only.
     /// </summary>
     internal static Tuning Decide(Sighting s, bool pro, bool extremeMode, string? activeProfileId,
-        IEnumerable<GameProfile> mobileProfiles, bool pcOptimized, string? pcRefusal)
+        IEnumerable<GameProfile> mobileProfiles)
     {
         if (!s.Gaming || !pro) return Tuning.None;
 
         if (s.GamePid > 0)
-        {
-            bool apply = s.PcGameId != null && !pcOptimized;
             return new Tuning(RaiseEmulator: false, Native: false, CloseApps: false, PauseServices: true, Cage: true,
-                MobileProfile: null,
-                PcProfileId: apply && pcRefusal == null ? s.PcGameId : null,
-                Refused: apply ? pcRefusal : null);
-        }
+                MobileProfile: null);
 
         // An assumed name only repeats the profile already applied, so it never applies one.
         GameProfile? profile = s.Detection.Name != null && !s.Detection.Assumed
@@ -80,7 +73,7 @@ public sealed partial class GuardianService
         if (profile != null && string.Equals(profile.Id, activeProfileId, StringComparison.OrdinalIgnoreCase))
             profile = null;
         return new Tuning(RaiseEmulator: true, Native: extremeMode, CloseApps: true, PauseServices: true, Cage: true,
-            MobileProfile: profile, PcProfileId: null, Refused: null);
+            MobileProfile: profile);
     }
 
     /// <summary>

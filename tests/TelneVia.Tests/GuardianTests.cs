@@ -12,20 +12,20 @@ public class GuardianTests
 
     // An emulator (BlueStacks' player) with the game its window names, or none.
     private static Sighting InEmulator(string? title, string? activeProfile = null) =>
-        Sight(0, null, null, 4242, "HD-Player", title, activeProfile);
+        Sight(0, null, 4242, "HD-Player", title, activeProfile);
 
     [Fact]
     public void ProTunesAnEmulatorGameAndAppliesItsProfileOnce()
     {
         var s = InEmulator("PUBG Mobile");
-        var t = Decide(s, pro: true, extremeMode: false, activeProfileId: null, Mobile, pcOptimized: true, pcRefusal: null);
+        var t = Decide(s, pro: true, extremeMode: false, activeProfileId: null, Mobile);
         Assert.True(t.RaiseEmulator && t.CloseApps && t.PauseServices && t.Cage);
         Assert.False(t.Native);
         Assert.Same(Pubg, t.MobileProfile);
         // Applied once it is the active profile; the next cycle leaves it alone.
-        Assert.Null(Decide(s, true, false, "pubgm", Mobile, true, null).MobileProfile);
+        Assert.Null(Decide(s, true, false, "pubgm", Mobile).MobileProfile);
         // The Extreme session's native tuning joins only while that session is on.
-        Assert.True(Decide(s, true, extremeMode: true, "pubgm", Mobile, true, null).Native);
+        Assert.True(Decide(s, true, extremeMode: true, "pubgm", Mobile).Native);
     }
 
     [Fact]
@@ -34,9 +34,9 @@ public class GuardianTests
         var s = InEmulator("PUBG Mobile");
         Assert.True(s.Gaming);
         Assert.Equal("BlueStacks", s.Emulator);
-        Assert.Equal(Tuning.None, Decide(s, pro: false, extremeMode: true, null, Mobile, pcOptimized: false, pcRefusal: null));
-        var pc = Sight(777, "valorant", "VALORANT", 0, null, null, null);
-        Assert.Equal(Tuning.None, Decide(pc, pro: false, false, null, Mobile, pcOptimized: false, pcRefusal: null));
+        Assert.Equal(Tuning.None, Decide(s, pro: false, extremeMode: true, null, Mobile));
+        var pc = Sight(777, "VALORANT", 0, null, null, null);
+        Assert.Equal(Tuning.None, Decide(pc, pro: false, false, null, Mobile));
     }
 
     [Fact]
@@ -45,37 +45,27 @@ public class GuardianTests
         Assert.Equal(new GameDetection("PUBG Mobile", false), InEmulator("PUBG Mobile").Detection);
         var assumed = InEmulator(null, activeProfile: "PUBG Mobile");
         Assert.Equal(new GameDetection("PUBG Mobile", true), assumed.Detection);
-        Assert.Null(Decide(assumed, true, false, null, Mobile, true, null).MobileProfile);
+        Assert.Null(Decide(assumed, true, false, null, Mobile).MobileProfile);
         // A retired profile is never applied by Guardian.
-        Assert.Null(Decide(InEmulator("Old Game"), true, false, null, Mobile, true, null).MobileProfile);
+        Assert.Null(Decide(InEmulator("Old Game"), true, false, null, Mobile).MobileProfile);
         // No emulator and no game: nothing seen, whatever profile was applied last.
-        var nothing = Sight(0, null, null, 0, null, null, "PUBG Mobile");
+        var nothing = Sight(0, null, 0, null, null, "PUBG Mobile");
         Assert.False(nothing.Gaming);
         Assert.Equal(GameDetection.None, nothing.Detection);
-        Assert.Equal(Tuning.None, Decide(nothing, true, true, null, Mobile, false, null));
+        Assert.Equal(Tuning.None, Decide(nothing, true, true, null, Mobile));
     }
 
     [Fact]
-    public void APcGameComesBeforeTheEmulatorAndAProtectedTitleKeepsItsProfileUnapplied()
+    public void APcGameComesBeforeTheEmulator()
     {
-        var s = Sight(777, "valorant", "VALORANT", 4242, "HD-Player", "PUBG Mobile", null);
+        var s = Sight(777, "VALORANT", 4242, "HD-Player", "PUBG Mobile", null);
         Assert.Equal("VALORANT" + PcSuffix, s.Detection.Name);
         Assert.Equal(4242, s.EmulatorPid);
 
-        var open = Decide(s, true, extremeMode: true, null, Mobile, pcOptimized: false, pcRefusal: null);
+        var open = Decide(s, true, extremeMode: true, null, Mobile);
         // The emulator beside a PC game is not raised, and nothing of the emulator's runs.
         Assert.False(open.RaiseEmulator || open.CloseApps || open.Native || open.MobileProfile != null);
         Assert.True(open.PauseServices && open.Cage);
-        Assert.Equal("valorant", open.PcProfileId);
-
-        var refused = Decide(s, true, false, null, Mobile, pcOptimized: false, pcRefusal: "anti-cheat: kernel");
-        Assert.Null(refused.PcProfileId);
-        Assert.Equal("anti-cheat: kernel", refused.Refused);
-        Assert.True(refused.Cage);
-        // A profile the player applied already is neither applied again nor refused.
-        var applied = Decide(s, true, false, null, Mobile, pcOptimized: true, pcRefusal: "anti-cheat: kernel");
-        Assert.Null(applied.PcProfileId);
-        Assert.Null(applied.Refused);
     }
 
     [Fact]
