@@ -6,7 +6,7 @@ namespace TelneVia.Services;
 
 // The daily work, run beside the cycle and only while no game runs: the Defender check (and,
 // on Pro, auto-maintain), the driver check, the persistence baseline, the automatic app
-// updates, the auto-clean, the junk measure and the memory trim. One pass at a time; each engine decides for itself whether it
+// updates, the idle service restore, the auto-clean, the junk measure and the memory trim. One pass at a time; each engine decides for itself whether it
 // is due.
 public sealed partial class GuardianService
 {
@@ -57,6 +57,7 @@ public sealed partial class GuardianService
         if (pro) await Step("Persistence baseline", () => { BaselineCheck(ct); return Task.CompletedTask; });
         if (pro) await Step("Driver check", () => DriverCheckAsync(ct));
         await Step("App auto-update", () => AppAutoUpdateAsync(ct));
+        await Step("Idle service restore", () => { RestoreIdleServices(); return Task.CompletedTask; });
         await Step("Auto-clean", () => AutoCleanAsync(ct));
         await Step("Junk measure", () => MeasureJunkAsync(ct));
         if (pro) await Step("Memory trim", () => { TrimMemory(); return Task.CompletedTask; });
@@ -209,6 +210,16 @@ public sealed partial class GuardianService
         int held = run.Results.Count(r => r.Outcome == AutoUpdateOutcome.Deferred);
         Log($"⑳ Auto-update: {updated} of {run.Results.Count} app(s) updated");
         if (held > 0) Log($"⑳ Auto-update: holding off {held} app(s) that were in use");
+    }
+
+    // ⑲ The services Boost's Fresh start stopped for the session, started again once the PC has
+    // sat idle, never while a Boost run is going.
+    private void RestoreIdleServices()
+    {
+        var opt = MainWindow.RegOpt;
+        if (opt == null || opt.RunInProgress || AppAutoUpdateGate.UserIdleMinutes() < IdleMinutesForScan) return;
+        int started = opt.StartStoppedServices();
+        if (started > 0) Log($"⑲ Idle: started {started} service(s) Boost had stopped");
     }
 
     // ⑬ The daily safe-junk clean, when the player turned it on.
