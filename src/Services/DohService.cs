@@ -163,6 +163,7 @@ public sealed class DohService
         // Only entries we added go; the ones Windows ships were only updated and stay listed.
         foreach (var ip in state.Registered.ToList())
             if (AdapterDns.Run("netsh.exe", $"dns delete encryption server={ip}") == 0) state.Registered.Remove(ip);
+            else ok = false;
         AdapterDns.FlushCache();
         if (ok)
         {

@@ -42,9 +42,9 @@ public sealed class WireGuardController
 
     /// <summary>
     /// Downloads the relay list's WireGuard MSI into the admin-only data folder, checks it against
-    /// the list's SHA-256 and installs it silently. False, with the reason through
-    /// <paramref name="progress"/>, when either value is missing, the file doesn't match or the
-    /// install fails.
+    /// the list's SHA-256 and its WireGuard LLC signature and installs it silently. False, with the
+    /// reason through <paramref name="progress"/>, when either value is missing, the file doesn't
+    /// match or isn't signed by WireGuard LLC, or the install fails.
     /// </summary>
     public async Task<bool> InstallWireGuardAsync(string? msiUrl, string? msiSha, Action<string>? progress)
     {
@@ -72,6 +72,11 @@ public sealed class WireGuardController
             if (!SecurityHelper.VerifyFileHash(msi, msiSha))
             {
                 progress?.Invoke("The download didn't match its checksum, so nothing was installed.");
+                return false;
+            }
+            if (!SecurityHelper.VerifyAuthenticode(msi, "WireGuard LLC", ""))
+            {
+                progress?.Invoke("The download isn't signed by WireGuard LLC, so nothing was installed.");
                 return false;
             }
             progress?.Invoke("Installing WireGuard…");

@@ -632,6 +632,7 @@ namespace TelneVia.Views
 
             var cts = new CancellationTokenSource();
             _cts = cts;
+            _binTriedAt = null;
             SetBusy(true, BusyKind.Bin);
             try
             {
@@ -2015,7 +2016,9 @@ namespace TelneVia.Views
                 FoundIdleText.Text = FoundIdleRefusedLine(RefusalsOf(_refusedRows));
                 showWhy = true;
             }
-            else if (_busy && _busyKind is BusyKind.Bin or BusyKind.Deep)
+            // Only until the read has a result: the scans render once more before SetBusy(false).
+            else if (_busyKind == BusyKind.Deep && _lastDeep == null && _deepScanError == null
+                     || _busyKind == BusyKind.Bin && _binTriedAt == null)
                 FoundIdleText.Text = "Reading…";
             else if (!MainWindow.RestoreSvc.LastScanTime.HasValue && _lastDeep == null)
                 FoundIdleText.Text = "Read the Recycle Bin or scan a drive to see what can be put back.";
