@@ -393,7 +393,8 @@ internal static class PresentEtwSource
                 double followedMs = (Stopwatch.GetTimestamp() - _followSinceTicks) * 1000.0 / Stopwatch.Frequency;
                 reading = Judge(pid, take, followedMs) with { PublishedTicks = Stopwatch.GetTimestamp() };
                 _reading = reading;
-                if (reading.Source == FrameSource.Measured)
+                // An emulator host's frames are the display counter's; the record keeps none of them.
+                if (reading.Source == FrameSource.Measured && _followMapping == PresenterMapping.OwnPresents)
                 {
                     settled = Settle(pid, take.Times, _settledMs, _originUtc);
                     _settledMs = take.Times[^1];
