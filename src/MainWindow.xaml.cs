@@ -256,6 +256,8 @@ namespace TelneVia
         private FitMemory? _fitMemory;
 
         private bool _sessionDeathReportChecked;
+        // The game the overlay was last offered for, so each detected game shows it once.
+        private int _overlayGamePid;
         private bool _autoUpdating;
         private static string _autoTriedVersion;
         private DispatcherTimer _selfUpdateRetryTimer;
@@ -1100,7 +1102,11 @@ namespace TelneVia
 
                 ProfileMgr.LoadActiveProfile();
                 Overlay.RegisterHotkey(this);
-                if (SettingsView.IsAutoOverlayEnabled()) Overlay.ShowOverlay();
+                if (SettingsView.IsAutoOverlayEnabled() && !RecoveryMode.Suppressed(RecoveryWriter.AutoOverlay)) Overlay.ShowOverlay();
+                // "Show when a game is detected" is checked at the full-screen detector's 2-second pace.
+                var gameOverlayTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+                gameOverlayTimer.Tick += (_, _) => ShowOverlayOnGameDetect();
+                gameOverlayTimer.Start();
                 _ = SeedSecuritySignalAsync();
 
                 try { await verifyTask; } catch { }
@@ -1165,12 +1171,26 @@ namespace TelneVia
         }
 
         /// <summary>
+        /// Shows the overlay once per detected game (Guardian's pick or the full-screen detector's)
+        /// when "Show when a game is detected" is on; never in a recovery session.
+        /// </summary>
+        private void ShowOverlayOnGameDetect()
+        {
+            int pid = FrameRate.TargetPid(Guardian);
+            if (pid <= 0 || pid == _overlayGamePid || App._isShuttingDown) return;
+            _overlayGamePid = pid;
+            if (!SettingsView.IsAutoOverlayEnabledForGameDetect() || RecoveryMode.Suppressed(RecoveryWriter.AutoOverlay)) return;
+            try { Overlay.ShowOverlay(); } catch { }
+        }
+
+        /// <summary>
         /// Runs at most once per session. With reporting set to Never, the spool is purged.
         /// Otherwise a report is built only after an unclean exit or when a minidump is waiting,
         /// and it is sent without asking only when the mode is Always.
         /// </summary>
         private void CheckSessionDeathReport()
         {
+            if (RecoveryMode.Suppressed(RecoveryWriter.SessionDeathReport)) return;
             if (_sessionDeathReportChecked) return;
             _sessionDeathReportChecked = true;
             try

@@ -412,6 +412,7 @@ public static class CrashReporter
     public static async
         System.Threading.Tasks.Task DrainAsync()
     {
+        if (RecoveryMode.Suppressed(RecoveryWriter.CrashReportDrain)) return;
         try
         {
             if (!Directory.Exists(SpoolDir)) return;

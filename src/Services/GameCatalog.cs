@@ -94,6 +94,7 @@ public sealed class GameCatalog
     /// <summary>Fetch the catalog from the server and merge it; cache it. Fire-and-forget safe.</summary>
     public async Task RefreshAsync()
     {
+        if (RecoveryMode.Suppressed(RecoveryWriter.GameCatalogRefresh)) return;
         if (DateTime.UtcNow - _fetchedUtc < RefreshAge) return;
         // A failed attempt still counts: without the floor, a sustained outage re-attempts every timer tick.
         if (DateTime.UtcNow - _attemptedUtc < RetryAge) return;

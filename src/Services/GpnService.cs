@@ -286,6 +286,7 @@ namespace TelneVia.Services
 
         void InitializeDeferred()
         {
+            if (RecoveryMode.Suppressed(RecoveryWriter.GpnInit)) return;
             try
             {
                 LoadConfig();

@@ -307,6 +307,8 @@ namespace TelneVia.Services
         /// <summary>Online verification against the API</summary>
         public async Task<string> VerifyOnlineAsync(string machineId, string? legacyMachineId = null)
         {
+            // Recovery mode makes no request and rewrites nothing: the cached licence stands.
+            if (RecoveryMode.Suppressed(RecoveryWriter.LicenseOnlineVerify)) return VerifyDeferred;
             if (string.IsNullOrEmpty(License.SubscriptionId)) return "NO_LICENSE";
             // A bound key's stored hash is presented unchanged; otherwise today's id
             // is hashed (ADR-142).

@@ -80,6 +80,7 @@ namespace TelneVia.Services
         /// <summary>Ask the update server whether a newer version is available.</summary>
         public static async Task<UpdateInfo?> CheckForUpdateAsync(string currentVersion)
         {
+            if (RecoveryMode.Suppressed(RecoveryWriter.UpdateCheck)) return null;
             try
             {
                 var url = "https://api.vendor.example/update";
