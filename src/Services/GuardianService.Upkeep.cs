@@ -209,6 +209,13 @@ public sealed partial class GuardianService
         int updated = run.Results.Count(r => r.Outcome is AutoUpdateOutcome.Installed or AutoUpdateOutcome.InstalledNeedsRestart);
         int held = run.Results.Count(r => r.Outcome == AutoUpdateOutcome.Deferred);
         Log($"⑳ Auto-update: {updated} of {run.Results.Count} app(s) updated");
+        // The consent promises a notification of what changed, as the driver run gives one.
+        if (updated > 0)
+        {
+            var done = run.Results.Where(r => r.Outcome is AutoUpdateOutcome.Installed or AutoUpdateOutcome.InstalledNeedsRestart).ToList();
+            try { MainWindow.Notifier?.AppsUpdated(updated, string.Join(", ", done.Select(r => r.Name)), done.Any(r => r.Outcome == AutoUpdateOutcome.InstalledNeedsRestart)); }
+            catch { }
+        }
         if (held > 0) Log($"⑳ Auto-update: holding off {held} app(s) that were in use");
     }
 

@@ -28,6 +28,8 @@ public partial class UpdatesView : UserControl, INavigationTarget
     public UpdatesView()
     {
         InitializeComponent();
+        ScopeGaming.Content = DriverUpdateView.GamingScopeText;
+        ScopeAllSafe.Content = DriverUpdateView.AllSafeScopeText;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
     }
@@ -158,6 +160,9 @@ public partial class UpdatesView : UserControl, INavigationTarget
     {
         var svc = MainWindow.DriverSvc;
         var scan = svc.LastScan;
+        ChkDriverAuto.IsChecked = svc.AutoUpdateEnabled;
+        ScopeAllSafe.IsChecked = svc.AutoUpdateScope == DriverService.DriverAutoScope.AllSafe;
+        ScopeGaming.IsChecked = svc.AutoUpdateScope != DriverService.DriverAutoScope.AllSafe;
         bool scanning = _driverBusy || svc.IsScanning;
         BtnScanDrivers.IsEnabled = !scanning && !DriverUpdateView.OperationActive;
         InstallProTag.Visibility = MainWindow.LicMgr?.License?.IsPro == true ? Visibility.Collapsed : Visibility.Visible;
@@ -224,6 +229,18 @@ public partial class UpdatesView : UserControl, INavigationTarget
     {
         if (IsLoaded && (sender as FrameworkElement)?.Tag is DriverInfo d)
             MainWindow.Instance?.NavigateTo("NavDrivers", new DriverInstallRequest(d.DeviceId, d.DeviceName));
+    }
+
+    /// <summary>The Drivers page's writer asks for Pro and consent; the switch shows what it left in effect.</summary>
+    private void DriverAuto_Click(object sender, RoutedEventArgs e)
+    {
+        if (IsLoaded) ChkDriverAuto.IsChecked = DriverUpdateView.TrySetAutoInstall(ChkDriverAuto.IsChecked == true);
+    }
+
+    private void DriverScope_Click(object sender, RoutedEventArgs e)
+    {
+        if (IsLoaded) DriverUpdateView.SetAutoScope(sender == ScopeAllSafe
+            ? DriverService.DriverAutoScope.AllSafe : DriverService.DriverAutoScope.GamingOnly);
     }
 
     private static void ShowNote(TextBlock note, string text)
