@@ -106,8 +106,9 @@ public sealed class NativeOptimizer : IDisposable
 
     /// <summary>
     /// Holds the 0.5 ms timer for the session and raises each emulator handed in. With
-    /// <paramref name="requireEmulator"/>, a process that is not one of the known emulator
-    /// programs is left alone. Returns the one-line summary of what Windows accepted.
+    /// <paramref name="requireEmulator"/>, a process the game rules protect
+    /// (<see cref="GameProcessPolicy.MayWriteNative(int, string)"/>) is left alone. Returns the
+    /// one-line summary of what Windows accepted.
     /// </summary>
     public string ApplyExtremeNow(List<Process> emulators, bool requireEmulator)
     {
@@ -119,16 +120,16 @@ public sealed class NativeOptimizer : IDisposable
             else if (_sessionTimer || (_sessionTimer = RequestTimer(true))) parts.Add("timer=0.5ms");
             else parts.Add("timer refused by Windows");
 
-            int seen = 0, raised = 0, io = 0, unthrottled = 0, refused = 0, notEmulator = 0;
+            int seen = 0, raised = 0, io = 0, unthrottled = 0, refused = 0, protectedTitle = 0;
             foreach (var p in emulators)
             {
                 int pid;
                 string name;
                 try { pid = p.Id; name = p.ProcessName + ".exe"; }
                 catch { continue; } // exited since it was handed in
-                if (requireEmulator && !EmulatorExePaths.Programs.Contains(name, StringComparer.OrdinalIgnoreCase))
+                if (requireEmulator && !GameProcessPolicy.MayWriteNative(pid, name))
                 {
-                    notEmulator++;
+                    protectedTitle++;
                     continue;
                 }
                 seen++;
@@ -143,7 +144,7 @@ public sealed class NativeOptimizer : IDisposable
             }
             else parts.Add("no emulator running");
             if (refused > 0) parts.Add($"refused by Windows for {refused}");
-            if (notEmulator > 0) parts.Add($"{notEmulator} skipped: not an emulator");
+            if (protectedTitle > 0) parts.Add($"{protectedTitle} " + GameProcessPolicy.Refusal);
             return "Native optimizations applied: " + string.Join(" · ", parts);
         }
     }

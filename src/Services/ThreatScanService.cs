@@ -129,30 +129,35 @@ namespace TelneVia.Services
                 lock (reg.BackupGate)
                 {
                     reg.BeginBackup(slot, "Integrity fix: " + f.Title);
-                    switch (action.Kind)
+                    // A failed change throws; the backup is still closed, so no later writer's
+                    // rows land on this slot.
+                    try
                     {
-                        case RemediationKind.RegistryDelete:
-                            reg.RemediationDeleteValue(action.TargetPath, action.TargetName);
-                            break;
-                        case RemediationKind.RegistryDeleteAllValues:
-                            // The off-store names are enumerated again at apply time rather than
-                            // taken from the scan. Entries added or removed since the scan are
-                            // handled as they are now.
-                            foreach (var v in OffendingForcelistValueNames(action.TargetPath))
-                                reg.RemediationDeleteValue(action.TargetPath, v);
-                            break;
-                        case RemediationKind.RegistryRestore:
-                            var kind = ParseKind(action.RegistryValueKind);
-                            // A DWord restore value that does not parse as int is written as 0. A
-                            // null restore value for string kinds is written as an empty string.
-                            object val = kind == Microsoft.Win32.RegistryValueKind.DWord ? (object)(int.TryParse(action.RestoreValue, out int n) ? n : 0) : (action.RestoreValue ?? "");
-                            reg.RemediationSetValue(action.TargetPath, action.TargetName, val, kind);
-                            break;
-                        case RemediationKind.FileRewrite:
-                            reg.RemediationRewriteFile(action.TargetPath, action.RestoreValue ?? "");
-                            break;
+                        switch (action.Kind)
+                        {
+                            case RemediationKind.RegistryDelete:
+                                reg.RemediationDeleteValue(action.TargetPath, action.TargetName);
+                                break;
+                            case RemediationKind.RegistryDeleteAllValues:
+                                // The off-store names are enumerated again at apply time rather than
+                                // taken from the scan. Entries added or removed since the scan are
+                                // handled as they are now.
+                                foreach (var v in OffendingForcelistValueNames(action.TargetPath))
+                                    reg.RemediationDeleteValue(action.TargetPath, v);
+                                break;
+                            case RemediationKind.RegistryRestore:
+                                var kind = ParseKind(action.RegistryValueKind);
+                                // A DWord restore value that does not parse as int is written as 0. A
+                                // null restore value for string kinds is written as an empty string.
+                                object val = kind == Microsoft.Win32.RegistryValueKind.DWord ? (object)(int.TryParse(action.RestoreValue, out int n) ? n : 0) : (action.RestoreValue ?? "");
+                                reg.RemediationSetValue(action.TargetPath, action.TargetName, val, kind);
+                                break;
+                            case RemediationKind.FileRewrite:
+                                reg.RemediationRewriteFile(action.TargetPath, action.RestoreValue ?? "");
+                                break;
+                        }
                     }
-                    reg.SaveBackup();
+                    finally { reg.SaveBackup(); }
                 }
                 // Record the slot only if its backup actually exists.
                 action.PseudoModuleNumber = reg.HasBackup(slot) ? slot : -1;

@@ -47,6 +47,15 @@ public class OptimizerRecordTests : IDisposable
         Assert.Equal(RecordLoad.Absent, opt.ReadVerifiedRecord(90, out _));
     }
 
+    // ThreatScanService hears of a failed fix only through the throw; without it the finding reads Fixed.
+    [Fact]
+    public void AFixThatCouldNotBeWrittenThrows()
+    {
+        var opt = new RegistryOptimizer(Path.Combine(_dir, "Backups"));
+        opt.BeginBackup(90, "Integrity fix: hosts");
+        Assert.Throws<IOException>(() => opt.RemediationRewriteFile(_dir, "after"));
+    }
+
     [Fact]
     public void ARecordThatDoesNotVerifyIsRefusedAndKept()
     {
