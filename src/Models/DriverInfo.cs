@@ -49,7 +49,7 @@ public class DriverInfo : INotifyPropertyChanged
     public DriverUpdateStatus Status
     {
         get => _status;
-        set { _status = value; OnPropertyChanged(); OnPropertyChanged(nameof(StatusDisplay)); OnPropertyChanged(nameof(StatusColor)); OnPropertyChanged(nameof(ShowDownloadLink)); }
+        set { _status = value; OnPropertyChanged(); OnPropertyChanged(nameof(StatusDisplay)); OnPropertyChanged(nameof(StatusColor)); OnPropertyChanged(nameof(ShowDownloadLink)); OnPropertyChanged(nameof(StatusExplanation)); OnPropertyChanged(nameof(HasStatusExplanation)); OnPropertyChanged(nameof(IsCountableUpdate)); }
     }
     public bool IsSelected { get => _isSelected; set { _isSelected = value; OnPropertyChanged(); } }
     public int InstallProgress { get => _installProgress; set { _installProgress = value; OnPropertyChanged(); } }
