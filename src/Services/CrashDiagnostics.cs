@@ -160,8 +160,8 @@ public static class CrashDiagnostics
         if (RecoveryMode.Suppressed(RecoveryWriter.WerRepair)) return;
         try
         {
-            // The marker file makes the repair run once per install even if it changed nothing;
-            // deleting it re-runs the repair.
+            // The marker file makes the repair run once per install, once no Disabled value is
+            // left; deleting it re-runs the repair.
             if (File.Exists(WerRepairedFile)) return;
             // Only an exact DWORD 1 counts as disabled; a missing value, a 0 or a non-DWORD value
             // reads as not disabled.
@@ -198,7 +198,11 @@ public static class CrashDiagnostics
                 key?.SetValue("DontShowUI", 1, RegistryValueKind.DWord);
             }
             catch { /* ignore */ }
-            MarkRepaired(changed
+            var stillDisabled = ReadDword(Registry.LocalMachine, WerPolicyKey, "Disabled") == 1
+                || ReadDword(Registry.CurrentUser, WerHkcuKey, "Disabled") == 1
+                || ReadDword(Registry.LocalMachine, WerHklmKey, "Disabled") == 1;
+            if (!stillDisabled)
+                MarkRepaired(changed
                 ? (migrated ? "migrated the privacy toggle onto the upload gate" : "restored WER (older build had disabled it machine-wide)")
                 : "no values changed");
             if (changed)
