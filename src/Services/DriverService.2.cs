@@ -47,9 +47,11 @@ public partial class DriverService
             // Run WU search on its own thread and wait for it at most the timeout budget.
             var wuTask = Task.Run(() => QueryWindowsUpdate(ct), ct);
             // Task.Delay gets the token too, so cancelling during the wait ends the WhenAny early.
-            // The token-aware awaits are what turn a cancel into OperationCanceledException, and
-            // that is rethrown below rather than being reported as a Windows Update error.
+            // WhenAny does not throw for the cancelled delay, so the check after it turns a cancel
+            // into OperationCanceledException, which is rethrown below rather than being reported
+            // as a Windows Update timeout or error.
             var soFar = await Task.WhenAny(wuTask, Task.Delay(TimeSpan.FromSeconds(75), ct));
+            ct.ThrowIfCancellationRequested();
             if (ReferenceEquals(soFar, wuTask))
             {
                 wuUpdates = await wuTask; // already done — surfaces any exception below
@@ -216,6 +218,7 @@ public partial class DriverService
                 }
             }
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) { Log($"  NVIDIA API check error: {ex.Message}"); if (isNvidia) { checkIncomplete = true; incompleteReason ??= "NVIDIA check failed"; nvOutcomeStamp = NvidiaDriverService.NvCheckOutcome.CouldNotDetermine.ToString(); } }
 
         // AMD / Intel GPU driver back-check (no public version API):
