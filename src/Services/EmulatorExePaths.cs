@@ -196,7 +196,7 @@ internal static class EmulatorExePaths
                 // GetProcessesByName expects the name without ".exe".
                 procs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name));
                 foreach (var p in procs)
-                    paths.Add(ImagePath(p.Id));
+                    if (ImagePath(p.Id) is { } path) paths.Add(path); else complete = false;
             }
             catch
             {
