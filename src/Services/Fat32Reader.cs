@@ -353,9 +353,9 @@ internal sealed class Fat32Reader
     {
         if (!deleted) return ShortNameChecksum(shortEntry, shortEntry[0]) == stored;
 
-        // The deletion marker overwrote the first byte, so any first byte is possible. A fragment
-        // that belongs to a different entry will not match for any of them; one that belongs to
-        // this entry's own LFN will.
+        // The deletion marker overwrote the first byte, so any first byte is possible. Every stored
+        // checksum matches one of them, so this cannot reject a fragment; ReadLongName checks a
+        // deleted entry against the first character of the joined name instead.
         for (int b = 0; b < 256; b++)
             if (ShortNameChecksum(shortEntry, (byte)b) == stored) return true;
         return false;
@@ -423,6 +423,18 @@ internal sealed class Fat32Reader
 
             string n = b.ToString();
             if (string.IsNullOrWhiteSpace(n)) return null;
+            if (deleted)
+            {
+                // The short alias starts with the name's first character in upper case, leading
+                // dots and spaces dropped, so that stands in for the lost first byte.
+                string lead = n.TrimStart('.', ' ');
+                if (lead.Length == 0) return null;
+                // A character a short name cannot hold became '_'; a non-ASCII one became a code
+                // page byte that cannot be known here, so that name is not checked.
+                char c0 = char.ToUpperInvariant(lead[0]);
+                if ("+,;=[]".IndexOf(c0) >= 0) c0 = '_';
+                if (c0 < 0x80 && ShortNameChecksum(shortEntry, (byte)c0) != firstChecksum) return null;
+            }
             string first = Chunk(lfn[0]);
             // A complete set covers sequence 1 and has no duplicates. The fallback ordering is
             // taken as complete.

@@ -134,6 +134,39 @@ public class DeepScanTests
         Assert.Throws<IOException>(() => past.ReadExactly(new byte[200]));
     }
 
+    // A deleted long-name slot: 0xE5 marker, attribute 0x0F, the short name's checksum at 13.
+    private static byte[] LongNameSlot(string name, string shortName83)
+    {
+        var slot = new byte[32];
+        slot[0] = 0xE5; slot[11] = 0x0F;
+        byte sum = 0;
+        foreach (var c in System.Text.Encoding.Latin1.GetBytes(shortName83)) sum = (byte)(((sum & 1) << 7) + (sum >> 1) + c);
+        slot[13] = sum;
+        int[] at = { 1, 3, 5, 7, 9, 14, 16, 18, 20, 22, 24, 28, 30 };
+        for (int i = 0; i < at.Length; i++)
+            BitConverter.GetBytes(i < name.Length ? name[i] : i == name.Length ? '\0' : '\uFFFF').CopyTo(slot, at[i]);
+        return slot;
+    }
+
+    [Fact]
+    public void DeepScanKeepsADeletedFilesOwnLongNameAndDropsAnotherFiles()
+    {
+        var png = Png();
+        var img = Fat32Image(png);
+        // PHOTOS: "[draft].png" (alias _DRAFT~1.PNG) heads the deleted PNG.
+        LongNameSlot("[draft].png", "_DRAFT~1PNG").CopyTo(img, Cluster(3));
+        Entry(img, Cluster(3) + 32, "\u00E5DRAFT~1PNG", 0x20, 4, png.Length);
+        // Root: a stale slot left by "Holiday.jpg" sits before the deleted ONE.DOC.
+        LongNameSlot("Holiday.jpg", "HOLIDAY JPG").CopyTo(img, Cluster(2) + 96);
+        Entry(img, Cluster(2) + 128, "\u00E5ONE    DOC", 0x20, 20, 1024);
+
+        var result = new DeepScanService().Scan(new MemoryRawReader(img), 1, 32L * 1024 * 1024, null, CancellationToken.None);
+
+        Assert.Equal("[draft].png", Assert.Single(result.Candidates).Name);
+        Assert.Contains(result.Refusals, r => r.Name == "?ONE.DOC");
+        Assert.DoesNotContain(result.Refusals, r => r.Name == "Holiday.jpg");
+    }
+
     [Fact]
     public void RestoredNamesAreOnesWindowsAcceptsAndNeverOverwrite()
     {
