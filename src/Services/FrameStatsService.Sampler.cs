@@ -190,15 +190,15 @@ public sealed partial class FrameStatsService
         double p99Ft = MeanOfWorstTail(sorted, 0.01) * k;
         double p999Ft = MeanOfWorstTail(sorted, 0.001) * k;
         // Capped at the panel refresh: a low above the panel cap is never real.
-        double p99 = p99Ft > 0 ? Math.Min(1000.0 / p99Ft, cap) : 0;
-        double p999 = p999Ft > 0 ? Math.Min(1000.0 / p999Ft, cap) : 0;
+        double p99 = p99Ft > 0 ? (cap > 0 ? Math.Min(1000.0 / p99Ft, cap) : 1000.0 / p99Ft) : 0;
+        double p999 = p999Ft > 0 ? (cap > 0 ? Math.Min(1000.0 / p999Ft, cap) : 1000.0 / p999Ft) : 0;
 
         int nShow = Math.Min(200, data.Length);
         double[] recent = data.Skip(data.Length - nShow).Select(t => t * k).ToArray();
         // Reaching the cap exactly counts as capped, matching the Math.Min applied to the
         // displayed rate.
         bool fpsCapped = cap > 0 && avg >= cap;
-        return new Snapshot(Math.Round(Math.Min(avg, cap)), Math.Round(traverseFt, 2),
+        return new Snapshot(Math.Round(cap > 0 ? Math.Min(avg, cap) : avg), Math.Round(traverseFt, 2),
             Math.Round(p99), Math.Round(p999), recent, k, RefreshCapHz: refreshCapHz, AtRefreshCap: fpsCapped,
             Source: FrameSource.DisplayOnly, Reason: FrameReason.NotEstablished);
     }

@@ -84,4 +84,15 @@ public class FrameRateTests
         Assert.Equal((144, false), GameFpsCounter.Rate(1_440, 10_000, 0));
         Assert.Equal((-1, false), GameFpsCounter.Rate(10, 0, 144));
     }
+
+    [Fact]
+    public void DisplaySnapshotWithAnUnknownRefreshRateKeepsTheRate()
+    {
+        var s = FrameStatsService.ComputeDisplaySnapshot(Enumerable.Repeat(20.0, 100).ToArray(), refreshCapHz: 0);
+
+        Assert.Equal(50, s.Fps);
+        Assert.Equal(50, s.OnePercentLowFps);
+        Assert.Equal(50, s.PointOneLowFps);
+        Assert.False(s.AtRefreshCap);
+    }
 }
