@@ -275,7 +275,7 @@ public class GameProfileManager
                 using var key = Registry.LocalMachine.CreateSubKey(ifeoPath, true);
                 // Both values are DWords as Windows reads them under PerfOptions. This block is
                 // written for every host, installed or not.
-                key?.SetValue("CpuPriorityClass", 3, RegistryValueKind.DWord); // ABOVE_NORMAL
+                key?.SetValue("CpuPriorityClass", 6, RegistryValueKind.DWord); // ABOVE_NORMAL
                 key?.SetValue("IoPriority", 3, RegistryValueKind.DWord);       // HIGH
             }
             catch { /* emulator not found or no write access */ }
