@@ -226,8 +226,8 @@ namespace TelneVia.Services
         public HashSet<int> BuildTargetPids()
         {
             var pids = new HashSet<int>();
-            // A zero PID means nothing is tracked. Real process IDs are never zero here, so none
-            // of them match it.
+            // A zero PID means nothing is tracked. The process with ID zero is skipped below, so
+            // an untracked slot never matches.
             var riftPid = MainWindow.Guardian?.LastEmulatorPid ?? 0;
             var gamePid = MainWindow.Guardian?.LastGamePid ?? 0;
             var seeds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -246,7 +246,7 @@ namespace TelneVia.Services
                     {
                         // The first pass collects only the tracked processes, whose names become
                         // the seeds for the sibling search.
-                        if (p.Id != riftPid && p.Id != gamePid) continue;
+                        if (p.Id == 0 || (p.Id != riftPid && p.Id != gamePid)) continue;
                         pids.Add(p.Id);
                         seeds.Add(p.ProcessName);
                         // The sibling owner is looked up once per shared seed name, so it isn't
