@@ -121,9 +121,10 @@ namespace TelneVia.Services
                 if (!string.IsNullOrEmpty(opts.PinRelayId))
                 {
                     var pin = relays.FirstOrDefault(r => r.Id == opts.PinRelayId);
-                    // If the pinned id isn't in the fetched list, pinned stays false and the
-                    // normal region-preferred ladder runs instead.
-                    if (pin != null) { candidates = new List<Models.RelayInfo> { pin }; pinned = true; }
+                    // If the pinned id isn't in the fetched list, the run stops here and
+                    // keeps the current route, or stays direct.
+                    if (pin == null) { s.Verdict = "Your pinned relay isn't available right now."; return s; }
+                    candidates = new List<Models.RelayInfo> { pin }; pinned = true;
                 }
                 // prefer: THIS relay is tried first
                 else if (!string.IsNullOrEmpty(opts.PreferRelayId))
