@@ -45,6 +45,7 @@ namespace TelneVia.Services
         {
             lock (_lock)
             {
+            ReloadUnreadableState();
             Log($"▸ Applying PC game profile: {profile.Name}");
             int changes = 0;
 
@@ -212,6 +213,7 @@ namespace TelneVia.Services
         {
             lock (_lock)
             {
+            ReloadUnreadableState();
             Log($"▸ Removing PC game profile: {profile.Name}");
 
             // 1. Remove IFEO PerfOptions
@@ -353,6 +355,8 @@ namespace TelneVia.Services
         {
             try
             {
+                // The list on disk was never read, so writing now would drop the ids it holds.
+                if (!OptimizedStateReadable) return;
                 Directory.CreateDirectory(DataDir);
                 var dest = Path.Combine(DataDir, "optimized.txt");
                 var tmp = dest + ".tmp";
@@ -367,6 +371,13 @@ namespace TelneVia.Services
                 File.Move(tmp, dest, overwrite: true);
             }
             catch { }
+        }
+
+        // Retries reading the state file when it could not be read earlier, merging its ids in.
+        private void ReloadUnreadableState()
+        {
+            if (OptimizedStateReadable) return;
+            OptimizedStateReadable = TryReadOptimizedIds(Path.Combine(DataDir, "optimized.txt"), _optimizedGameIds);
         }
 
         // WHY an IFEO PerfOptions write for this profile's process name must be refused, or null if
