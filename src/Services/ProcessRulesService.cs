@@ -19,6 +19,7 @@ namespace TelneVia.Services
         private readonly string _file;
         private readonly object _gate = new();
         private List<ProcessRule> _rules = new();
+        private bool _loadFailed;
 
         public IReadOnlyList<ProcessRule> Rules
         {
@@ -56,11 +57,16 @@ namespace TelneVia.Services
                 // elsewhere meaningful.
                 if (loaded != null) lock (_gate) _rules = loaded.Where(r => !string.IsNullOrWhiteSpace(r.ExeName)).ToList();
             }
-            catch { }
+            catch
+            {
+                // The unreadable file is kept aside; if that is not possible, saving is held back so it is not overwritten.
+                try { File.Copy(_file, _file + ".bak", overwrite: true); } catch { _loadFailed = true; }
+            }
         }
 
         public void Save()
         {
+            if (_loadFailed) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
@@ -193,7 +199,7 @@ namespace TelneVia.Services
                 if (GameProcessPolicy.MayApplyUserRule(rule.ExeName, out var reason))
                     userHasRules.Add(rule);
                 else
-                    staticRules[rule.ExeName] = reason;
+                    staticRules[GameProcessPolicy.BareName(rule.ExeName)] = reason;
             }
 
             int count = 0;
@@ -235,7 +241,7 @@ namespace TelneVia.Services
                     }
 
                     // Exact name comparison.
-                    var rule = userHasRules.FirstOrDefault(r => string.Equals(r.ExeName, name, StringComparison.OrdinalIgnoreCase));
+                    var rule = userHasRules.FirstOrDefault(r => string.Equals(GameProcessPolicy.BareName(r.ExeName), name, StringComparison.OrdinalIgnoreCase));
                     if (rule == null) continue;
                     if (ApplyToProcess(p.Id, rule)) count++;
                 }
