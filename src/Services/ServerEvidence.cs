@@ -34,7 +34,7 @@ internal static class ServerEvidence
 
     /// <summary>What the sighting is worth: inside a published range; else QUIC/UDP-443 — the transport game
     /// servers use but local cloud endpoints too; else generic traffic. The order only disambiguates.</summary>
-    internal enum RecordEvidence { Quic, Flow, InRange }
+    internal enum RecordEvidence { Flow, Quic, InRange }
 
     internal static RecordEvidence EvidenceOf(string ip, int port, Func<string, bool>? inRange) =>
         inRange is not null && inRange(ip) ? RecordEvidence.InRange :

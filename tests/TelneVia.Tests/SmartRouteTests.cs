@@ -156,3 +156,18 @@ public class EngageEntitlementTests
         Assert.Equal(!store && enabled && ultra, RouteEdges.Entitled(store, enabled, ultra));
     }
 }
+
+public class ServerEvidenceTests
+{
+    [Fact]
+    public void AQuicFlowOutranksAHeavierGenericFlow()
+    {
+        var flows = new[]
+        {
+            new EtwUdpFlowMonitor.MatchFlow("203.0.113.5", 7000, 900_000, MatchGrade: true, Sustained: true),
+            new EtwUdpFlowMonitor.MatchFlow("203.0.113.9", ServerEvidence.QuicPort, 50_000, MatchGrade: true, Sustained: true),
+        };
+        var rec = ServerEvidence.NextMatchRecord(null, flows, null, new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc));
+        Assert.Equal("203.0.113.9", rec?.Ip);
+    }
+}
