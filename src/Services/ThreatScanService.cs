@@ -419,7 +419,7 @@ namespace TelneVia.Services
                         if (sev < FindingSeverity.Medium) continue;       // per-value gate
                         var exe = ExtractExe(cmd);
                         var sig = SignatureStatusOf(exe);
-                        var keyPath = loc + "\\" + sub;
+                        var keyPath = loc;
                         findings.Add(Finish(new Finding
                         {
                             Category = FindingCategory.Autorun,
