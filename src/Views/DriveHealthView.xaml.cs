@@ -195,7 +195,7 @@ namespace TelneVia.Views
             // The amber drive is matched by reference, so at most one drive counts as needing a
             // defrag.
             int attention = _drives.Count(d => NeedsAttention(d, d == amber));
-            bool anyAttention = _drives.Skip(3).Any(d => NeedsAttention(d, d == amber));
+            bool anyAttention = _drives.Any(d => NeedsAttention(d, d == amber));
             return Plural(_drives.Count, "drive") + (anyAttention ? $" · {attention} need{(attention == 1 ? "s" : "")} attention" : "");
         }
 
