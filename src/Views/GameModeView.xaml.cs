@@ -484,8 +484,7 @@ public partial class GameModeView : UserControl, IFixedCanvasPage, IPageCleanup
     {
         if (HeroGrid.ActualWidth <= 0) return;
 
-        double text  = HeroGrid.ColumnDefinitions[0].ActualWidth;
-        var (statsW, buttonW) = HeroColumns(HeroGrid.ActualWidth - text);
+        var (statsW, buttonW) = HeroColumns(HeroGrid.ActualWidth);
 
         if (Math.Abs(HeroStatsCol.Width.Value - statsW)  > 0.5) HeroStatsCol.Width  = new GridLength(statsW);
         if (Math.Abs(HeroButtonCol.Width.Value - buttonW) > 0.5) HeroButtonCol.Width = new GridLength(buttonW);
