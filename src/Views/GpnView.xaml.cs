@@ -139,10 +139,8 @@ public partial class GpnView : UserControl, IFixedCanvasPage, IPageCleanup
             _timer = null;
             _exportStatusTimer?.Stop();
             ClearPacketAnimations();
-            // Resets the flag without calling the service stop; that call happens only in
-            // ReleaseDetection.
-            _viewClaimHeld = false;
-            _claimTask = null;
+            // Releases this view's claim through ReleaseDetection, which calls the service stop.
+            ReleaseDetection(MainWindow.Gpn);
         }
         catch { }
     }
