@@ -325,8 +325,8 @@ public partial class PcGameView : UserControl
         try
         {
             var game = _selectedGame;
-            // No catch here: an exception from RemoveProfile escapes this async void handler after
-            // finally detaches the logger.
+            // An exception from RemoveProfile is caught below and written to the log; finally
+            // detaches the logger.
             await Task.Run(() => mgr.RemoveProfile(game));
             if (!IsLoaded) return;
             AppendLog($"[{DateTime.Now:HH:mm:ss}] Optimization removed for {game.Name}.");
@@ -334,6 +334,11 @@ public partial class PcGameView : UserControl
             BtnApply.IsEnabled = true;
             BtnRemove.Visibility = Visibility.Collapsed;
             BuildGameList();
+        }
+        catch (Exception ex)
+        {
+            if (!IsLoaded) return;
+            AppendLog($"  Error: {ex.Message}");
         }
         finally
         {
