@@ -353,10 +353,17 @@ namespace TelneVia.Views
 
         private async void Hardening_Changed(object sender, RoutedEventArgs e)
         {
-            // Toggles are ignored while a scan runs. _suppressHardening stops the handler from
-            // re-entering when the code itself resets IsChecked.
-            if (!IsLoaded || _busy || _suppressHardening) return;
+            // Toggles made while a scan runs are reverted and not applied. _suppressHardening stops
+            // the handler from re-entering when the code itself resets IsChecked.
+            if (!IsLoaded || _suppressHardening) return;
             if (sender is not CheckBox cb || cb.Tag is not DefenderHardeningOption opt) return;
+            if (_busy)
+            {
+                _suppressHardening = true;
+                cb.IsChecked = opt.Applied;
+                _suppressHardening = false;
+                return;
+            }
             bool apply = cb.IsChecked == true;
 
             // Confirmation is asked only when turning on an option flagged Caution. Turning any
