@@ -686,7 +686,7 @@ namespace TelneVia.Views
             var dB = PreviewBrushes("Themes/DarkTheme.xaml", "BgBrush", "BorderBrush");
             PaintPreview(dB, DarkPreview, DarkPreviewRail, DarkPreviewBar,
                 DarkPreviewPanelA, DarkPreviewPanelB);
-            var lB = PreviewBrushes("Themes/LightTheme.xaml", "ControlBorderBrush", "TextMutedBrush");
+            var lB = PreviewBrushes("Themes/LightTheme.xaml", "BgBrush", "BorderBrush");
             PaintPreview(lB, LightPreview, LightPreviewRail, LightPreviewBar,
                 LightPreviewPanelA, LightPreviewPanelB);
             // The unselected dark tile stays at 0.8 opacity but the unselected light tile drops to
