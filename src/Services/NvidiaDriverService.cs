@@ -135,6 +135,7 @@ namespace TelneVia.Services
                     .Select(x => (int?)int.Parse(x.pfidStr))
                     .FirstOrDefault() ?? -1;
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch
             {
                 // Any network, size or XML failure is reported only as -1. The caller can't tell
@@ -289,6 +290,7 @@ namespace TelneVia.Services
                 Log($"  Latest NVIDIA driver: v{update.Version} ({update.FileSize}) — {update.ReleaseDate}");
                 return update;
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex) { Log("  NVIDIA API error: " + ex.Message); return null; }
         }
 

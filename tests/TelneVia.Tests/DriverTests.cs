@@ -34,4 +34,13 @@ public class DriverTests
         Assert.Equal(@"USB\VID_046D&PID_C52B", CatalogDriverService.HwidPrefix(@" USB\VID_046D&PID_C52B&REV_1203 "));
         Assert.Equal("", CatalogDriverService.HwidPrefix(null));
     }
+
+    [Fact]
+    public async Task CancelledNvidiaCheckIsACancelNotAnUndeterminedVersion()
+    {
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => new NvidiaDriverService().CheckGpuDriverAsync("NVIDIA GeForce RTX 4090", cts.Token));
+    }
 }
