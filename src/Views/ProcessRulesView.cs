@@ -816,7 +816,7 @@ public partial class ProcessRulesView : UserControl, IFixedCanvasPage
         nameStack.Children.Add(priorityRow);
         content.Children.Add(nameStack);
 
-        var existing = rules.FirstOrDefault(r => string.Equals(r.ExeName, p.Name, StringComparison.OrdinalIgnoreCase));
+        var existing = rules.FirstOrDefault(r => string.Equals(GameProcessPolicy.BareName(r.ExeName), p.Name, StringComparison.OrdinalIgnoreCase));
         var actionStack = new StackPanel { Orientation = Orientation.Horizontal };
         // Half-pencil + "Edit" if a rule already exists for this exact name,
         // Plus + "Rule" if not.
@@ -846,7 +846,7 @@ public partial class ProcessRulesView : UserControl, IFixedCanvasPage
             // Look this up fresh at click time rather than capturing MakeProcRow's own snapshot:
             // a rule may have been added or removed since the row was drawn.
             ProcessRule? current = MainWindow.ProcessRules.Rules.FirstOrDefault(r =>
-                string.Equals(r.ExeName, capturedName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(GameProcessPolicy.BareName(r.ExeName), capturedName, StringComparison.OrdinalIgnoreCase));
             if (current != null) OpenEditor(current, existing: true);
             else OpenEditor(new ProcessRule { ExeName = capturedName }, existing: false);
         };
@@ -1051,8 +1051,8 @@ public partial class ProcessRulesView : UserControl, IFixedCanvasPage
         // ignoring case, is a duplicate. This check must run before the Remove/Upsert below, or a
         // rename could overwrite another rule.
         if (!(_editingOriginalName != null
-              && string.Equals(exe, _editingOriginalName, StringComparison.OrdinalIgnoreCase))
-            && MainWindow.ProcessRules.Rules.Any(r => string.Equals(r.ExeName, exe, StringComparison.OrdinalIgnoreCase)))
+              && string.Equals(exe, GameProcessPolicy.BareName(_editingOriginalName), StringComparison.OrdinalIgnoreCase))
+            && MainWindow.ProcessRules.Rules.Any(r => string.Equals(GameProcessPolicy.BareName(r.ExeName), exe, StringComparison.OrdinalIgnoreCase)))
         {
             ShowNameError("A rule for " + exe + ".exe already exists");
             return;
