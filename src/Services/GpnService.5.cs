@@ -193,15 +193,17 @@ namespace TelneVia.Services
 
                 // A pinned relay is the only one tested.
                 bool pinned = false;
-                // An unknown pin id is ignored and the full relay list is tested.
+                // An unknown pin id stops the run here: the pin is this relay or nothing.
                 if (!string.IsNullOrEmpty(opts.PinRelayId))
                 {
                     var pin = relays.FirstOrDefault(r => r.Id == opts.PinRelayId);
-                    if (pin != null)
+                    if (pin == null)
                     {
-                        relays = new List<RelayInfo> { pin };
-                        pinned = true;
+                        session.Verdict = "Your pinned relay isn't available right now — staying direct.";
+                        return session;
                     }
+                    relays = new List<RelayInfo> { pin };
+                    pinned = true;
                 }
 
                 var surveyAskedUtc = DateTime.UtcNow;
