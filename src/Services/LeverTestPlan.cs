@@ -168,11 +168,11 @@ internal sealed class LeverTestPlan
         }
 
         _blocks.Add(new BlockRecord(block.Index, block.Round, block.Lever, block.On, metrics, false));
-        // Pairs are normalized to (off, on) regardless of order, with the actual order passed
+        // Pairs are normalized to (on, off) regardless of order, with the actual order passed
         // along; e.g. first block On means the first metrics are the "on" side.
-        var off = first.Block.On ? first.Metrics!.Value : metrics.Value;
-        var on3 = first.Block.On ? metrics.Value : first.Metrics!.Value;
-        lever.Pairs.Add(PairResult.Of(off, on3, first.Block.On));
+        var on = first.Block.On ? first.Metrics!.Value : metrics.Value;
+        var off = first.Block.On ? metrics.Value : first.Metrics!.Value;
+        lever.Pairs.Add(PairResult.Of(on, off, first.Block.On));
 
         // 配对数到了预定的查看点就重新评估。
         if (_design.Looks.Contains(lever.Pairs.Count)) Reevaluate();

@@ -118,7 +118,7 @@ namespace TelneVia.Services
                 return rows; // LastScanSucceeded stays false — do NOT show "no files to restore"
             }
 
-            var f1toVolume = SafeLetterMap();
+            var letterToDisk = SafeLetterMap();
             var scanned = new List<string>();
             var refused = new List<string>();
 
@@ -138,7 +138,7 @@ namespace TelneVia.Services
                 // The drive letter keys the letter-to-disk map; a drive it doesn't cover gets disk
                 // number -1.
                 var letter = root.Length > 0 ? char.ToUpperInvariant(root[0]) : '\0';
-                int diskNumber = f1toVolume.TryGetValue(letter, out var dn) ? dn : -1;
+                int diskNumber = letterToDisk.TryGetValue(letter, out var dn) ? dn : -1;
 
                 // This runs before the account check, so other accounts are counted even on drives
                 // where this account has no folder.

@@ -107,7 +107,7 @@ public static class ShadowProbe
             // Probes are spaced 25 ms apart, and there is no delay after the last one.
             if (i < count - 1) await Task.Delay(25);
         }
-        var stats = NetMeasure2Compute(rtts, sent, recv);
+        var stats = Compute(rtts, sent, recv);
         stats.TcpFallback = true;
         stats.Method = ProbeMethod.TcpConnect;
         return stats;
@@ -138,7 +138,7 @@ public static class ShadowProbe
     // (ident = derived from the tick count, sequence = index, receive timeout = per-probe budget);
     // the first matching echo reply from the target inside the budget counts as an answer and its
     // round trip is recorded. Any socket failure ends the burst. RTT statistics come from
-    // NetMeasure2Compute so median/p95/jitter are computed the same way for every method.
+    // Compute so median/p95/jitter are computed the same way for every method.
     private static LatencyStats IcmpBurst(IPAddress addr, uint ifIndex, int count, int timeoutMs)
     {
         var rtts = new List<double>(count);
@@ -189,7 +189,7 @@ public static class ShadowProbe
         catch { return Unreachable(); }
         finally { try { sock?.Dispose(); } catch { } }
 
-        var stats = NetMeasure2Compute(rtts, sent, recv);
+        var stats = Compute(rtts, sent, recv);
         stats.Method = ProbeMethod.Icmp;
         return stats;
     }
@@ -244,7 +244,7 @@ public static class ShadowProbe
         return (ushort)~sum;
     }
 
-    private static LatencyStats NetMeasure2Compute(List<double> rtts, int sent, int recv)
+    private static LatencyStats Compute(List<double> rtts, int sent, int recv)
     {
         var s = new LatencyStats
         {
