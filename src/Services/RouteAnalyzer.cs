@@ -91,7 +91,7 @@ public class RouteAnalyzer
 
             try
             {
-                var stats = await NetMeasure.ProbeAsync(host, count: 8, timeoutMs: 1500, intervalMs: 20, tcpFallbackPort: 443, method: methods[i]);
+                var stats = await NetMeasure.ProbeAsync(host, count: RegionProbeCount, timeoutMs: 1500, intervalMs: 20, tcpFallbackPort: 443, method: methods[i]);
                 if (stats.Reachable)
                 {
                     // The median, not the mean, becomes LatencyMs, so one retransmit or slow probe

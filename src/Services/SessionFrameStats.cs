@@ -131,13 +131,13 @@ internal sealed class SessionFrameAccumulator
             return new(0, 0, 0, null, null, null, 0, 0, Array.Empty<HitchEvidenceCount>());
 
         var avg = TotalMs / Frames;
-        var onePercentLows = Frames >= 100 ? 1000.0 / MeanOfSlowest(0.01) : (double?)null;
-        var pointOne = Frames >= 1000 ? 1000.0 / MeanOfSlowest(0.001) : (double?)null;
+        var onePercentLows = Frames >= SessionFrameRules.TailMinFrames ? 1000.0 / MeanOfSlowest(0.01) : (double?)null;
+        var pointOne = Frames >= SessionFrameRules.PointOneLowMinFrames ? 1000.0 / MeanOfSlowest(0.001) : (double?)null;
 
         double? stutter = null;
         int hitches = 0, read = 0, partly = 0, unreadable = 0;
         var evidence = new List<HitchEvidenceCount>();
-        if (Frames >= 100)
+        if (Frames >= SessionFrameRules.TailMinFrames)
         {
             // A bin counts as hitches when its mean frame is strictly above 2.5 x the average.
             var cut = 2.5 * avg;
