@@ -239,7 +239,7 @@ public sealed partial class GuardianService
         bool first = _closerLine == null;
         // Per-app notes once per game, not every cycle.
         var tally = ProcessWatchdog.Run(BloatProcesses, ProcessWatchdog.FindRunning, NeverCloseList.Load(),
-            MediaInUse.For, first ? (Action<string>)Log : null);
+            MediaInUse.For, first ? Log : null);
         string line = ProcessWatchdog.Describe(tally);
         if (tally.Closed > 0 || line != _closerLine) Log(line);
         _closerLine = line;

@@ -316,7 +316,7 @@ internal sealed class LeverTestSession
         await CollectAsync(pid, _request.WashoutSeconds + 1.5, null, ct).ConfigureAwait(false);
         // The capacity is only a size hint of 160 intervals per second, for example 3,200 for a 20
         // s block.
-        var intervals = new List<double>((int)(_request.BlockSeconds * 160));
+        var intervals = new List<double>(_request.BlockSeconds * 160);
         var (measuredReadings, presenterChanged, clockReset) =
             await CollectAsync(pid, _request.BlockSeconds, intervals, ct).ConfigureAwait(false);
         if (clockReset) return (null, "the sensor restarted");

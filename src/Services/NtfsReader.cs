@@ -69,7 +69,7 @@ internal sealed class NtfsReader
             long total = 0;
             // For example, runs totalling 25,600 clusters of 4096 bytes with 1024-byte records
             // give 102,400 records.
-            foreach (var (_, clusters) in _mftRuns) total += clusters * (long)_bytesPerCluster / _bytesPerRecord;
+            foreach (var (_, clusters) in _mftRuns) total += clusters * _bytesPerCluster / _bytesPerRecord;
             return Math.Min(total, MaxRecordsScanned);
         }
     }
@@ -84,7 +84,7 @@ internal sealed class NtfsReader
 
     /// <summary>A cluster number -> a byte offset on the drive. Clusters are what NTFS
     /// uses to say where a file's data lives.</summary>
-    public long ClusterToOffset(uint cluster) => (long)cluster * _bytesPerCluster;
+    public long ClusterToOffset(uint cluster) => cluster * _bytesPerCluster;
 
     /// <summary>
     /// Tries to read the volume's NTFS layout. Returns false - and says why - if the
@@ -503,7 +503,7 @@ internal sealed class NtfsReader
 
                     long runLowVcn = BinaryPrimitives.ReadInt64LittleEndian(dataAttr.AsSpan(16));
                     long runHighVcn = BinaryPrimitives.ReadInt64LittleEndian(dataAttr.AsSpan(24));
-                    long bytesPerCluster = (long)_bytesPerCluster;
+                    long bytesPerCluster = _bytesPerCluster;
                     long listAllocated = lengths * bytesPerCluster;
                     long allocatedSize = BinaryPrimitives.ReadInt64LittleEndian(dataAttr.AsSpan(40));
                     long initializedSize = BinaryPrimitives.ReadInt64LittleEndian(dataAttr.AsSpan(56));

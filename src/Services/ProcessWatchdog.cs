@@ -372,7 +372,7 @@ internal static class ProcessWatchdog
         internal KillHandle(nint h) => _h = h;
 
         public bool? StillRunning =>
-            GetExitCodeProcess(_h, out uint code) ? code == STILL_ACTIVE : (bool?)null;
+            GetExitCodeProcess(_h, out uint code) ? code == STILL_ACTIVE : null;
         public long Created =>
             GetProcessTimes(_h, out long c, out _, out _, out _) ? c : 0L;
         public bool Terminate() => TerminateProcess(_h, 1);

@@ -353,7 +353,7 @@ lock (_gate)
                 // Bytes divided by 2^30 give GiB. Example: 17,179,869,184 bytes gives 16.0.
                 double total = ms.ullTotalPhys / 1073741824.0, free = ms.ullAvailPhys / 1073741824.0;
                 double used = total - free;
-                return (used, total, (double)ms.dwMemoryLoad);
+                return (used, total, ms.dwMemoryLoad);
             }
         }
         catch { }

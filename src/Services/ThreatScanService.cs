@@ -149,7 +149,7 @@ namespace TelneVia.Services
                                 var kind = ParseKind(action.RegistryValueKind);
                                 // A DWord restore value that does not parse as int is written as 0. A
                                 // null restore value for string kinds is written as an empty string.
-                                object val = kind == Microsoft.Win32.RegistryValueKind.DWord ? (object)(int.TryParse(action.RestoreValue, out int n) ? n : 0) : (action.RestoreValue ?? "");
+                                object val = kind == Microsoft.Win32.RegistryValueKind.DWord ? (int.TryParse(action.RestoreValue, out int n) ? n : 0) : (action.RestoreValue ?? "");
                                 reg.RemediationSetValue(action.TargetPath, action.TargetName, val, kind);
                                 break;
                             case RemediationKind.FileRewrite:

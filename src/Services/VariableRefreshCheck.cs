@@ -216,7 +216,7 @@ internal static class VariableRefreshCheck
         if (minMicroHz <= 0 || maxMicroHz <= 0) return null;
         int minHz = (int)Math.Round(minMicroHz / 1000000.0);
         int maxHz = (int)Math.Round(maxMicroHz / 1000000.0);
-        return minHz >= 1 && minHz < maxHz && maxHz <= 1000 ? new HzRange(minHz, maxHz) : (HzRange?)null;
+        return minHz >= 1 && minHz < maxHz && maxHz <= 1000 ? new HzRange(minHz, maxHz) : null;
     }
 
     internal static Verdict FromAdl(int capRc, AdlCaps cap, int stateRc, int current, int stateMinMicroHz, int stateMaxMicroHz)
