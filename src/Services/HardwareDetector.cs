@@ -65,7 +65,7 @@ public static class HardwareDetector
         }
         catch { info.CpuName = "Detection Failed"; }
 
-        // GPU — TRAP P14: AdapterRAM int32 overflows above 4 GB (e.g. 13.6 GB reports as 4224 MB).
+        // GPU: AdapterRAM int32 overflows above 4 GB (e.g. 13.6 GB reports as 4224 MB).
         // Enumerate ALL adapters and pick a reliable VRAM source.
         try
         {

@@ -39,7 +39,7 @@ namespace TelneVia.Services
         private static readonly string[] TrustedDomains = SecurityHelper.TrustedDomains;
 
         /// <summary>
-        /// v8.6: tells the caller WHY a check returned null. CheckForUpdateAsync always
+        /// Tells the caller WHY a check returned null. CheckForUpdateAsync always
         /// returns null on failure; the outcome lets the caller tell "you are up to date" apart
         /// from "we could not check". LastCheckOutcome is only meaningful right after a
         /// CheckForUpdateAsync call.
