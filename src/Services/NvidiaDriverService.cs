@@ -21,13 +21,13 @@ namespace TelneVia.Services
         private const int NVML_SYSTEM_DRIVER_VERSION_BUFFER_SIZE = 80;
         private const int NVML_SUCCESS = 0;
 
-        [System.Runtime.InteropServices.DllImport("BRUTAL_NVML", EntryPoint = "nvmlInit_v2")]
+        [System.Runtime.InteropServices.DllImport("nvml.dll", EntryPoint = "nvmlInit_v2")]
         private static extern int NvmlInit();
 
-        [System.Runtime.InteropServices.DllImport("BRUTAL_NVML", EntryPoint = "nvmlShutdown")]
+        [System.Runtime.InteropServices.DllImport("nvml.dll", EntryPoint = "nvmlShutdown")]
         private static extern int NvmlShutdown();
 
-        [System.Runtime.InteropServices.DllImport("BRUTAL_NVML", EntryPoint = "nvmlSystemGetDriverVersion",
+        [System.Runtime.InteropServices.DllImport("nvml.dll", EntryPoint = "nvmlSystemGetDriverVersion",
             CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern int NvmlSystemGetDriverVersion(byte[] version, uint length);
 
@@ -181,7 +181,7 @@ namespace TelneVia.Services
         }
 
         // ========== INSTALLED DRIVER VERSION ==========
-        // Primary: NVML via BRUTAL_NVML.dll (direct C API, no PowerShell needed).
+        // Primary: NVML via nvml.dll (direct C API, no PowerShell needed).
         // Fallback: WMI VideoController.
         public static string? GetDriverVersionViaNvml()
         {

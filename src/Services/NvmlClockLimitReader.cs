@@ -30,42 +30,42 @@ internal sealed class NvmlClockLimitReader : IGpuLimitReader, IDisposable
     private bool _disposed;
 
     // ===== the library's own ABI, reached by name =====
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlInit_v2")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlInit_v2")]
     private static extern int NvmlInit();
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlShutdown")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlShutdown")]
     private static extern int NvmlShutdown();
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetHandleByIndex_v2")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetHandleByIndex_v2")]
     private static extern int NvmlGetHandle(uint index, out IntPtr device);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetName")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetName")]
     private static extern int NvmlGetName(IntPtr device, byte[] name, uint length);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetCurrentClocksEventReasons")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetCurrentClocksEventReasons")]
     private static extern int NvmlGetEventReasons(IntPtr device, out ulong reasons);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetCurrentClocksThrottleReasons")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetCurrentClocksThrottleReasons")]
     private static extern int NvmlGetThrottleReasons(IntPtr device, out ulong reasons);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetSupportedClocksEventReasons")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetSupportedClocksEventReasons")]
     private static extern int NvmlGetSupportedEventReasons(IntPtr device, out ulong reasons);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetSupportedClocksThrottleReasons")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetSupportedClocksThrottleReasons")]
     private static extern int NvmlGetSupportedThrottleReasons(IntPtr device, out ulong reasons);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetFieldValues")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetFieldValues")]
     private static extern int NvmlGetFieldValues(IntPtr device, int count,
         [In, Out] NvmlFieldValue[] values);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetTemperatureThreshold")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetTemperatureThreshold")]
     private static extern int NvmlGetTempThreshold(IntPtr device, int thresholdType,
         out uint tempC);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetEnforcedPowerLimit")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetEnforcedPowerLimit")]
     private static extern int NvmlGetEnforcedPowerLimit(IntPtr device, out uint milliwatts);
 
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetMaxClockInfo")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetMaxClockInfo")]
     private static extern int NvmlGetMaxClock(IntPtr device, int clockType, out uint mhz);
 
     /// <summary>

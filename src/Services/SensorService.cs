@@ -37,26 +37,26 @@ public class SensorService : IDisposable
     [DllImport("kernel32.dll", EntryPoint = "GlobalMemoryStatusEx")]
     private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX b);
 
-    // NVML (nvml.dll via the BRUTAL_NVML shim)
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlInit_v2")]
+    // NVML (nvml.dll, called directly)
+    [DllImport("nvml.dll", EntryPoint = "nvmlInit_v2")]
     private static extern int NvmlInit();
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlShutdown")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlShutdown")]
     private static extern int NvmlShutdown();
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetHandleByIndex_v2")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetHandleByIndex_v2")]
     private static extern int NvmlGetHandle(uint index, out nint device);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetName")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetName")]
     private static extern int NvmlGetName(nint device, byte[] name, uint length);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetTemperature")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetTemperature")]
     private static extern int NvmlGetTemp(nint device, int sensorType, out uint temp);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetUtilizationRates")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetUtilizationRates")]
     private static extern int NvmlGetUtil(nint device, out NvmlUtilization util);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetClockInfo")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetClockInfo")]
     private static extern int NvmlGetClock(nint device, int clockType, out uint clock);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetMemoryInfo")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetMemoryInfo")]
     private static extern int NvmlGetMem(nint device, out NvmlMemory mem);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetPowerUsage")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetPowerUsage")]
     private static extern int NvmlGetPower(nint device, out uint milliwatts);
-    [DllImport("BRUTAL_NVML", EntryPoint = "nvmlDeviceGetFanSpeed")]
+    [DllImport("nvml.dll", EntryPoint = "nvmlDeviceGetFanSpeed")]
     private static extern int NvmlGetFan(nint device, out uint speed);
 
     [StructLayout(LayoutKind.Sequential)]

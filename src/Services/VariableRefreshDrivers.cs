@@ -261,7 +261,7 @@ internal static class VariableRefreshDrivers
 
     internal sealed class NvapiDisplays : INvapiDisplays
     {
-        [DllImport("BRUTAL_NVAPI", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("nvapi64.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr nvapi_QueryInterface(uint id);
 
         internal const uint IdInitialize = 0x0150E828;
@@ -329,15 +329,15 @@ internal static class VariableRefreshDrivers
     {
         nint _ctx;
 
-        [DllImport("BRUTAL_ADL")]
+        [DllImport("atiadlxx.dll")]
         private static extern int ADL2_Adapter_NumberOfAdapters_Get(nint context, out int num);
-        [DllImport("BRUTAL_ADL")]
+        [DllImport("atiadlxx.dll")]
         private static extern int ADL2_Adapter_AdapterInfo_Get(nint context, nint info, int inputSize);
-        [DllImport("BRUTAL_ADL")]
+        [DllImport("atiadlxx.dll")]
         private static extern int ADL2_Display_DisplayInfo_Get(nint context, int adapterIndex, out int numDisplays, out nint info, int forceDetect);
-        [DllImport("BRUTAL_ADL")]
+        [DllImport("atiadlxx.dll")]
         private static extern int ADL2_Display_FreeSync_Cap(nint context, int adapterIndex, int displayIndex, ref AdlFreeSyncCap caps);
-        [DllImport("BRUTAL_ADL")]
+        [DllImport("atiadlxx.dll")]
         private static extern int ADL2_Display_FreeSyncState_Get(nint context, int adapterIndex, int displayIndex, out int current, out int deflt, out int minRefreshMicroHz, out int maxRefreshMicroHz);
 
         public int Open() => VendorGpuSensors.OpenAdlContext(out _ctx);

@@ -6,7 +6,7 @@ namespace TelneVia.Services;
 /// Vendor GPU sensor readout via native driver libraries.
 /// <para>
 /// <list type="bullet">
-///   <item><b>AMD</b>: ADL2 through the BRUTAL_ADL shim. Temp + fan% + core
+///   <item><b>AMD</b>: ADL2 through atiadlxx.dll, called directly. Temp + fan% + core
 ///         clock straight from the driver.</item>
 ///   <item><b>Intel</b>: no reader; the Intel query always reports nothing.</item>
 /// </list>
@@ -18,17 +18,17 @@ public static class VendorGpuSensors
     private const int ADL_OK = 0;
     private const int ADL_OD6_FANSPEED_TYPE_PERCENT = 1;
 
-    [DllImport("BRUTAL_ADL")]
+    [DllImport("atiadlxx.dll")]
     private static extern int ADL2_Main_Control_Create(ADL_Main_Memory_Alloc cb, int enumConnected, out nint context);
-    [DllImport("BRUTAL_ADL")]
+    [DllImport("atiadlxx.dll")]
     private static extern int ADL2_Main_Control_Destroy(nint context);
-    [DllImport("BRUTAL_ADL")]
+    [DllImport("atiadlxx.dll")]
     private static extern int ADL2_Adapter_NumberOfAdapters_Get(nint context, out int num);
-    [DllImport("BRUTAL_ADL")]
+    [DllImport("atiadlxx.dll")]
     private static extern int ADL2_Overdrive6_Temperature_Get(nint context, int adapter, out int tempMilliC);
-    [DllImport("BRUTAL_ADL")]
+    [DllImport("atiadlxx.dll")]
     private static extern int ADL2_Overdrive6_FanSpeed_Get(nint context, int adapter, ref ADLOD6FanSpeedInfo info);
-    [DllImport("BRUTAL_ADL")]
+    [DllImport("atiadlxx.dll")]
     private static extern int ADL2_Overdrive6_CurrentStatus_Get(nint context, int adapter, ref ADLOD6CurrentStatus status);
 
     // Matches ADL_OD6_CURRENTSTATUS exactly (9 ints).
