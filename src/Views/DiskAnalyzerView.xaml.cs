@@ -904,10 +904,10 @@ namespace TelneVia.Views
             Grid.SetColumn(text, 1);
             grid.Children.Add(text);
 
-            var size1 = Text(DiskAnalyzerService.FormatSize(size), 13, "TextBrush");
-            size1.SetResourceReference(TextBlock.FontFamilyProperty, "MonoFont");
-            Grid.SetColumn(size1, 2);
-            grid.Children.Add(size1);
+            var sizeText = Text(DiskAnalyzerService.FormatSize(size), 13, "TextBrush");
+            sizeText.SetResourceReference(TextBlock.FontFamilyProperty, "MonoFont");
+            Grid.SetColumn(sizeText, 2);
+            grid.Children.Add(sizeText);
 
             var action = RemoveAction(path, Path.GetFileName(path), removed);
             action.Margin = new Thickness(12, 0, 0, 0);
@@ -918,7 +918,7 @@ namespace TelneVia.Views
             {
                 icon.Opacity = 0.45;
                 name.Opacity = 0.45;
-                size1.Opacity = 0.45;
+                sizeText.Opacity = 0.45;
             }
             row.Child = grid;
             return row;

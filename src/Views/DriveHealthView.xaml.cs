@@ -903,7 +903,7 @@ namespace TelneVia.Views
             string base_ = scope + (r.Capped ? $"{totalStr} in the first {r.FilesScanned:N0} files" : $"{totalStr} in {r.FilesScanned:N0} files");
             AnalyzerSummary.Text = _analyzerNote != null ? _analyzerNote + " · last: " + base_ : base_;
             if (_analyzerNote == null)
-                AnalyzerSummary.ToolTip = lastRoot + (svc.LastScanUtc is { } _su ? $" · scanned {_su.ToLocalTime():MMM d HH:mm}" : "");
+                AnalyzerSummary.ToolTip = lastRoot + (svc.LastScanUtc is { } scanned ? $" · scanned {scanned.ToLocalTime():MMM d HH:mm}" : "");
 
             // Scaled bars: biggest = 100.
             var folders = r.Folders.Take(3).ToList();

@@ -599,7 +599,7 @@ namespace TelneVia.Views
                 string.IsNullOrWhiteSpace(NoteText) ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        private async void bju(object a, RoutedEventArgs b)
+        private async void ReloadReports_Click(object sender, RoutedEventArgs e)
         {
             await LoadReportsAsync(check: true);
         }

@@ -348,10 +348,10 @@ namespace TelneVia.Views
             // live session and not from this snapshot.
             if (r.QueuedForBoundary)
             {
-                var gpn70 = MainWindow.Gpn;
-                var heldNow = gpn70?.EngagedNow ?? false;
+                var gpn = MainWindow.Gpn;
+                var heldNow = gpn?.EngagedNow ?? false;
                 // A held route counts as earned only when its engaged reason is a proven win.
-                var heldEarned = heldNow && GpnReceipt.IsProvenWinReason(gpn70?.EngagedWinReason ?? "");
+                var heldEarned = heldNow && GpnReceipt.IsProvenWinReason(gpn?.EngagedWinReason ?? "");
                 SetStateWord(
                     heldNow ? "Routed · holding" : "Queued · match in progress",
                     heldNow ? (heldEarned ? "SuccessBrush" : "WarnBrush") : "CyanBrush");
@@ -367,7 +367,7 @@ namespace TelneVia.Views
                     heldNow ? RouteState.Engaged : RouteState.Ready,
                     "",
                     "", heldNow
-                        ? (gpn70?.EngagedRelay?.City ?? "relay")
+                        ? (gpn?.EngagedRelay?.City ?? "relay")
                         : "no switch mid-match");
                 SetVerdict(r.Verdict);
                 SetHeroHint("Smart Route never switches your traffic mid-match — that would disconnect the game.");
@@ -375,7 +375,7 @@ namespace TelneVia.Views
                 _showingResult = false;
                 _showingRevert = false;
                 _showingQueued = true;
-                _queuedSessionRef = gpn70?.LastSession;
+                _queuedSessionRef = gpn?.LastSession;
                 _queuedWasEngaged = heldNow;
                 return;
             }

@@ -773,9 +773,9 @@ namespace TelneVia.Views
                         // Free share as a whole percent, e.g. 50 GB free of 500 GB gives 10. A
                         // zero-size drive gets null, so it is never flagged as low and the
                         // division by zero never runs.
-                        var free2 = total > 0 ? (int?)Math.Round(free * 100.0 / total) : null;
+                        var freePercent = total > 0 ? (int?)Math.Round(free * 100.0 / total) : null;
                         string name = d.Name.TrimEnd('\\');
-                        list.Add(new DriveChip(name, $"{name} · {FormatSize(free)} free of {FormatSize(total)}", free2));
+                        list.Add(new DriveChip(name, $"{name} · {FormatSize(free)} free of {FormatSize(total)}", freePercent));
                     }
                     catch { }
                 }

@@ -582,7 +582,7 @@ public partial class ProcessRulesView : UserControl, IFixedCanvasPage
 
     // One chip per thread across a fixed-width bar. Null when the chips would be
     // too thin to tell apart; the range label then does the job alone.
-    private static FrameworkElement? ThreadBar(int count, HashSet<int> picked, string offKey)
+    private static FrameworkElement? ThreadBar(int count, HashSet<int> picked, string valueKey)
     {
         const int barWidth = 124;
         // Thinner gaps past 16 threads leave more of the fixed width for the chips themselves.

@@ -805,9 +805,9 @@ namespace TelneVia.Views
                 var trace = _lastTrace;
                 // The chip uses the same 25 ms cut-off as the headline, so the chart, chip and
                 // headline agree on which hop is the bottleneck.
-                if (trace?.Bottleneck is { } jh && trace.BottleneckAddedMs >= StrongJumpMs)
+                if (trace?.Bottleneck is { } hop && trace.BottleneckAddedMs >= StrongJumpMs)
                 {
-                    var chip = AddChip($"Hop {jh.Hop} · {SegmentLabel(trace.BottleneckSegment)}");
+                    var chip = AddChip($"Hop {hop.Hop} · {SegmentLabel(trace.BottleneckSegment)}");
                     _hopChipMsText = $" · +{trace.BottleneckAddedMs:F0} ms";
                     _hopChipMs = new Run(_hopChipMsText);
                     chip.Inlines.Add(_hopChipMs);
