@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TelneVia.Models;
 using TelneVia.Services;
-using NetWin = System.Windows.Controls.ProgressBar;
 
 namespace TelneVia.Views;
 
@@ -57,7 +56,7 @@ public partial class PingTestView : UserControl
             var nameText = new TextBlock { Text = server.Region, FontSize = 12, Foreground = (Brush)FindResource("TextBrush"), VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(nameText, 0);
 
-            var bar = new NetWin
+            var bar = new ProgressBar
             {
                 Minimum = 0, Maximum = 300, Value = 0, Height = 6,
                 Background = (Brush)FindResource("NetSoftBrush"),
