@@ -246,7 +246,7 @@ public partial class GpnView
         if (cold)
         {
             // Nothing measured yet: a labeled specimen row shows the shape of what will land here.
-            if (((FrameworkElement)PendingRow).Visibility != Visibility.Visible)
+            if (PendingRow.Visibility != Visibility.Visible)
             {
                 ReceiptList.Children.Add(SpecimenRow());
             }

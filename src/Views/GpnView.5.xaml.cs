@@ -191,15 +191,12 @@ namespace TelneVia.Views
                 try
                 {
                     r = await gpn.RunRouteAsync(server, opts);
-                    // The user may have navigated away during the test; then the
-                    // result is not painted into the detached page.
-                    var done = r;
                     // A detached page gets no result painted. The finally block below still runs
                     // and resets the engage state.
                     if (!IsLoaded) return;
                     // The result is painted later through the dispatcher, after finally has
                     // restored the button and receipts.
-                    Dispatcher.BeginInvoke(new Action(() => ShowResult(done)));
+                    Dispatcher.BeginInvoke(new Action(() => ShowResult(r)));
                     return;
                 }
                 catch

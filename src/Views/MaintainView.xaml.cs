@@ -1488,7 +1488,7 @@ namespace TelneVia.Views
         {
             // The floor is 2^30, so this prints "1 GB" rather than FormatSize's "1.0 GB".
             if (b % JunkNudgeFloorBytes != 0) return FormatSize(b);   // not a whole number of GB
-            return $"{b / (long)JunkNudgeFloorBytes} GB";
+            return $"{b / JunkNudgeFloorBytes} GB";
         }
 
         private static readonly Regex PercentRx = new(@"(\d{1,3})(?:\.\d+)?\s*%", RegexOptions.Compiled);

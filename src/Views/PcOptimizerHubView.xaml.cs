@@ -50,8 +50,8 @@ namespace TelneVia.Views
             PaintSignals(applied, lastTune, junk, drivers);
 
             var tools = BuildTools(applied, junk, drivers, apps);
-            ((Panel)AttentionList).Children.Clear();
-            ((Panel)ReadyList).Children.Clear();
+            AttentionList.Children.Clear();
+            ReadyList.Children.Clear();
 
             int attCount = 0;
             // Two passes over the same list put every urgent tool above every non-urgent one while
@@ -61,7 +61,7 @@ namespace TelneVia.Views
             foreach (var t in tools)
                 if (t.Reason != null && t.Urgent == urgent)
                 {
-                    ((Panel)AttentionList).Children.Add(BuildAttentionRow(t));
+                    AttentionList.Children.Add(BuildAttentionRow(t));
                     attCount++;
                 }
 
@@ -73,7 +73,7 @@ namespace TelneVia.Views
             foreach (var t in tools)
                 if (t.Reason == null && t.Measured == measured)
                 {
-                    ((Panel)ReadyList).Children.Add(BuildReadyChip(t));
+                    ReadyList.Children.Add(BuildReadyChip(t));
                     readyCount++;
                     if (t.Measured) readyMeasured++;
                 }

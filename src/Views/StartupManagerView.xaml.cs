@@ -302,7 +302,7 @@ namespace TelneVia.Views
             if (level == _stripLevel) return;
             _stripLevel = level;
             var gap = new Thickness(0, 0, level >= 1 ? 3 : 6, 0);
-            foreach (var child in ((Panel)SourceChips).Children)
+            foreach (var child in SourceChips.Children)
             {
                 if (child is not RadioButton chip) continue;
                 chip.Margin = gap;
