@@ -2107,8 +2107,8 @@ namespace TelneVia
                 double frameW = (window.Right - window.Left - (client.Right - client.Left)) / dpi.DpiScaleX;
                 double frameH = (window.Bottom - window.Top - (client.Bottom - client.Top)) / dpi.DpiScaleY;
                 if (frameW < 0 || frameH < 0 || frameW > 200 || frameH > 200) return;
-                Width = 1280 + frameW;
-                Height = 820 + frameH;
+                Width = ShellMetrics.DesignWidth + frameW;
+                Height = ShellMetrics.DesignHeight + frameH;
                 FitToWorkArea();
                 Rect work = SystemParameters.WorkArea;
                 Left = work.Left + Math.Max(0, (work.Width - Width) / 2);

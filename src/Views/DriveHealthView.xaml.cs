@@ -919,7 +919,7 @@ namespace TelneVia.Views
             int dupSets = r.Duplicates.Count;
             DupHeadline.Visibility = Visibility.Visible;
             // Counts of 200 or more show as "200+".
-            DupNumber.Text = dupSets >= 200 ? "200+" : dupSets.ToString("N0");
+            DupNumber.Text = dupSets >= DiskAnalyzerService.MaxDuplicateSets ? "200+" : dupSets.ToString("N0");
             DupNumber.SetResourceReference(TextElement.ForegroundProperty, "TextBrightBrush");
             DupUnit.Text = dupSets == 1 ? " set found" : " sets found";
             var dups = r.Duplicates.Take(3).ToList();

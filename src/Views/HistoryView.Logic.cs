@@ -692,7 +692,7 @@ public partial class HistoryView : UserControl, IFixedCanvasPage, IPageCleanup
             var entries = JsonSerializer.Deserialize<List<Dictionary<string, JsonElement>>>(json)
                 ?? new List<Dictionary<string, JsonElement>>();
             // The newest 12 entries, assuming entries are appended at the end.
-            foreach (var entry in entries.AsEnumerable().Reverse().Take(12))
+            foreach (var entry in entries.AsEnumerable().Reverse().Take(MaxUpdateRows))
             {
                 // A missing or non-string field reads as "". An unparseable "utc" skips the entry,
                 // and an unknown "outcome" gives no row.

@@ -532,7 +532,7 @@ namespace TelneVia.Views
             JunkNote.Text = " · safe items only";
 
             // The bar is full at 1.5 GB, so the 1 GB floor tick sits two-thirds along.
-            double frac = Math.Clamp(junk.Bytes / (1610612736d), 0, 1);
+            double frac = Math.Clamp(junk.Bytes / (JunkNudgeFloorBytes * JunkBarScale), 0, 1);
             SetBar(JunkFillCol, JunkRestCol, frac);
             // Accent only once the reminder is armed.
             JunkFill.SetResourceReference(Border.BackgroundProperty,

@@ -461,7 +461,7 @@ namespace TelneVia.Views
             double h = ItemList.ActualHeight;
             // 0.9 matches the first gradient stop of the fade mask. Example: h = 400 puts the fade
             // at 360, and a row ending at 380 scrolls 20 px.
-            double fadeStart = h * 0.9;
+            double fadeStart = h * (1 - FadeFraction);
             // Rows already clear of the fade, or entirely below the list, are left where they are.
             if (bounds.Bottom <= fadeStart + 0.5 || bounds.Top >= h) return;
             viewer.ScrollToVerticalOffset(viewer.VerticalOffset + (bounds.Bottom - fadeStart));
@@ -723,7 +723,7 @@ namespace TelneVia.Views
                 if (ItemList.OpacityMask == null)
                 {
                     var fade = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
-                    fade.GradientStops.Add(new GradientStop(Colors.Black, 0.9));
+                    fade.GradientStops.Add(new GradientStop(Colors.Black, 1 - FadeFraction));
                     fade.GradientStops.Add(new GradientStop(Colors.Transparent, 1.0));
                     fade.Freeze();
                     ItemList.OpacityMask = fade;
