@@ -65,7 +65,7 @@ namespace TelneVia.Views
             finally { _idleProbeBusy = false; }
         }
 
-        // Two honest tunnel arcs plus the direct line - one scenegraph (screen_02 T24/T25).
+        // Two honest tunnel arcs plus the direct line - one scenegraph.
         static readonly DoubleCollection LegDash = Frozen(new DoubleCollection { 1.33, 3.33 });
         static readonly DoubleCollection DirectDash = Frozen(new DoubleCollection { 1, 2.5 });
 

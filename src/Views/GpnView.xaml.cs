@@ -30,8 +30,8 @@ public partial class GpnView : UserControl, IFixedCanvasPage, IPageCleanup
     private string? _lastServerCtx;
     private bool _showingResult;
     // Bumped on every visit (every OnLoaded). Async continuations captured the
-    // gen at start and drop their write if it no longer matches — re-opening GPN
-    // mid-measurement no longer has the old run write a hero that's gone.
+    // gen at start and drop their write if it no longer matches, so an old run cannot
+    // write a hero that is no longer on screen when GPN is re-opened mid-measurement.
     private int _visitGen;
     private bool _showingRevert;
     private bool _showingQueued;
