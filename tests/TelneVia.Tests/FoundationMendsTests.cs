@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TelneVia.Tests;
 
-public class FoundationMendsTests
+public class RecoveryJudgeAndFrameGapTests
 {
     [Fact]
     public void RecoveryRefusesUnreadContentsAndAFileWithNoKnownPlace()
