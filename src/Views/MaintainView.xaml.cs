@@ -532,7 +532,7 @@ namespace TelneVia.Views
             JunkNote.Text = " · safe items only";
 
             // The bar is full at 1.5 GB, so the 1 GB floor tick sits two-thirds along.
-            double frac = Math.Clamp(junk.Bytes / (1610612736d), 0, 1);
+            double frac = Math.Clamp(junk.Bytes / (JunkNudgeFloorBytes * JunkBarScale), 0, 1);
             SetBar(JunkFillCol, JunkRestCol, frac);
             // Accent only once the reminder is armed.
             JunkFill.SetResourceReference(Border.BackgroundProperty,
@@ -773,9 +773,9 @@ namespace TelneVia.Views
                         // Free share as a whole percent, e.g. 50 GB free of 500 GB gives 10. A
                         // zero-size drive gets null, so it is never flagged as low and the
                         // division by zero never runs.
-                        var free2 = total > 0 ? (int?)Math.Round(free * 100.0 / total) : null;
+                        var freePercent = total > 0 ? (int?)Math.Round(free * 100.0 / total) : null;
                         string name = d.Name.TrimEnd('\\');
-                        list.Add(new DriveChip(name, $"{name} · {FormatSize(free)} free of {FormatSize(total)}", free2));
+                        list.Add(new DriveChip(name, $"{name} · {FormatSize(free)} free of {FormatSize(total)}", freePercent));
                     }
                     catch { }
                 }
@@ -1488,7 +1488,7 @@ namespace TelneVia.Views
         {
             // The floor is 2^30, so this prints "1 GB" rather than FormatSize's "1.0 GB".
             if (b % JunkNudgeFloorBytes != 0) return FormatSize(b);   // not a whole number of GB
-            return $"{b / (long)JunkNudgeFloorBytes} GB";
+            return $"{b / JunkNudgeFloorBytes} GB";
         }
 
         private static readonly Regex PercentRx = new(@"(\d{1,3})(?:\.\d+)?\s*%", RegexOptions.Compiled);

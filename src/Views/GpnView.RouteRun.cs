@@ -191,15 +191,12 @@ namespace TelneVia.Views
                 try
                 {
                     r = await gpn.RunRouteAsync(server, opts);
-                    // The user may have navigated away during the test; then the
-                    // result is not painted into the detached page.
-                    var done = r;
                     // A detached page gets no result painted. The finally block below still runs
                     // and resets the engage state.
                     if (!IsLoaded) return;
                     // The result is painted later through the dispatcher, after finally has
                     // restored the button and receipts.
-                    Dispatcher.BeginInvoke(new Action(() => ShowResult(done)));
+                    Dispatcher.BeginInvoke(new Action(() => ShowResult(r)));
                     return;
                 }
                 catch
@@ -348,10 +345,10 @@ namespace TelneVia.Views
             // live session and not from this snapshot.
             if (r.QueuedForBoundary)
             {
-                var gpn70 = MainWindow.Gpn;
-                var heldNow = gpn70?.EngagedNow ?? false;
+                var gpn = MainWindow.Gpn;
+                var heldNow = gpn?.EngagedNow ?? false;
                 // A held route counts as earned only when its engaged reason is a proven win.
-                var heldEarned = heldNow && GpnReceipt.IsProvenWinReason(gpn70?.EngagedWinReason ?? "");
+                var heldEarned = heldNow && GpnReceipt.IsProvenWinReason(gpn?.EngagedWinReason ?? "");
                 SetStateWord(
                     heldNow ? "Routed · holding" : "Queued · match in progress",
                     heldNow ? (heldEarned ? "SuccessBrush" : "WarnBrush") : "CyanBrush");
@@ -367,7 +364,7 @@ namespace TelneVia.Views
                     heldNow ? RouteState.Engaged : RouteState.Ready,
                     "",
                     "", heldNow
-                        ? (gpn70?.EngagedRelay?.City ?? "relay")
+                        ? (gpn?.EngagedRelay?.City ?? "relay")
                         : "no switch mid-match");
                 SetVerdict(r.Verdict);
                 SetHeroHint("Smart Route never switches your traffic mid-match — that would disconnect the game.");
@@ -375,7 +372,7 @@ namespace TelneVia.Views
                 _showingResult = false;
                 _showingRevert = false;
                 _showingQueued = true;
-                _queuedSessionRef = gpn70?.LastSession;
+                _queuedSessionRef = gpn?.LastSession;
                 _queuedWasEngaged = heldNow;
                 return;
             }
