@@ -228,7 +228,7 @@ namespace TelneVia.Services
             var pids = new HashSet<int>();
             // A zero PID means nothing is tracked. The process with ID zero is skipped below, so
             // an untracked slot never matches.
-            var riftPid = MainWindow.Guardian?.LastEmulatorPid ?? 0;
+            var emulatorPid = MainWindow.Guardian?.LastEmulatorPid ?? 0;
             var gamePid = MainWindow.Guardian?.LastGamePid ?? 0;
             var seeds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -246,7 +246,7 @@ namespace TelneVia.Services
                     {
                         // The first pass collects only the tracked processes, whose names become
                         // the seeds for the sibling search.
-                        if (p.Id == 0 || (p.Id != riftPid && p.Id != gamePid)) continue;
+                        if (p.Id == 0 || (p.Id != emulatorPid && p.Id != gamePid)) continue;
                         pids.Add(p.Id);
                         seeds.Add(p.ProcessName);
                         // The sibling owner is looked up once per shared seed name, so it isn't
@@ -318,22 +318,22 @@ namespace TelneVia.Services
         /// </summary>
         public DetectedServer DetectServer()
         {
-            var loc = BuildTargetPids();
+            var targetPids = BuildTargetPids();
             // With no target PIDs there is nothing to watch, so no guess is made.
-            if (loc.Count == 0)
+            if (targetPids.Count == 0)
                 return null;
-            _udp.SetTargetPids(loc);
+            _udp.SetTargetPids(targetPids);
 
-            var steamGame = MainWindow.Guardian?.LastDetectedGame ?? MainWindow.Guardian?.LastActiveEmulator;
-            var catalogCids = Games.ConnectFirstCidrs(steamGame);
+            var game = MainWindow.Guardian?.LastDetectedGame ?? MainWindow.Guardian?.LastActiveEmulator;
+            var catalogCidrs = Games.ConnectFirstCidrs(game);
             // The match server is recorded before the detection choice below, so a new server gets
             // reported, surveyed and learned even when an earlier tier returns first.
-            NoteMatchServer(steamGame, catalogCids);
+            NoteMatchServer(game, catalogCidrs);
             // Known ranges: a match-grade flow inside them is the identified match.
-            if (catalogCids.Count > 0)
+            if (catalogCidrs.Count > 0)
             {
                 var top = _udp.GetActiveServers(MatchGradeWindowBytes, 20)
-                    .Where(f => IsServerInCidrs(f.Ip, catalogCids)).ToList();
+                    .Where(f => IsServerInCidrs(f.Ip, catalogCidrs)).ToList();
                 // Only the first in-range flow among the top 20 is used, and it is marked both
                 // catalog-confirmed and match-grade.
                 if (top.Count > 0) return new DetectedServer(top[0].Ip, top[0].Port, ServerDetectSource.UdpFlow) { CatalogConfirmed = true, MatchGrade = true };
@@ -348,7 +348,7 @@ namespace TelneVia.Services
                 return new DetectedServer(raw.Value.Ip, raw.Value.Port, ServerDetectSource.UdpFlow);
 
             // The TCP guess is the last resort, for when the UDP monitor found no flows at all.
-            var tcp = ConnectionInspector.GuessGameServer(loc);
+            var tcp = ConnectionInspector.GuessGameServer(targetPids);
             if (tcp != null) return new DetectedServer(tcp.Ip, tcp.Port, ServerDetectSource.TcpControl);
             return null;
         }
@@ -385,10 +385,10 @@ namespace TelneVia.Services
         private void NoteMatchServer(string game, IReadOnlyList<string> knownCidrs = null)
         {
             if (string.IsNullOrWhiteSpace(game)) return;
-            var cids = knownCidrs ?? Games.ConnectFirstCidrs(game);
+            var cidrs = knownCidrs ?? Games.ConnectFirstCidrs(game);
             // A null scope means the game has no catalog ranges, so any match-grade flow can
             // qualify.
-            Func<string, bool> scoped = cids.Count > 0 ? ip => IsServerInCidrs(ip, cids) : null;
+            Func<string, bool> scoped = cidrs.Count > 0 ? ip => IsServerInCidrs(ip, cidrs) : null;
             var flows = _udp.GetMatchFlows(MatchGradeWindowBytes, 20);
             var key = GameKey(game);
             ServerEvidence.MatchRecord? seenRec = default;
@@ -410,7 +410,7 @@ namespace TelneVia.Services
             // them may do I/O or take other locks.
             if (seenRec is { } sr) MaybeReportRouteTarget(sr.Ip, sr.Port);
             if (seenRec is { } asked) MaybeSurveyMatchServer(asked.Ip, asked.Port);
-            if (seenRec is { } learned) LearnMatchScope(key, learned, cids);
+            if (seenRec is { } learned) LearnMatchScope(key, learned, cidrs);
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace TelneVia.Services
         {
             try {
                 // When no license is loaded, machine_id is sent as an empty string.
-                var bode = JsonSerializer.Serialize(new {
+                var body = JsonSerializer.Serialize(new {
                     auth_token = MainWindow.AUTH_TOKEN,
                     machine_id = MainWindow.LicMgr?.License?.MachineId ?? "",
                     client_pubkey = clientPubkey,
@@ -113,11 +113,11 @@ namespace TelneVia.Services
                     game });
                 using var resp = await _http.PostAsync(
                     "https://api.relay-service.example/gpn/flow-bind",
-                    new StringContent(bode, Encoding.UTF8, "application/json"));
-                int gprFi = (int)resp.StatusCode;
+                    new StringContent(body, Encoding.UTF8, "application/json"));
+                int status = (int)resp.StatusCode;
                 // A 503 or 429 response starts a five-minute cooldown. The call then still returns
                 // null, because neither code counts as success.
-                if (gprFi == 503 || gprFi == 429) _redBudgetCooldownUntil = DateTime.UtcNow.AddMinutes(5);
+                if (status == 503 || status == 429) _redBudgetCooldownUntil = DateTime.UtcNow.AddMinutes(5);
                 if (!resp.IsSuccessStatusCode) return null;
                 using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
                 var rt = doc.RootElement;
