@@ -44,7 +44,7 @@ public sealed partial class GpnService : IDisposable
         };
         fill(h);
         // Engaged went false in this same write (the status loop's self-heal):
-        // the Cloudflare reading described a relayed path that no longer
+        // the connect-first gain reading described a relayed path that no longer
         // exists, so it must not survive into the published snapshot.
         if (!h.Engaged) { h.CfGainMs = double.NaN; h.CfLive = false; }
         _health = h; // single reference swap — the snapshot is final here
