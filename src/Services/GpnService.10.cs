@@ -203,10 +203,10 @@ namespace TelneVia.Services
                         // with no stats after 150 s engaged; or three one-way stall ticks after 45
                         // s engaged. The engaged-time floors give a fresh tunnel time to settle
                         // before it is judged.
-                        bool relayDead = (haveStats && hsAge > 150d)
-                            || (haveStats && hsAge < 0d && engagedSecs > 150d)
+                        bool relayDead = (haveStats && hsAge > HandshakeDeadSeconds)
+                            || (haveStats && hsAge < 0d && engagedSecs > HandshakeDeadSeconds)
                             || (_statsNullTicks >= 3 && engagedSecs > 150d)
-                            || (_rxStallTicks >= 3 && engagedSecs > 45d);
+                            || (_rxStallTicks >= RxStallTicksToDeclareDead && engagedSecs > 45d);
                         // ForkDup2 is exempt because its liveness comes from _amr.IsEngaged above,
                         // not from tunnel counters.
                         if (relayDead && _dataPath != DataPath.ForkDup2)
@@ -409,7 +409,7 @@ namespace TelneVia.Services
                                 if (_cfShadowOk && qServer != null)
                                 {
                                     var shadow = await ShadowProbe.MeasureDirectAsync(qServer,
-                                        _baseDirect?.Method ?? ProbeMethod.Icmp, QualityProbeCount, 1500);
+                                        _baseDirect?.Method ?? ProbeMethod.Icmp, QualityProbeCount, QualityProbeTimeoutMs);
                                     if (shadow.Reachable)
                                     {
                                         baseline = shadow;
@@ -428,7 +428,7 @@ namespace TelneVia.Services
                             else if (_connectFirstCovered && _cfShadowOk)
                             {
                                 var shadow = await ShadowProbe.MeasureDirectAsync(qServer!,
-                                    _baseDirect?.Method ?? ProbeMethod.Icmp, QualityProbeCount, 1500);
+                                    _baseDirect?.Method ?? ProbeMethod.Icmp, QualityProbeCount, QualityProbeTimeoutMs);
                                 if (shadow.Reachable)
                                 {
                                     baseline = shadow;
@@ -459,8 +459,8 @@ namespace TelneVia.Services
                         {
                             // By default the next quality check comes six ticks later. The
                             // branches below shorten it to 2 or 1 for a faster re-check.
-                            _qualityCountdown = 6;
-                            var relayed = await NetMeasure.ProbeAsync(qServer!.Ip, QualityProbeCount, 1500, 25,
+                            _qualityCountdown = QualityEveryTicks;
+                            var relayed = await NetMeasure.ProbeAsync(qServer!.Ip, QualityProbeCount, QualityProbeTimeoutMs, 25,
                                 qServer.TcpFallbackPort, baseline.Method);
                             relayedNow = relayed.Reachable ? relayed.MedianMs : -1d;
                             if (!relayed.Reachable)
@@ -509,7 +509,7 @@ namespace TelneVia.Services
                                     }
                                     BumpReceiptRecheck();
                                 }
-                                else if (++_holdStrikes < 2)
+                                else if (++_holdStrikes < HoldStrikesToRevert)
                                 {
                                     _qualityCountdown = 1;
                                 }

@@ -76,7 +76,7 @@ namespace TelneVia.Services
                                     ? DateTimeOffset.FromUnixTimeSeconds(tProp.GetInt64()).UtcDateTime
                                     : DateTime.MinValue;
                                 // Entries older than 30 days are dropped.
-                                if (ip != "" && DateTime.UtcNow - seen < TimeSpan.FromDays(30))
+                                if (ip != "" && DateTime.UtcNow - seen < TimeSpan.FromDays(LastServerStaleDays))
                                     _lastServerByGame[p.Name] = (ip, port, seen);
                             }
                             catch { }
@@ -358,7 +358,7 @@ namespace TelneVia.Services
             EngagedNow
                 ? ShadowProbe.MeasureDirectAsync(server, _baseDirect?.Method ?? ProbeMethod.TcpConnect,
                                                  QualityProbeCount, timeoutMs: 1000)
-                : NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, timeoutMs: 1500,
+                : NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, timeoutMs: QualityProbeTimeoutMs,
                                         intervalMs: 25, tcpFallbackPort: server.TcpFallbackPort);
 
         /// <summary>Whether <see cref="MeasureDirectAsync"/> can measure right now.</summary>

@@ -43,7 +43,7 @@ public sealed partial class GpnService : IDisposable
         var key = GameKey(game);
         // The reprobe time is pushed back on every call, but the log line is written only once per
         // game key until the key changes.
-        _awaitingMatchReprobeUtc = DateTime.UtcNow.AddSeconds(60);
+        _awaitingMatchReprobeUtc = DateTime.UtcNow.AddSeconds(ServerEvidence.AwaitingMatchReprobeSeconds);
         if (_awaitingMatchNoted == key) return;
         _awaitingMatchNoted = key;
         Log("Auto Smart Route: " + ServerEvidence.AwaitingMatchVerdict(game, _udp.IsRunning, LastMatchAge(game)));
@@ -219,7 +219,7 @@ public sealed partial class GpnService : IDisposable
         var game = MainWindow.Guardian?.LastDetectedGame ?? MainWindow.Guardian?.LastActiveEmulator;
         if (game == null || _engagedGameKey.Length == 0 || GameKey(game) != _engagedGameKey) return;
         // Flows 90 seconds old or more are treated as stale and do not confirm coverage.
-        if (_udp.GetFlowAgeSeconds(MatchGradeWindowBytes) >= 90) return;
+        if (_udp.GetFlowAgeSeconds(MatchGradeWindowBytes) >= MatchLapseSeconds) return;
         if (!_udp.GetActiveServers(MatchGradeWindowBytes, 20).Any(f => f.Item1 == ip)) return;
         // Coverage needs the server to be among the current active flows and also inside the
         // engaged CIDR blocks.
@@ -241,7 +241,7 @@ public sealed partial class GpnService : IDisposable
         {
             // Remembered servers older than 30 days are ignored and do not act as anchors.
             if (_lastServerByGame.TryGetValue(GameKey(game), out var s) &&
-                DateTime.UtcNow - s.SeenUtc < TimeSpan.FromDays(30))
+                DateTime.UtcNow - s.SeenUtc < TimeSpan.FromDays(LastServerStaleDays))
             {
                 return new TelneVia.Models.DetectedServer(s.Ip, s.Port, TelneVia.Models.ServerDetectSource.UdpFlow)
                 { MatchGrade = true, SeenUtc = s.SeenUtc };

@@ -183,7 +183,7 @@ namespace TelneVia.Services
                 // Port 443 is the TCP fallback when the anchor gives none or no server is known.
                 int fbPort = anchor?.TcpFallbackPort ?? 443;
                 // Measure the direct path once, up front, when a server is known.
-                if (anchor != null) { Log($"Measuring your direct path to {anchor.Display}…"); s.Direct = await NetMeasure.ProbeAsync(anchor.Ip, QualityProbeCount, 1500, 25, fbPort, ProbeMethod.Auto); s.Measured = s.Direct.Reachable; var lostLine = TunnelTestGate.LostProbesLine("Your direct path", s.Direct); if (lostLine != null) LogToFileOnly(lostLine); }
+                if (anchor != null) { Log($"Measuring your direct path to {anchor.Display}…"); s.Direct = await NetMeasure.ProbeAsync(anchor.Ip, QualityProbeCount, QualityProbeTimeoutMs, 25, fbPort, ProbeMethod.Auto); s.Measured = s.Direct.Reachable; var lostLine = TunnelTestGate.LostProbesLine("Your direct path", s.Direct); if (lostLine != null) LogToFileOnly(lostLine); }
                 var baseline = s.Direct;
                 // This is false when no server is known. Then nothing is compared, and any tunnel
                 // that comes up is kept.
@@ -380,7 +380,7 @@ namespace TelneVia.Services
             if (anchorProbative)
             {
                 // measured through the tunnel for real, against the server we're here for
-                stats = await NetMeasure.ProbeAsync(anchor!.Ip, QualityProbeCount, 1500, 25, fbPort, method);
+                stats = await NetMeasure.ProbeAsync(anchor!.Ip, QualityProbeCount, QualityProbeTimeoutMs, 25, fbPort, method);
                 var lostLine = TunnelTestGate.LostProbesLine(relay.City, stats);
                 if (lostLine != null) LogToFileOnly(lostLine);
                 if (stats.Reachable)

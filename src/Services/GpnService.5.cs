@@ -93,7 +93,7 @@ namespace TelneVia.Services
                         }
 
                         var matchRelays = await FetchRelaysAsync(null);
-                        session.Direct = await NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, 1500, 25, server.TcpFallbackPort, ProbeMethod.Auto);
+                        session.Direct = await NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, QualityProbeTimeoutMs, 25, server.TcpFallbackPort, ProbeMethod.Auto);
                         // In this mid-match branch Measured follows reachability; the full run
                         // further down sets it true even when the probe fails.
                         session.Measured = session.Direct.Reachable;
@@ -213,7 +213,7 @@ namespace TelneVia.Services
 
                 Log("Measuring direct path to " + server.Display + "…");
                 int fbPort = server.TcpFallbackPort;
-                session.Direct = await NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, 1500, 25, fbPort, ProbeMethod.Auto);
+                session.Direct = await NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, QualityProbeTimeoutMs, 25, fbPort, ProbeMethod.Auto);
                 session.Measured = true;
 
                 var lostLine = TunnelTestGate.LostProbesLine("Your direct path", session.Direct);

@@ -64,7 +64,7 @@ namespace TelneVia.Services
 
             // The probe runs only after a fresh handshake, so the latency reflects traffic through
             // the relay.
-            LatencyStats v = await NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, 1500, 25, fbPort, method);
+            LatencyStats v = await NetMeasure.ProbeAsync(server.Ip, QualityProbeCount, QualityProbeTimeoutMs, 25, fbPort, method);
             string? lostLine = TunnelTestGate.LostProbesLine(relay.City, v);
             if (lostLine != null)
             {
@@ -87,7 +87,7 @@ namespace TelneVia.Services
                 async () => (await _wg.QueryStatsAsync())?.handshakeUnix,
                 abandon,
                 () => _disposed,
-                () => Task.Delay(1000),
+                () => Task.Delay(TunnelTestGate.AuthorizePollMs),
                 () => clock.ElapsedMilliseconds,
                 () => Log("Waiting for the relay to authorize this device…"));
         }
@@ -560,7 +560,7 @@ namespace TelneVia.Services
 
             // Until 5 s have been observed, a silent flow cannot yet prove the match ended, so the
             // match is treated as live.
-            return _udp.ObservedSeconds < 5;
+            return _udp.ObservedSeconds < MatchObserveMinSeconds;
         }
 
         private bool IsMatchLiveNoAnchor()
@@ -576,7 +576,7 @@ namespace TelneVia.Services
                 return true;
             }
 
-            return _udp.ObservedSeconds < 5;
+            return _udp.ObservedSeconds < MatchObserveMinSeconds;
         }
 
         private bool IsMatchLiveOrUnknown(DetectedServer? server)

@@ -167,7 +167,7 @@ namespace TelneVia.Services
             _rxStallTicks = 0;
             // The countdown starts at 6, the same value the quality checks reset to after a good
             // result.
-            _qualityCountdown = 6;
+            _qualityCountdown = QualityEveryTicks;
             PublishHealth(h =>
             {
                 h.Engaged = true;
@@ -221,7 +221,7 @@ namespace TelneVia.Services
             if (!haveGain)
             {
                 _holdStrikes = 0;
-                _qualityCountdown = 6;
+                _qualityCountdown = QualityEveryTicks;
                 return;
             }
 
@@ -231,7 +231,7 @@ namespace TelneVia.Services
             {
                 _holdStrikes = 0;
                 _cfDemoteStrikes = 0;
-                _qualityCountdown = 6;
+                _qualityCountdown = QualityEveryTicks;
                 if (!_cfProven && live && verdict.Wins)
                 {
                     _cfProven = true;
@@ -283,7 +283,7 @@ namespace TelneVia.Services
             if (gain > -10)
             {
                 _holdStrikes = 0;
-                _qualityCountdown = 6;
+                _qualityCountdown = QualityEveryTicks;
                 if (_revertQueuedKind == RevertKind.Quality)
                 {
                     _revertQueuedReason = "";
@@ -307,7 +307,7 @@ namespace TelneVia.Services
             _holdStrikes++;
             // The first losing check only shortens the countdown to 1 for a quick recheck. Acting
             // needs two losses in a row.
-            if (_holdStrikes < 2)
+            if (_holdStrikes < HoldStrikesToRevert)
             {
                 _qualityCountdown = 1;
                 return;
@@ -321,7 +321,7 @@ namespace TelneVia.Services
             if (await ConsiderReHomeAsync(relay))
             {
                 _holdStrikes = 0;
-                _qualityCountdown = 6;
+                _qualityCountdown = QualityEveryTicks;
                 return;
             }
 
@@ -361,8 +361,8 @@ namespace TelneVia.Services
             // at least 3 minutes apart. The cooldown is stamped before relay selection, so a
             // failed search also uses up the 3 minutes.
             if (_engagedCidrs == null || _disposed) return false;
-            if (_cfReHomes >= 2) return false;
-            if ((DateTime.UtcNow - _engagedAtUtc).TotalSeconds < 60) return false;
+            if (_cfReHomes >= MaxReHomesPerSession) return false;
+            if ((DateTime.UtcNow - _engagedAtUtc).TotalSeconds < ReHomeMinHoldSeconds) return false;
             if (DateTime.UtcNow < _cfReHomeNextUtc) return false;
 
             bool queued;
@@ -379,7 +379,7 @@ namespace TelneVia.Services
             if (!string.IsNullOrEmpty(GetPinnedRelayId(game)))
                 return false;
 
-            _cfReHomeNextUtc = DateTime.UtcNow.AddMinutes(3);
+            _cfReHomeNextUtc = DateTime.UtcNow.AddMinutes(ReHomeProbeCooldownMinutes);
 
             var pool = _knownRelays.Where(r => r != null && r.Enabled && r.Id != current.Id).ToList();
             if (pool.Count == 0) return false;
@@ -443,9 +443,9 @@ namespace TelneVia.Services
 
             // The counter is raised past 2 once, so the give-up message is logged a single time
             // per game.
-            if (_rotRetests >= 2)
+            if (_rotRetests >= MaxRotationRetestsPerSession)
             {
-                if (_rotRetests == 2)
+                if (_rotRetests == MaxRotationRetestsPerSession)
                 {
                     _rotRetests++;
                     Log("Smart Route: this game keeps moving between servers, so we're leaving your route alone for the rest of the session rather than reconnecting again.");
@@ -503,12 +503,12 @@ namespace TelneVia.Services
             var swapClock = Stopwatch.StartNew();
             foreach (var cand in candidates)
             {
-                if (_disposed || swapClock.ElapsedMilliseconds >= 10000) break;
+                if (_disposed || swapClock.ElapsedMilliseconds >= EntrySwapBudgetMs) break;
                 if (!await _wg.RepointEndpointAsync(relay.WgPublicKey, cand)) continue;
 
                 // Each candidate gets up to 4 one-second polls, and all candidates share the 10 s
                 // overall limit.
-                for (int i = 0; i < 4 && !_disposed && swapClock.ElapsedMilliseconds < 10000; i++)
+                for (int i = 0; i < 4 && !_disposed && swapClock.ElapsedMilliseconds < EntrySwapBudgetMs; i++)
                 {
                     await Task.Delay(1000);
                     try

@@ -794,8 +794,8 @@ public sealed partial class GpnService : IDisposable
                     // The check runs once every 100 writes, so the file can grow past 1500 lines
                     // between checks. Example: 1650 lines keeps the last 1500.
                     var all = File.ReadAllLines(_gpnLogPath);
-                    if (all.Length > 1500)
-                        File.WriteAllLines(_gpnLogPath, all.Skip(all.Length - 1500));
+                    if (all.Length > GpnLogMaxLines)
+                        File.WriteAllLines(_gpnLogPath, all.Skip(all.Length - GpnLogMaxLines));
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace TelneVia.Services
     {
         // ── house http client ─────────────────────────────────────────────
         private static readonly HttpClient _http =
-            SecurityHelper.CreateApiHttpClient(timeoutSeconds: 12);
+            SecurityHelper.CreateApiHttpClient(timeoutSeconds: ApiTimeoutSeconds);
         private static readonly string _cfgPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "BRUTAL", "gpn", "gpn-config.json");

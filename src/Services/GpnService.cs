@@ -532,7 +532,7 @@ namespace TelneVia.Services
                         if (!cf.Engaged && !cf.QueuedForBoundary && !cf.GuardBusy)
                         {
                             _autoNoGainGame = game;
-                            _autoRetryAfterUtc = DateTime.UtcNow.AddMinutes(5);
+                            _autoRetryAfterUtc = DateTime.UtcNow.AddMinutes(ConnectFirstRetryMinutes);
                         }
                         return;
                     }
