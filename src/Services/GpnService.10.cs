@@ -546,29 +546,20 @@ namespace TelneVia.Services
                         }
 
                         if (_disposed) return;
-                        // Copying into fresh locals fixes this tick's values for the callback.
-                        double fRelayedNow = relayedNow;
-                        double fHsAge = hsAge;
-                        long fRx = rx;
-                        long fTx = tx;
-                        double fRxK = rxKbps;
-                        double fTxK = txKbps;
-                        double fCfGain = cfGain;
-                        bool fCfLive = cfLive;
                         PublishHealth(h =>
                         {
                             h.RelayCity = relay.City;
                             // This is the server read at the start of the tick, not any anchor
                             // reassigned during it.
                             h.ServerIp = server?.Ip;
-                            h.RelayedNowMs = fRelayedNow;
-                            h.HandshakeAgeSec = fHsAge;
-                            h.RxBytes = fRx;
-                            h.TxBytes = fTx;
-                            h.RxKbps = fRxK;
-                            h.TxKbps = fTxK;
-                            h.CfGainMs = fCfGain;
-                            h.CfLive = fCfLive;
+                            h.RelayedNowMs = relayedNow;
+                            h.HandshakeAgeSec = hsAge;
+                            h.RxBytes = rx;
+                            h.TxBytes = tx;
+                            h.RxKbps = rxKbps;
+                            h.TxKbps = txKbps;
+                            h.CfGainMs = cfGain;
+                            h.CfLive = cfLive;
                         });
                     }
                     finally
