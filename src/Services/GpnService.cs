@@ -481,7 +481,7 @@ namespace TelneVia.Services
                 bool suppressed = _autoSuppressGame != null && game != null && GameKey(game) == GameKey(_autoSuppressGame);
                 bool noGain = _autoNoGainGame != null && game != null && GameKey(game) == GameKey(_autoNoGainGame) && DateTime.UtcNow < _autoRetryAfterUtc;
                 bool optedIn = IsAutoGame(game);
-                GpnAutoPolicy? policy = optedIn ? Games.Decide(game) : (GpnAutoPolicy?)null;
+                GpnAutoPolicy? policy = optedIn ? Games.Decide(game) : null;
                 bool canEngage = CanEngage;
                 bool wgInstalled = WireGuardInstalled;
                 bool arm = ShouldArmAuto(optedIn, assumed, suppressed, noGain, canEngage, wgInstalled, policy);
