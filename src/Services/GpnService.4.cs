@@ -64,7 +64,7 @@ namespace TelneVia.Services
                     s.Verdict = "Smart Route can't watch this PC's game traffic, so it needs a detected server to measure against.";
                     return s;
                 }
-                // mid-match guard (§5.2): never shuffle a player's tunnel mid-game — queue the move for the match break;
+                // mid-match guard: never shuffle a player's tunnel mid-game — queue the move for the match break;
                 // an unknown match phase also queues
                 if (IsMatchLiveOrUnknown(anchor))
                 {
@@ -116,7 +116,7 @@ namespace TelneVia.Services
                 var candidates = RegionPreferred(relays, MainWindow.GameCat?.Resolve(game)?.RegionHint);
                 // pin/pick rules - a manual click and a Slipstream auto-route
                 // converge here rather than running a second, diverging ladder
-                // pin: THIS relay or nothing — no automatic fallback (§5.20)
+                // pin: THIS relay or nothing — no automatic fallback
                 bool pinned = false;
                 if (!string.IsNullOrEmpty(opts.PinRelayId))
                 {
@@ -147,7 +147,7 @@ namespace TelneVia.Services
                     int pi = ranked.FindIndex(x => x.Item1.Id == opts.PreferRelayId);
                     if (pi > 0) { var hit = ranked[pi]; ranked.RemoveAt(pi); ranked.Insert(0, hit); }
                 }
-                // slipstream (§5.18): lead with the relay the network predicts best for this server,
+                // slipstream: lead with the relay the network predicts best for this server,
                 // when it's a candidate whose endpoint we actually measured
                 if (!pinned && string.IsNullOrEmpty(opts.PreferRelayId) && anchor != null)
                 {
@@ -188,7 +188,7 @@ namespace TelneVia.Services
                 // This is false when no server is known. Then nothing is compared, and any tunnel
                 // that comes up is kept.
                 bool anchorDirectOk = baseline is { Reachable: true };
-                // Direct-shortest gate (§5.11): when even the nearest relay endpoint is more than
+                // Direct-shortest gate: when even the nearest relay endpoint is more than
                 // ReHomeEndpointGainMs farther than the direct path, stay direct.
                 double nearest = ranked.Where(x => x.Item2 >= 0).Select(x => x.Item2).DefaultIfEmpty(-1).Min();
                 if (anchorDirectOk && nearest >= 0 && nearest > baseline!.MedianMs + ReHomeEndpointGainMs)
@@ -207,7 +207,7 @@ namespace TelneVia.Services
                 Models.RelayInfo? upRelay = null; LatencyStats? upStats = null; double upEndpoint = -1;
                 // With a pin, only that relay is tried. Otherwise at most the top two ranked
                 // relays are tried, or just one if only one ranked.
-                int maxTests = pinned ? 1 : Math.Min(2, ranked.Count);   // pin = the ONLY relay (§5.20)
+                int maxTests = pinned ? 1 : Math.Min(2, ranked.Count);   // pin = the ONLY relay
                 for (int i = 0; i < maxTests; i++)
                 {
                     if (_disposed)
@@ -346,7 +346,7 @@ namespace TelneVia.Services
                 return (null, false, false, false, TunnelTestOutcome.Stopped);
             }
             // a match started mid-fetch: don't bolt a tunnel up mid-match at all — release the seat and hand it back
-            // (the caller queues the boundary move instead of counting this as a failed attempt; §5.2)
+            // (the caller queues the boundary move instead of counting this as a failed attempt)
             if (IsMatchLiveOrUnknown(anchor))
             {
                 ReleasePeerAsync(relay.Id);
@@ -360,7 +360,7 @@ namespace TelneVia.Services
                 await _wg.DisengageAsync(); ReleasePeerAsync(relay.Id);
                 return (null, false, false, false, TunnelTestOutcome.TunnelFailed);
             }
-            // §5.26: wait for a fresh handshake; a match going live meanwhile abandons the wait
+            // Wait for a fresh handshake; a match going live meanwhile abandons the wait
             var hw = await AwaitFreshHandshakeAsync(engageStarted,
                 () => IsMatchLiveOrUnknown(anchor));
             if (hw == HandshakeWait.Abandoned)

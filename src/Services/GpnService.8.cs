@@ -107,7 +107,7 @@ public sealed partial class GpnService : IDisposable
         return fresh;
     }
 
-    // ---- MIGP: handoff prediction + outcome report (proposal 129) -----
+    // ---- MIGP: handoff prediction + outcome report -----
     // The relay ring's predictive layer. Hour is LOCAL time — handoffs are
     // timezone behaviour, not UTC timestamps.
     private static int HourOfWeek()
@@ -147,14 +147,14 @@ public sealed partial class GpnService : IDisposable
     /// Feed a completed measurement back into the shared table. Sent only when
     /// the intel setting is on and the measurement says "direct was reachable" —
     /// an all-unreachable sample must not corrupt the predictor, so those are
-    /// never reported (§5).
+    /// never reported.
     /// </summary>
     private async Task ReportRouteSampleAsync(GpnSession s)
     {
         if (!_shareRouteIntel || s.Direct is not { Reachable: true } || s.Server == null) return;
 
-        // Only confirmed curated servers feed the shared table (proposal 129
-        // v2 §6): a random player's self-probed server report would become
+        // Only confirmed curated servers feed the shared table:
+        // a random player's self-probed server report would become
         // a route suggestion served to every nearby client — a liability
         // and a bad intel sample (relay → player's PC, not → a game host).
         // This rule applies only here: the predictor keeps taking
@@ -193,7 +193,7 @@ public sealed partial class GpnService : IDisposable
             using var resp = await _http.PostAsync("https://api.relay-backend.example/gpn/report",
                 new StringContent(body, Encoding.UTF8, "application/json"));
             // Fire-and-forget: a failed report is simply a lost sample;
-            // the predictor is always best-effort (§7).
+            // the predictor is always best-effort.
         }
         catch { }
     }
@@ -379,7 +379,7 @@ public sealed partial class GpnService : IDisposable
 
     // -- engage / disengage -------------------------------------------------
 
-    // -- one-tap session (proposal 130 mile 3) --------------------------
+    // -- one-tap session --------------------------
 
     private GpnSession StoreEditionRefusedRun(DetectedServer server)
     {
@@ -426,7 +426,7 @@ public sealed partial class GpnService : IDisposable
         var claim = _leaseIds.Begin(relay.Id);
         try
         {
-            // lease_id (proposal 152 §"The stable lease id"): a second
+            // lease_id is stable: a second
             // request that never saw the first finish is refused rather than
             // allowed to mint a second key on the same machine.
             string body = PeerRequestBody(
@@ -469,7 +469,7 @@ public sealed partial class GpnService : IDisposable
     }
 
     /// <summary>
-    /// The /gpn/peer body (proposal 152). One builder so which fields
+    /// The /gpn/peer body. One builder so which fields
     /// the client ships cannot drift. <c>lease_id</c> is OMITTED when null,
     /// not sent as "": <see cref="PeerLeaseIds.Normalize"/> is the single
     /// blank test, and a "" key would still be PRESENT, so it would land in
@@ -565,7 +565,7 @@ public sealed partial class GpnService : IDisposable
     };
 
     /// <summary>
-    /// proposal 82 step 4: tell the exit relay we're gone, so the flow
+    /// Tell the exit relay we're gone, so the flow
     /// registry drops the binding now instead of after its TTL. Best-effort.
     /// </summary>
     private async Task ReleaseFlowAsync(string exitRelayId, string clientPubkey)
@@ -586,7 +586,7 @@ public sealed partial class GpnService : IDisposable
         catch { }
     }
 
-    // ==== Route redundancy: Fork-dup2 (proposal 123) =======================
+    // ==== Route redundancy: Fork-dup2 =======================
     // Dup2 is a client-side send policy: the game server's traffic is
     // duplicated over the exit and an independent carrier relay while the
     // gate says so.
@@ -654,7 +654,7 @@ public sealed partial class GpnService : IDisposable
             f.Carriers.Count == 0 ||
             f.Carriers.Any(c => string.IsNullOrEmpty(c.MpxDst) || c.MpxDst == f.Exit.MpxDst))
         {
-            // Old relay fleet with no MPQUIC datagrams (proposal 207).
+            // Old relay fleet with no MPQUIC datagrams.
             ReleaseFlowAsync(exit.Id, pub); _redGate.Reset(); return false;
         }
         // The single-path tunnel comes down first, so it and the AMR tunnel are never up together.
