@@ -327,16 +327,16 @@ public static class BoostRunLedger
         var modules = row.Undoable.Where(m => m is >= 1 and <= 89).Distinct().ToList();
         // Modules 1 and 2 leave no undo record, so a run that stopped on one of them adds nothing
         // to the tally; a module already in Undoable is not counted twice.
-        var partner = !row.Success && row.FailedModule is { } fm
+        var failedModule = !row.Success && row.FailedModule is { } fm
             && fm is not (>= 1 and <= 2)
             && !modules.Contains(fm)
             ? (int?)fm : null;
         // Without a readable disk listing nothing can be tallied, so the count still includes the
         // failed run's named module but every bucket stays at zero.
-        if (onDisk == null) return new ReadBack(false, modules.Count + (partner.HasValue ? 1 : 0), 0, 0, 0);
+        if (onDisk == null) return new ReadBack(false, modules.Count + (failedModule.HasValue ? 1 : 0), 0, 0, 0);
         // The named module only joins the tally when its record is on disk; otherwise it stays out
         // of the denominator, so a missing record for it is never counted as gone.
-        if (partner is int p && onDisk.Contains(p)) modules.Add(p);
+        if (failedModule is int p && onDisk.Contains(p)) modules.Add(p);
         var since = row.StartUtc == default ? row.Utc : row.StartUtc;
         int still = 0, back = 0, gone = 0;
         foreach (var m in modules)

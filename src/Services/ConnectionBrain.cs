@@ -63,12 +63,12 @@ public static class ConnectionBrain
         if (s == null || !s.Reachable) return double.PositiveInfinity;
         // Only the spread above the median counts; a P95 below the median adds nothing rather than
         // a credit.
-        double tailTaste = Math.Max(0.0, s.P95Ms - s.MedianMs);
+        double tail = Math.Max(0.0, s.P95Ms - s.MedianMs);
         double loss = EvidencedLossPercent(s);
         // Loss is charged as loss*(loss+knee), so it grows faster than linearly: with Loss weight
         // 1 and knee 2, 3% costs 15 ms and 6% costs 48 ms.
         return s.MedianMs
-            + w.Tail * tailTaste
+            + w.Tail * tail
             + w.Jitter * Math.Max(0.0, s.JitterMs)
             + w.Loss * loss * (loss + w.LossKnee);
     }

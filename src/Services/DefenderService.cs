@@ -1064,11 +1064,11 @@ namespace TelneVia.Services
 
         private async Task<string?> ReadHardeningValueAsync(DefenderHardeningOption opt)
         {
-            var (exit, outp) = await RunPsCaptureAsync(
+            var (exit, output) = await RunPsCaptureAsync(
                 $"(Get-MpPreference).{opt.MpPreferenceName}", 12000).ConfigureAwait(false);
             // A failed or empty read returns null, which callers treat as "unknown". The value is
             // never written blind.
-            return exit == 0 && !string.IsNullOrWhiteSpace(outp) ? NormalizePref(outp) : null;
+            return exit == 0 && !string.IsNullOrWhiteSpace(output) ? NormalizePref(output) : null;
         }
 
         /// <summary>

@@ -156,8 +156,8 @@ public partial class DriverService
             !d.DeviceName.Contains("Audio", StringComparison.OrdinalIgnoreCase)); // exclude GPU HD audio (its own driver)
         // An empty GPU name (SysInfo not set) makes the name test false. Detection then depends
         // only on the VEN_10DE hardware-ID match.
-        var screenName = MainWindow.SysInfo?.GpuName ?? "";
-        var isNvidia = nvGpu != null || screenName.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase);
+        var systemGpuName = MainWindow.SysInfo?.GpuName ?? "";
+        var isNvidia = nvGpu != null || systemGpuName.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase);
         // Expose the NVIDIA check outcome and installed version on the scan result.
         string? nvOutcomeStamp = null;
         string? nvInstalledVersionStamp = null;
@@ -168,7 +168,7 @@ public partial class DriverService
                 Log("Checking NVIDIA driver API directly...");
                 // The system GPU name is preferred for the API lookup. The device name is used
                 // only when no system name is available.
-                var name = string.IsNullOrEmpty(screenName) ? (nvGpu?.DeviceName ?? "") : screenName;
+                var name = string.IsNullOrEmpty(systemGpuName) ? (nvGpu?.DeviceName ?? "") : systemGpuName;
                 var nvc = await MainWindow.NvidiaSvc.CheckGpuDriverAsync(name, ct);
                 nvOutcomeStamp = nvc.Outcome.ToString();
                 nvInstalledVersionStamp = nvc.InstalledVersion;

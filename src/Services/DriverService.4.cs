@@ -94,13 +94,13 @@ namespace TelneVia.Services
             {
                 try
                 {
-                    var winUpdatesObj = update.BundledUpdates;
-                    if (winUpdatesObj != null)
+                    var bundledObj = update.BundledUpdates;
+                    if (bundledObj != null)
                     {
-                        var updatesList = winUpdatesObj as System.Collections.IEnumerable;
-                        if (updatesList != null)
+                        var bundledList = bundledObj as System.Collections.IEnumerable;
+                        if (bundledList != null)
                         {
-                            foreach (dynamic upd in updatesList)
+                            foreach (dynamic upd in bundledList)
                             {
                                 // Inner catch lets one bad bundled entry be skipped without ending
                                 // the search through the rest.

@@ -15,7 +15,7 @@ internal static class EmulatorExePaths
     internal const int FolderDepth = 2;
 
     /// <summary>Longest path that is accepted as a candidate.</summary>
-    internal const int MaxValueNameLength = 512;
+    internal const int MaxPathLength = 512;
 
     /// <summary>
     /// This access right is enough to query the image name, and it is granted for more processes
@@ -127,7 +127,7 @@ internal static class EmulatorExePaths
 
             // The length is measured after normalisation, so the limit applies to the canonical
             // path.
-            if (path.Length > MaxValueNameLength)
+            if (path.Length > MaxPathLength)
                 continue;
             if (!expected.Contains(Path.GetFileName(path)))
                 continue;
@@ -146,13 +146,13 @@ internal static class EmulatorExePaths
     internal static Found Find(IEnumerable<string> names)
     {
         // The names are materialised once because they are enumerated in three separate passes.
-        var names_list = names.ToList();
+        var nameList = names.ToList();
         var raw = new List<string>();
         var ok = true;
 
         try
         {
-            raw.AddRange(RunningImagePaths(names_list, ref ok));
+            raw.AddRange(RunningImagePaths(nameList, ref ok));
         }
         catch
         {
@@ -161,7 +161,7 @@ internal static class EmulatorExePaths
 
         try
         {
-            raw.AddRange(InstalledPaths(names_list, ref ok));
+            raw.AddRange(InstalledPaths(nameList, ref ok));
         }
         catch
         {
@@ -172,7 +172,7 @@ internal static class EmulatorExePaths
         {
             // The existence check runs last, so a path from a process that has since exited is
             // dropped. A failure here returns no paths and marks the result incomplete.
-            var paths = Select(names_list, raw).Where(File.Exists).ToList();
+            var paths = Select(nameList, raw).Where(File.Exists).ToList();
             return new Found(paths, ok);
         }
         catch

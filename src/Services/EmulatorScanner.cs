@@ -93,7 +93,7 @@ public static class EmulatorScanner
         // These keywords are used as lookup keys into the registry result. Only the ones equal to
         // a key there ("gameloop", "bluestacks", "ldplayer", "nox", "memu", "mumu") can ever
         // match.
-        var excludeKeywords = new Dictionary<string, string[]>
+        var registryHints = new Dictionary<string, string[]>
         {
             ["GameLoop"]       = ["gameloop", "txgameassistant", "tencent gaming"],
             ["BlueStacks 5"]   = ["bluestacks", "bluestack"],
@@ -108,7 +108,7 @@ public static class EmulatorScanner
             // Resolve from the registry-detected install root.
             // Detection is name-substring based, so every candidate is
             // verified by the marker-exe check before it is accepted.
-            if (excludeKeywords.TryGetValue(emu.Name, out var hints))
+            if (registryHints.TryGetValue(emu.Name, out var hints))
             {
                 foreach (var hint in hints)
                 {

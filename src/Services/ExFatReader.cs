@@ -363,10 +363,10 @@ internal sealed class ExFatReader
             // A NoFatChain entry's run only counts as untouched if the bitmap
             // shows every one of its clusters free; the flag alone says
             // nothing about what has been written there since.
-            bool contiguous = knownContiguous;
+            bool extentFullyFree = knownContiguous;
             if (knownContiguous)
                 for (uint c = firstCluster; c < firstCluster + clusters; c++)
-                    if (!IsClusterFree(c)) { contiguous = false; break; }
+                    if (!IsClusterFree(c)) { extentFullyFree = false; break; }
 
             // The set is one file entry, one stream entry and the name entries.
             bool checksumOk = VerifyChecksum(dirCluster, dirKnownClusters,
@@ -383,7 +383,7 @@ internal sealed class ExFatReader
                 noFatChain,
                 checksumOk,
                 NameHash(name) == nameHash,
-                contiguous,
+                extentFullyFree,
                 knownContiguous,
                 ParseTimestamp(BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(12))),
                 !isDir && length == 0 && checksumOk);

@@ -249,12 +249,12 @@ internal sealed class Fat32Reader
 
         // A deleted entry with a zero high word on a volume past 65536 clusters may have lost
         // the upper half of its first cluster.
-        bool highCusterUnreadable = deleted && hi == 0 && ClusterCount > 65536;
+        bool startClusterAmbiguous = deleted && hi == 0 && ClusterCount > 65536;
 
         string name = ReadLongName(lfn, e, deleted, out bool lfnComplete);
         bool hasLongName = !string.IsNullOrEmpty(name);
         bool nameIsWhole = lfnComplete;
-        bool nameIsSingleByte = false;
+        bool firstCharacterLost = false;
         if (string.IsNullOrEmpty(name))
         {
             // A deleted entry's first byte is the 0xE5 deletion marker rather than a
@@ -262,9 +262,9 @@ internal sealed class Fat32Reader
             name = System.Text.Encoding.ASCII.GetString(e, 0, 11);
             string baseName = name.Substring(0, 8).TrimEnd();
             string ext = name.Substring(8).TrimEnd();
-            if (deleted && baseName.Length > 0) { baseName = "?" + baseName.Substring(1); nameIsSingleByte = true; }
+            if (deleted && baseName.Length > 0) { baseName = "?" + baseName.Substring(1); firstCharacterLost = true; }
             name = ext.Length > 0 ? baseName + "." + ext : baseName;
-            nameIsWhole = !nameIsSingleByte;
+            nameIsWhole = !firstCharacterLost;
         }
 
         // The "." and ".." entries point back into the tree. A bare "?" is a deleted short name
@@ -309,13 +309,13 @@ internal sealed class Fat32Reader
         return new Fat32Entry(name, parentPath, deleted, isDir, size, firstCluster, clusters,
             HasLongName: hasLongName,
             NameComplete: nameIsWhole,
-            FirstCharacterLost: nameIsSingleByte,
+            FirstCharacterLost: firstCharacterLost,
             ChainFollowed: contiguous,
             ExtentFullyFree: unclaimed,
             AllocationChecked: survivorsKnown,
             Modified: ParseTimestamp(BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(24)),
                                      BinaryPrimitives.ReadUInt16LittleEndian(e.AsSpan(22))),
-            StartClusterAmbiguous: highCusterUnreadable);
+            StartClusterAmbiguous: startClusterAmbiguous);
     }
 
     // Walks the FAT to see whether a file really lies in one unbroken run.

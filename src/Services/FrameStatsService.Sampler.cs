@@ -54,18 +54,18 @@ public sealed partial class FrameStatsService
             uint raw = 0;
             try { raw = _counter.GetRawPresentCount(); } catch { /* transient -- keep sampling */ }
 
-            double now2 = sw.Elapsed.TotalMilliseconds;
+            double nowMs = sw.Elapsed.TotalMilliseconds;
             if (raw > 0)
             {
                 // The first nonzero count after any reset only sets the baseline, because a frame
                 // time needs two readings. A count below the baseline pushes nothing and keeps the
                 // old baseline.
-                if (!synced) { lastRaw = raw; lastMs = now2; synced = true; }
+                if (!synced) { lastRaw = raw; lastMs = nowMs; synced = true; }
                 else if (raw > lastRaw)
                 {
                     uint dFrames = raw - lastRaw;
-                    double dMs = now2 - lastMs;
-                    lastRaw = raw; lastMs = now2;
+                    double dMs = nowMs - lastMs;
+                    lastRaw = raw; lastMs = nowMs;
                     if (dFrames > 0 && dMs > 0 && dMs < 1000) // ignore huge gaps (scene change) and zero-advance refreshes
                     {
                         // Frames that landed between two polls share the elapsed time evenly: 3
@@ -182,7 +182,7 @@ public sealed partial class FrameStatsService
         double k = cap > 0 && avg > cap ? avg / cap : 1.0;
         // Example: 288 fps captured on a 144 Hz panel gives k = 2, so a 3.47 ms mean becomes a
         // 6.94 ms displayed frame time.
-        double traverseFt = meanFt * k;
+        double displayedFt = meanFt * k;
 
         // Reported at the DISPLAY rate: every interval is scaled by k.
         var sorted = (double[])data.Clone();
@@ -198,7 +198,7 @@ public sealed partial class FrameStatsService
         // Reaching the cap exactly counts as capped, matching the Math.Min applied to the
         // displayed rate.
         bool fpsCapped = cap > 0 && avg >= cap;
-        return new Snapshot(Math.Round(cap > 0 ? Math.Min(avg, cap) : avg), Math.Round(traverseFt, 2),
+        return new Snapshot(Math.Round(cap > 0 ? Math.Min(avg, cap) : avg), Math.Round(displayedFt, 2),
             Math.Round(p99), Math.Round(p999), recent, k, RefreshCapHz: refreshCapHz, AtRefreshCap: fpsCapped,
             Source: FrameSource.DisplayOnly, Reason: FrameReason.NotEstablished);
     }
