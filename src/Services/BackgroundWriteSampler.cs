@@ -228,7 +228,7 @@ namespace TelneVia.Services
                 // non-DWORD value is type abuse, never a licence for the default.
                 return value switch
                 {
-                    null => 3_670_016L,
+                    null => BackgroundWriteRules.DefaultSplitThresholdKb,
                     int i => (uint)i,
                     long l => l,
                     _ => null,

@@ -229,10 +229,7 @@ namespace TelneVia.Services
                         // Only a figure of at least the threshold is flagged as a lower bound
                         // here. A partial count under the threshold gets its own PartialUnder
                         // wording instead.
-                        if (r.LowerBound) line += " \"At least\": part of its writes couldn't be counted, " +
-                                                  "because one of its processes closed or restarted during " +
-                                                  "the game, its count couldn't be read for a while, or " +
-                                                  "BRUTAL couldn't look for part of the game.";
+                        if (r.LowerBound) line += " " + LowerBoundNote;
                         // Only figures get a setting. A source with no figure has nothing for the
                         // user to cap.
                         line += " " + Setting(r.Source, windows11, steamTitle);

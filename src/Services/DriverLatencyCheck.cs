@@ -157,7 +157,7 @@ namespace TelneVia.Services
             return r.Outcome == DriverLatencyOutcome.Completed && r.Gaps == DriverLatencyGaps.None
                    && r.EventsLost == 0 && r.BuffersLost == 0 && r.UntimedEvents == 0
                    && r.DpcEvents > 0
-                   && r.LongestDpcNs <= 100_000;
+                   && r.LongestDpcNs <= DriverLatencyGuideline.DpcLineNs;
         }
 
         // === Starting the kernel trace, which names what Windows refused. ===

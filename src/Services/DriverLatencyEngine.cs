@@ -159,7 +159,7 @@ namespace TelneVia.Services
                     }
                     // Closing adds flag 4 even when the stop signal itself never received the
                     // request.
-                    var gaps = (DriverLatencyGaps)((int)stop.Requested | (Closing ? 4 : 0));
+                    var gaps = stop.Requested | (Closing ? DriverLatencyGaps.AppClosing : DriverLatencyGaps.None);
                     step = DriverLatencyCheck.NextStep(elapsed, duration, queried,
                         play != DriverLatencyPlay.None, gaps);
                     if (step != DriverLatencyStep.Continue) break;
@@ -182,7 +182,7 @@ namespace TelneVia.Services
 
                 var snapshot = aggregator.Freeze();
                 var finalLoss = DriverLatencyCheck.FinalLoss(loss, finalValid, tail, consumer);
-                var reportGaps = (DriverLatencyGaps)((int)stop.Requested | (Closing ? 4 : 0));
+                var reportGaps = stop.Requested | (Closing ? DriverLatencyGaps.AppClosing : DriverLatencyGaps.None);
                 return DriverLatencyCheck.BuildReport(true, DriverLatencyStartFailure.Unknown, 0,
                     step, reportGaps, plannedSeconds, wholeSeconds,
                     finalLoss.EventsLost, finalLoss.BuffersLost, drained,

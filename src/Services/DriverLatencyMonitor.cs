@@ -231,12 +231,12 @@ namespace TelneVia.Services
                 for (int i = 0; i < size; i += 4) Marshal.WriteInt32(buffer, i, 0);
                 Marshal.WriteInt32(buffer, 0, size);
                 Marshal.WriteInt32(buffer, 44, (int)WNODE_FLAG_TRACED_GUID);
-                Marshal.WriteInt32(buffer, 112, 2168);                     // LogFileNameOffset
+                Marshal.WriteInt32(buffer, 112, DriverLatencyCheck.PropertiesSize + NameRoom); // LogFileNameOffset
                 Marshal.WriteInt32(buffer, 116, 120);                      // LoggerNameOffset
                 int status = ControlTraceW(0UL, name, buffer, code);
                 if (status != 0) return false;
                 // Only the fixed 120-byte part before the names is parsed for loss counters.
-                var record = new byte[120];
+                var record = new byte[DriverLatencyCheck.PropertiesSize];
                 Marshal.Copy(buffer, record, 0, record.Length);
                 loss = DriverLatencyCheck.ParseLoss(record);
                 return true;

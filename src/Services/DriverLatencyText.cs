@@ -209,7 +209,7 @@ namespace TelneVia.Services
             if (us < 1_000)
             {
                 // One decimal keeps a breach just over 100 µs from reading as exactly at the line.
-                var oneDecimal = ns > 100_000 && us < 100.5;
+                var oneDecimal = ns > DriverLatencyGuideline.DpcLineNs && us < 100.5;
                 return us.ToString(oneDecimal ? "0.0" : "0", fmt) + " µs";
             }
             var ms = us / 1_000.0;

@@ -315,7 +315,7 @@ internal sealed class ExFatReader
         try
         {
             // A clear in-use bit means the entry is deleted.
-            bool deleted = (file[0] & 0x80) == 0;
+            bool deleted = (file[0] & InUseBit) == 0;
             // Attribute bit 0x10 marks a directory.
             bool isDir = (BinaryPrimitives.ReadUInt16LittleEndian(file.AsSpan(4)) & 0x0010) != 0;
 
@@ -450,7 +450,7 @@ internal sealed class ExFatReader
                 if (idx < setStart) continue;
                 if (gathered >= entryCount) break;
 
-                for (int i = 0; i < 32; i++)
+                for (int i = 0; i < EntrySize; i++)
                 {
                     // Bytes 2 and 3 of the first entry hold the stored checksum itself, so they
                     // are left out of the sum.
@@ -533,13 +533,13 @@ internal sealed class ExFatReader
             int got = _reader.Read(offset, buf, BytesPerCluster);
             if (got != BytesPerCluster) { if (report) EnumerationComplete = false; yield break; }
 
-            for (int i = 0; i + 32 <= BytesPerCluster; i += 32)
+            for (int i = 0; i + EntrySize <= BytesPerCluster; i += EntrySize)
             {
                 // This ceiling counts entries across the whole call, not per cluster.
                 if (++scanned > MaxEntriesScanned)
                 { if (report) EnumerationComplete = false; yield break; }
-                var e = new byte[32];
-                Array.Copy(buf, i, e, 0, 32);
+                var e = new byte[EntrySize];
+                Array.Copy(buf, i, e, 0, EntrySize);
                 // Each entry is copied out because buf is reused for the next cluster.
                 if (e[0] == 0x00) { sawEndMarker = true; yield break; }
                 yield return (e, index++);

@@ -404,7 +404,7 @@ internal sealed class Fat32Reader
                 int seq = raw[0] & 0x3F;
                 // 0xE5 in byte 0 here is not a name character, it is the marker that says the entry it
                 // heads was deleted, so the sequence number cannot be read from it.
-                if (raw[0] == 0xE5 || seq <= 0 || seq > 20 || !seen.Add(seq)) { validSequence = false; break; }
+                if (raw[0] == DeletedMarker || seq <= 0 || seq > 20 || !seen.Add(seq)) { validSequence = false; break; }
             }
 
             var b = new StringBuilder();
