@@ -406,7 +406,6 @@ internal static class ConfigFolder
         bool dirHeld = false;
         try
         {
-            var synchronousNonAlert = FileSynchronousIoNonAlert;
             Marshal.StructureToPtr(str, strPtr, false);
             // The reference keeps the folder handle from being closed and its value reused while
             // NtCreateFile is using it as RootDirectory.
@@ -423,7 +422,7 @@ internal static class ConfigFolder
             // ordinary blocking I/O. FILE_NON_DIRECTORY_FILE refuses a directory under this name.
             int statusCode = NtCreateFile(out var handle, access | Synchronize, ref oa,
                 out _, nint.Zero, FileAttributeNormal, share, disposition,
-                FileNonDirectoryFile | synchronousNonAlert | FileOpenReparsePointOption,
+                FileNonDirectoryFile | FileSynchronousIoNonAlert | FileOpenReparsePointOption,
                 nint.Zero, 0);
             if (statusCode >= 0 && !handle.IsInvalid)
             {

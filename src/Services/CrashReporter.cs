@@ -218,10 +218,9 @@ public static class CrashReporter
             // frames without their argument lists rather than fingerprinting "".
             if (funcs.Count == 0)
             {
-                var stCut = ex.StackTrace;
-                if (!string.IsNullOrEmpty(stCut))
+                if (!string.IsNullOrEmpty(st))
                 {
-                    foreach (var raw in stCut.Split('\n'))
+                    foreach (var raw in st.Split('\n'))
                     {
                         var t = raw.Trim();
                         if (!t.StartsWith("at ", StringComparison.Ordinal)) continue;

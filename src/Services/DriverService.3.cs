@@ -59,7 +59,6 @@ public partial class DriverService
             }
 
             session = Activator.CreateInstance(sessionType);
-            var wuSession = session;
 
             // Optional: Add Microsoft Update as a service for broader driver catalog coverage
             try
@@ -95,7 +94,7 @@ public partial class DriverService
                 {
                     // The searcher is stored in the outer variable at once so the loop or the
                     // finally block releases it even when Search throws.
-                    dynamic s = (searcher = wuSession.CreateUpdateSearcher());
+                    dynamic s = (searcher = session.CreateUpdateSearcher());
                     if (strategy == 1) {
                         Log("  Searching Microsoft Update catalog...");
                         try { s.Online = true; } catch { }
@@ -131,7 +130,6 @@ public partial class DriverService
             if (searchResult == null || wuUpdates == null || found == 0) return results;
 
             // Parse each update
-            dynamic updates = wuUpdates;
             int browseOnlyCount = 0;
 
             for (int i = 0; i < found; i++)
@@ -140,7 +138,7 @@ public partial class DriverService
                 dynamic? u = null;
                 try
                 {
-                    u = updates.Item(i);
+                    u = wuUpdates.Item(i);
                     var info = ParseWuUpdate(u);
                     bool isBrowseOnly = false;
                     try { isBrowseOnly = (bool)u.BrowseOnly; } catch { }

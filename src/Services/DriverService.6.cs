@@ -142,8 +142,7 @@ namespace TelneVia.Services
                     object dlObj = ((dynamic)session!).CreateUpdateDownloader();
                     downloader = dlObj;
                     ((dynamic)dlObj).Updates = updatesColl;
-                    object dlResult = ((dynamic)dlObj).Download();
-                    downloaded = dlResult;
+                    downloaded = ((dynamic)dlObj).Download();
 
                     progress?.Report(("Download complete. Installing...", 50));
                     Log("  Download complete");

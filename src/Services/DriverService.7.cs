@@ -132,11 +132,7 @@ public partial class DriverService
                     try { if ((bool)update.BrowseOnly) continue; } catch { }
                     actionable++;
 
-                    string title;
-                    {
-                        var titleObj = update.Title;
-                        title = titleObj?.ToString()?.ToLowerInvariant() ?? "";
-                    }
+                    string title = update.Title?.ToString()?.ToLowerInvariant() ?? "";
                     // Plain substring matching, so any title containing these words, such as one
                     // mentioning "amd" anywhere, is counted.
                     if (title.Contains("display") || title.Contains("graphics") || title.Contains("nvidia") ||
@@ -225,8 +221,7 @@ public partial class DriverService
                 d.IsSelected = true;
 
             using var installCts = new CancellationTokenSource(TimeSpan.FromMinutes(15));
-            var installResult = await InstallUpdatesAsync(toInstall, ct: installCts.Token);
-            return installResult;
+            return await InstallUpdatesAsync(toInstall, ct: installCts.Token);
         }
         catch (Exception ex)
         {

@@ -180,14 +180,13 @@ namespace TelneVia.Services
             if (!IsPublic(b)) return;
             var key = BitConverter.ToUInt32(b, 0);
             var agg = _flows.GetOrAdd(key, _ => new Agg());
-            var now = nowUtc;
             // Previous-window stats are snapshotted at rotation time (before
             // PrevLastSeenUtc is advanced).
-            if ((now - agg.WindowStartUtc).TotalSeconds > RotationWindowSeconds)
+            if ((nowUtc - agg.WindowStartUtc).TotalSeconds > RotationWindowSeconds)
             {
                 agg.PrevWindowBytes = agg.WindowBytes;
                 agg.WindowBytes = 0;
-                agg.WindowStartUtc = now;
+                agg.WindowStartUtc = nowUtc;
                 agg.PrevLastSeenUtc = agg.LastSeenUtc;
             }
             agg.WindowBytes += size;
@@ -196,7 +195,7 @@ namespace TelneVia.Services
             agg.Port = port;
             agg.Bytes += size;
             agg.Packets++;
-            agg.LastSeenUtc = now;
+            agg.LastSeenUtc = nowUtc;
         }
 
         /// <summary>

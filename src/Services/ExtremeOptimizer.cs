@@ -136,7 +136,6 @@ public class ExtremeOptimizer
         catch { }
 
         Report("Applying extreme native tuning…", 94);
-        string nativeSummary;
         try
         {
             // CollectRunningEmulator hands back owned Process handles; dispose them once
@@ -146,9 +145,8 @@ public class ExtremeOptimizer
             {
                 // The native apply runs off the calling thread. The emulator handles stay alive
                 // until it returns, because the finally block disposes them only after the await.
-                nativeSummary = await Task.Run(() =>
+                result.NativeSummary = await Task.Run(() =>
                     MainWindow.NativeOpt.ApplyExtremeNow(emulators, requireEmulator: true));
-                result.NativeSummary = nativeSummary;
             }
             finally
             {

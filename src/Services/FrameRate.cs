@@ -145,8 +145,7 @@ public static class FrameRate
 
         // The sensor's reason is kept so DisplayLine can tell "game sensor off" apart from a plain
         // display rate.
-        var reason = r.Reason == FrameReason.Measured ? FrameReason.Measured : r.Reason;
-        return new FrameRateReading(display.fps, FrameSource.DisplayOnly, reason, display.atRefreshCap, display.capHz);
+        return new FrameRateReading(display.fps, FrameSource.DisplayOnly, r.Reason, display.atRefreshCap, display.capHz);
     }
 
     /// Unit under the value, under the source's own claim: the game's frames are FPS and may divide
