@@ -511,9 +511,9 @@ internal sealed class BackgroundCage
                 }
 
                 string? writeError = handle.Write(new Knobs(
-                    priors.Priority.HasValue ? (Priority?)TargetPriority : null,
-                    priors.Io.HasValue ? (int?)TargetIo : null,
-                    priors.Memory.HasValue ? (int?)TargetMemory : null));
+                    priors.Priority.HasValue ? TargetPriority : null,
+                    priors.Io.HasValue ? TargetIo : null,
+                    priors.Memory.HasValue ? TargetMemory : null));
                 // Only knobs that now read back at the target count as held. A knob Windows
                 // ignored is not recorded, so a later restore never writes a prior value over
                 // something the cage did not set.

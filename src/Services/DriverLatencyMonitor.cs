@@ -132,7 +132,7 @@ namespace TelneVia.Services
             try { state = display(); }
             catch { state = AppAutoUpdateGate.QUNS.UNKNOWN; }
             // With no snapshot, this stays null, meaning unknown, rather than false.
-            bool? dataProcess = frame == null ? (bool?)null
+            bool? dataProcess = frame == null ? null
                 : frame.Names.Values.Any(n => n != null && LiveGameSignal.PcGameNameSet.Contains(n));
             return DriverLatencyCheck.JudgePlay(facts.Guardian, facts.Emulator, dataProcess, state);
         }
