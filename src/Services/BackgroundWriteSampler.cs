@@ -4,9 +4,9 @@ using System.ServiceProcess;
 namespace TelneVia.Services
 {
     /// <summary>
-    /// P3-06 — the read path: re-reads the <c>IO_WRITE_BYTES</c> of the sources P3-01
-    /// identified, so the panel can show what else is writing the disk in the same
-    /// window it shows BRUTAL's own count (FR-BGIO-04). Never elevates, never opens a
+    /// The read path: re-reads the <c>IO_WRITE_BYTES</c> of the identified sources,
+    /// so the panel can show what else is writing the disk in the same
+    /// window it shows BRUTAL's own count. Never elevates, never opens a
     /// handle with VM_READ, TERMINATE or SET_*, never writes a setting.
     ///
     /// ── Principle 1: silence is not a clean bill of health ────────────────────
@@ -14,7 +14,7 @@ namespace TelneVia.Services
     /// <c>null</c>: "couldn't look". <c>0</c> is a measurement (an idle source) and
     /// prints as <c>0 B</c>. The two are never conflated: a vanished reading that
     /// printed <c>0 B</c> would falsely clear a source, and presenting "I couldn't
-    /// look" as "BITS has stopped" is the same lie P3-01 refused.
+    /// look" as "BITS has stopped" is the same lie.
     /// </summary>
     internal static class BackgroundWriteSampler
     {
