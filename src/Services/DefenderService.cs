@@ -1514,9 +1514,10 @@ namespace TelneVia.Services
 
         /// <summary>
         /// Doubles single quotes for a PowerShell single-quoted string, so a path such as it's
-        /// becomes it''s inside '…'.
+        /// becomes it''s inside '…'. PowerShell also ends such a string at the typographic
+        /// single quotes (U+2018 to U+201B), so each of those is doubled the same way.
         /// </summary>
-        private static string EscapePs(string s) => s.Replace("'", "''");
+        internal static string EscapePs(string s) => System.Text.RegularExpressions.Regex.Replace(s, "['\u2018\u2019\u201A\u201B]", "$0$0");
 
         private static string GetStr(JsonElement e, string name)
         {

@@ -175,7 +175,7 @@ namespace TelneVia.Services
         /// changed nothing shows that once, not four times.
         /// </summary>
         public static IReadOnlyList<SessionRow> Rows(GameSessionRecord r)
-            => Rows(r, DateTime.UtcNow, r.RunId);
+            => Rows(r, DateTime.UtcNow, GameSessionRecorder.RunId);
 
         /// <summary>
         /// <paramref name="currentRunId"/> says whether the measured length is still

@@ -1884,7 +1884,7 @@ public partial class GameModeView : UserControl, IFixedCanvasPage, IPageCleanup
     /// session history page.
     /// </summary>
     internal static void FillSessionRows(Panel rows, GameSessionRecord shown)
-        => FillSessionRows(rows, shown, DateTime.UtcNow, shown.RunId);
+        => FillSessionRows(rows, shown, DateTime.UtcNow, GameSessionRecorder.RunId);
     internal static void FillSessionRows(Panel rows, GameSessionRecord shown, DateTime nowUtc, string runId)
     {
         rows.Children.Clear();

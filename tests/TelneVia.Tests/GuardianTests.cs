@@ -29,6 +29,19 @@ public class GuardianTests
     }
 
     [Fact]
+    public void ASessionLeftOpenByAnEarlierRunIsMeasuredToItsLastSave()
+    {
+        // Started three hours ago, last saved 70 minutes in, then that run stopped.
+        var start = DateTime.UtcNow.AddHours(-3);
+        var r = new GameSessionRecord
+        {
+            RunId = "an-earlier-run", StartUtc = start, LastUpdatedUtc = start.AddMinutes(70),
+            Frames = FrameMeasurement.Measured, FrameCount = 108000, MeasuredSeconds = 1800, AvgFps = 60,
+        };
+        Assert.Equal("30 of 70 min", GameSessionText.Rows(r).Single(x => x.Label == GameSessionText.MeasuredLabel).Value);
+    }
+
+    [Fact]
     public void FreeGetsDetectionOnly()
     {
         var s = InEmulator("PUBG Mobile");

@@ -34,6 +34,13 @@ public class DefenderTests : IDisposable
     }
 
     [Fact]
+    public void FolderScanPathKeepsEveryKindOfSingleQuoteInsideItsString()
+    {
+        // PowerShell ends a '…' string at a typographic quote as well as at ', so each is doubled.
+        Assert.Equal("C:\\Bob''s \u2018\u2018old \u2019\u2019games\u2019\u2019", EscapePs("C:\\Bob's \u2018old \u2019games\u2019"));
+    }
+
+    [Fact]
     public void HardeningReadBackJudgesApplyByStrictnessAndRevertByExactValue()
     {
         var cfa = Option("cfa");
